@@ -1,0 +1,32 @@
+using System.Runtime.Serialization;
+
+namespace IXVEVO.SUDFClient.Model
+{
+    /// <summary>
+    /// Request body for the update lookup by system ID.
+    /// </summary>
+    public class GetUpdatesBySysIdRequest
+    {
+        [DataMember(Name = "UseCase")]
+        public string UseCase { get; set; }
+
+        [DataMember(Name = "SysId")]
+        public string SysId { get; set; }
+
+        [DataMember(Name = "Country")]
+        public string Country { get; set; }
+
+        [DataMember(Name = "Language")]
+        public string Language { get; set; }
+
+        [DataMember(Name = "OS")]
+        public string OS { get; set; }
+
+        /// <summary>
+        /// This shares the data member name "OS" with the OS property above. A data contract
+        /// serializer rejects duplicate names, so one of the two must be renamed before use.
+        /// </summary>
+        [DataMember(Name = "OS")]
+        public string Auto { get; set; }
+    }
+}

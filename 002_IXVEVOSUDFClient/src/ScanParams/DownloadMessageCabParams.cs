@@ -1,0 +1,16 @@
+using System.Collections.Generic;
+
+namespace IXVEVO.SUDFClient.ScanParams
+{
+    /// <summary>
+    /// Represents scan parameters.
+    /// </summary>
+    public class DownloadMessageCabParams : IParams
+    {
+        /// <summary>
+        /// Gets or sets the GUID list.
+        /// </summary>
+        /// <value>The GUID list.</value>
+        public List<string> GUIDList { get; set; }
+    }
+}
