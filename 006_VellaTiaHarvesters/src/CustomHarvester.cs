@@ -5,7 +5,7 @@ namespace VellaTia.Harvesters
     using System.IO;
     using System.Linq;
     using VellaTia.Common;
-    using HP.SSF.Common;
+    using IXVEVO.SupportFramework.Common.Utilities;
 
     /// <summary>
     /// Returns the text of each configured log file as a harvested file named after the file.
@@ -25,9 +25,7 @@ namespace VellaTia.Harvesters
         {
             if (templateFiles != null && templateFiles.Any())
             {
-                // Passing Files to CombineFiles merges the list with itself, so this call leaves
-                // the set of paths as it was.
-                this.CombineFiles(this.Files);
+                this.CombineFiles(templateFiles.Select(t => t.FileName));
             }
 
             foreach (var filepath in this.Files)

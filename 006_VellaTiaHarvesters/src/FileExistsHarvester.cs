@@ -6,7 +6,7 @@ namespace VellaTia.Harvesters
     using System.Text;
     using System.IO;
     using VellaTia.Common;
-    using HP.SSF.Common;
+    using IXVEVO.SupportFramework.Common.Utilities;
 
     /// <summary>
     /// Writes one report listing, for each template match, whether that template's file exists

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
-using HP.SSF.Common;
+using IXVEVO.SupportFramework.Common.Utilities;
 using VellaTia.Common;
 using Microsoft.Win32;
 
@@ -100,6 +100,23 @@ namespace VellaTia.Harvesters
         public IEnumerable<HarvestedFile> HarvestFiles(string productInstance, IEnumerable<TemplateFile> templateFiles, RegistryKey root)
         {
             StringBuilder sb = new StringBuilder();
+            if (templateFiles == null)
+            {
+                // DriverHarvester hands over a key path with no templates: every value of that key
+                // is reported.
+                RegistryKey driverKey = root.OpenSubKey(productInstance);
+                if (driverKey != null)
+                {
+                    foreach (string name in driverKey.GetValueNames())
+                    {
+                        object value = driverKey.GetValue(name);
+                        sb.AppendFormat("{0}: {1}\n", name, value is string[] ? string.Join(",", (string[])value) : value);
+                    }
+                    yield return new HarvestedFile { Filename = "Registry", RelativePath = driverKey.ToString(), Text = sb.ToString() };
+                }
+                yield break;
+            }
+
             // One "Registry" file is yielded per template, and each one holds the text of every
             // earlier template too, because the builder is never cleared.
             foreach (TemplateFile templateFile in templateFiles)
@@ -200,7 +217,16 @@ namespace VellaTia.Harvesters
         {
             // get the registry key handle to pass on for queries !
             UIntPtr handle = GetRegHiveFromString(rootRegistry);
-            string strValType = GetRegKey64Type(handle, regKeyName, RegSAM.WOW64_64Key, regValueName);
+            string strValType;
+            try
+            {
+                strValType = GetRegKey64Type(handle, regKeyName, RegSAM.WOW64_64Key, regValueName);
+            }
+            catch (DllNotFoundException)
+            {
+                // A host without advapi32 has no 64-bit view.
+                return null;
+            }
             if (strValType != null)
             {
                 // Compares against RegistryValueKind names; types outside the enum still take the

@@ -4,7 +4,7 @@ using System.IO;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.Threading;
-using HP.SSF.Common;
+using IXVEVO.SupportFramework.Common.Utilities;
 using VellaTia.Common;
 using VellaTia.Contracts;
 
@@ -43,15 +43,8 @@ namespace VellaTia.Harvesters
                 {
                     var sa = UnifiedIoEndpoint.GetServiceEndpoint(guid);
 
-                    // The string quota is raised so large LEDM documents fit in one reply.
                     var f = new ChannelFactory<IUnifiedIoContract>(
-                        new NetNamedPipeBinding()
-                        {
-                            ReaderQuotas =
-                            {
-                                MaxStringContentLength = int.MaxValue - 1,
-                            }
-                        },
+                        UnifiedIoEndpoint.CreateBinding(),
                         new EndpointAddress(sa));
 
                     // prevent the client from freezing up

@@ -1,0 +1,7 @@
+namespace VellaTia.Common
+{
+    public interface IHarvesterTemplateService
+    {
+        HarvesterTemplate GetHarvesterTemplates(string productQuery);
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace VellaTia.Common
+{
+    public class MatchDataCollection
+    {
+        public List<MatchData> Matches { get; set; }
+    }
+}

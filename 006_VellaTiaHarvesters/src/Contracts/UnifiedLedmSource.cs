@@ -1,0 +1,8 @@
+namespace VellaTia.Contracts
+{
+    public enum UnifiedLedmSource
+    {
+        Usb,
+        Web
+    }
+}
