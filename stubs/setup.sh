@@ -5,7 +5,8 @@ export MONO_IOMAP=all
 IXVEVO_STUBS=$(cd "$(dirname "${BASH_SOURCE[0]:-$0}")" && pwd)
 IXVEVO_ROOT=$(dirname "$IXVEVO_STUBS")
 IXVEVO_STATE=${IXVEVO_STATE:-/tmp/ixvevo}
-export IXVEVO_STUBS IXVEVO_ROOT IXVEVO_STATE
+IXVEVO_UID=$(id -u)
+export IXVEVO_STUBS IXVEVO_ROOT IXVEVO_STATE IXVEVO_UID
 mkdir -p "$IXVEVO_STATE"
 mono "$IXVEVO_ROOT/bin/RegImport/RegImport.exe" "$IXVEVO_STUBS/machine.reg" || return 1 2>/dev/null || exit 1
 if ! (echo > /dev/tcp/127.0.0.1/8080) 2>/dev/null; then

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -14,6 +15,7 @@ namespace Tests
     {
         public static readonly string Root = FindRoot();
         public static readonly string State = Environment.GetEnvironmentVariable("IXVEVO_STATE") ?? "/tmp/ixvevo";
+        public static readonly string Uid = File.ReadAllLines("/proc/self/status").First(l => l.StartsWith("Uid:")).Split('\t')[1];
         private static bool _ready;
 
         public static void Setup()

@@ -579,23 +579,30 @@ namespace DetectionInterop
             // Backslashes are doubled and quotes escaped so the name stays inside the WQL string
             // literal.
             string escapedPrinterName = defaultPrinterName.Replace("\\", "\\\\").Replace("'", "\\'");
-            using (System.Management.ManagementObjectSearcher ps_objSearcher = new System.Management.ManagementObjectSearcher(String.Format("SELECT * from Win32_Printer WHERE Name LIKE '%{0}'", escapedPrinterName)))
+            try
             {
-                using (System.Management.ManagementObjectCollection objCollection = ps_objSearcher.Get())
+                using (System.Management.ManagementObjectSearcher ps_objSearcher = new System.Management.ManagementObjectSearcher(String.Format("SELECT * from Win32_Printer WHERE Name LIKE '%{0}'", escapedPrinterName)))
                 {
-                    try
+                    using (System.Management.ManagementObjectCollection objCollection = ps_objSearcher.Get())
                     {
-                        // If several printers match, the port of the last one wins.
-                        foreach (System.Management.ManagementObject printer in objCollection)
+                        try
                         {
-                            port = printer["PortName"].ToString();
+                            // If several printers match, the port of the last one wins.
+                            foreach (System.Management.ManagementObject printer in objCollection)
+                            {
+                                port = printer["PortName"].ToString();
+                            }
+                        }
+                        catch (System.Management.ManagementException manExp)
+                        {
+                            _tracer.Debug("[GetDefaultPrinterPort] Exception: " + manExp.Message);
                         }
                     }
-                    catch (System.Management.ManagementException manExp)
-                    {
-                        _tracer.Debug("[GetDefaultPrinterPort] Exception: " + manExp.Message);
-                    }
                 }
+            }
+            catch (NotImplementedException)
+            {
+                // A host without WMI (Mono) tells no printer's port.
             }
 
             return port;

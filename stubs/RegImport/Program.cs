@@ -2,7 +2,7 @@
 // registry of this machine (Mono's file registry), the way an installed product would have
 // left it. "[-KEY]" deletes a key tree, "[KEY]" creates one; "name"="text", "name"=dword:hex,
 // "name"=hex:bytes, "name"=multi:a|b and "name"=- (delete the value) follow it; @ is the default value.
-// %NAME% in a text is replaced by that environment variable (the setup script exports the paths).
+// %NAME% in a key or a text is replaced by that environment variable (the setup script exports the paths).
 using System;
 using System.IO;
 using System.Linq;
@@ -22,13 +22,13 @@ class RegImport
             }
             if (line.StartsWith("[-"))
             {
-                string path = line.Substring(2, line.Length - 3);
+                string path = Environment.ExpandEnvironmentVariables(line.Substring(2, line.Length - 3));
                 Hive(ref path).DeleteSubKeyTree(path, false);
                 key = null;
             }
             else if (line.StartsWith("["))
             {
-                string path = line.Substring(1, line.Length - 2);
+                string path = Environment.ExpandEnvironmentVariables(line.Substring(1, line.Length - 2));
                 key = Hive(ref path).CreateSubKey(path);
             }
             else
@@ -71,7 +71,7 @@ class RegImport
         int slash = path.IndexOf('\\');
         string hive = path.Substring(0, slash);
         path = path.Substring(slash + 1);
-        return hive == "HKEY_CURRENT_USER" ? Registry.CurrentUser : Registry.LocalMachine;
+        return hive == "HKEY_CURRENT_USER" ? Registry.CurrentUser : hive == "HKEY_USERS" ? Registry.Users : Registry.LocalMachine;
     }
 
     static string Unquote(string text)

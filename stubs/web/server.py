@@ -1,10 +1,11 @@
 #!/usr/bin/env python3
 """Web stand-in (not part of the product): one small HTTP(S) server on loopback that answers, from
 the data files under data/, the remote services the programs call. Each printer folder under
-data/printers/ is a device at that loopback address (port 80) serving its LEDM pages. What the
+data/printers/ is a device at that loopback address (port 80) serving its LEDM pages (slowly
+when the folder holds a "delay" file). What the
 report and result endpoints receive is appended, one JSON line per request, to received.jsonl in
 $IXVEVO_STATE (default /tmp)."""
-import http.server, json, os, socketserver, ssl, sys, threading, urllib.parse
+import http.server, json, os, socketserver, ssl, sys, threading, time, urllib.parse
 
 HERE = os.path.dirname(os.path.abspath(__file__))
 DATA = os.path.join(HERE, 'data')
@@ -57,7 +58,10 @@ class Handler(http.server.BaseHTTPRequestHandler):
         body = self.rfile.read(int(self.headers.get('Content-Length') or 0))
         address = self.server.server_address[0]
         if address != '127.0.0.1':
-            # a printer: its LEDM pages
+            # a printer: its LEDM pages, after the delay (seconds) in its folder's "delay" file
+            delay = data_file('printers', address, 'delay')
+            if delay:
+                time.sleep(float(open(delay).read()))
             return self.send_file(data_file('printers', address, *url.path.strip('/').split('/')), 'text/xml')
         for method, prefix, fn in ROUTES:
             if method in (self.command, 'GET' if self.command == 'HEAD' else None) and url.path.lower().startswith(prefix):

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Text.RegularExpressions;
+using Microsoft.Win32;
 
 namespace DetectionInterop.USB
 {
@@ -269,6 +271,86 @@ namespace DetectionInterop.USB
             }
 
             return m_deviceDataList.Count;
+        }
+    }
+}
+
+namespace DetectionInterop.USB
+{
+    /// <summary>
+    /// The USB printers of this PC: HPSetupDiDetection's device data turned into DeviceClass
+    /// records. The port name (USB001…) is kept in IpAddress, where the default-printer check
+    /// compares the default printer's port with it.
+    /// </summary>
+    class USBPrinterDetecter
+    {
+        private const string PortsKey = @"SYSTEM\CurrentControlSet\Control\DeviceClasses\{28d78fad-5a12-11d1-ae5b-0000f803a8c2}\";
+        private readonly HPSetupDiDetection _detection = new HPSetupDiDetection();
+
+        public void Detect()
+        {
+            try
+            {
+                _detection.Detect();
+            }
+            catch (DllNotFoundException)
+            {
+                // A host without setupapi has no USB printer to enumerate.
+            }
+        }
+
+        public List<DeviceClass> GetUSBPrinters()
+        {
+            var printers = new List<DeviceClass>();
+            for (int i = 0; i < _detection.DeviceCount(); i++)
+            {
+                HP_DEVICE_DATA data = _detection.DeviceData(i);
+                var id = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                foreach (string field in data.DeviceString.Trim('\0').Split(';'))
+                {
+                    int colon = field.IndexOf(':');
+                    if (colon > 0)
+                    {
+                        id[new string(field.Substring(0, colon).Where(char.IsLetter).ToArray())] = field.Substring(colon + 1).Trim();
+                    }
+                }
+                Match vidPid = Regex.Match(data.DevicePath, @"vid_[0-9a-f]{4}&pid_[0-9a-f]{4}", RegexOptions.IgnoreCase);
+                printers.Add(new DeviceClass
+                {
+                    DetectMethod = "USB",
+                    DeviceType = Field(id, "CLS", "CLASS"),
+                    DeviceManufacturer = Field(id, "MFG", "MANUFACTURER"),
+                    ModelName = Field(id, "MDL", "MODEL"),
+                    FullSerialNumber = Field(id, "SN", "SERN", "SERIALNUMBER"),
+                    VidPid = vidPid.Success ? vidPid.Value : null,
+                    IpAddress = GetPortName(data.DevicePath)
+                });
+            }
+            return printers;
+        }
+
+        private static string Field(Dictionary<string, string> id, params string[] keys)
+        {
+            string value = null;
+            keys.FirstOrDefault(k => id.TryGetValue(k, out value));
+            return value;
+        }
+
+        /// <summary>
+        /// The port of the interface, from its "Device Parameters" key: Base Name and Port Number,
+        /// e.g. "USB" and 1 give "USB001".
+        /// </summary>
+        private static string GetPortName(string devicePath)
+        {
+            string keyName = PortsKey + "##?#" + devicePath.Substring(4) + @"\#\Device Parameters";
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(keyName))
+            {
+                if (key == null || key.GetValue("Port Number") == null)
+                {
+                    return null;
+                }
+                return (string)key.GetValue("Base Name", "USB") + Convert.ToInt32(key.GetValue("Port Number")).ToString("D3");
+            }
         }
     }
 }
