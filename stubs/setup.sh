@@ -1,18 +1,57 @@
-# Stand-in setup, not part of the product. Source it after the build (". stubs/setup.sh"):
-# it seeds this machine's registry from stubs/machine.reg as the installed product would have
-# left it, and starts the web stand-in (stubs/web/server.py) unless it runs already.
+# Stand-in setup, not part of the product. Source it after the build (". stubs/setup.sh").
+# It makes the test certificates once (a root this machine then trusts, the vendor's code
+# signing certificate, the web stand-in's TLS certificate for localhost), puts the installed
+# product's stand-in programs in place, signed, seeds this machine's registry from
+# stubs/machine.reg as the installed product would have left it, and (re)starts the web
+# stand-in (stubs/web/server.py). What the product installs lives where Mono puts Program Files
+# ("" here, so /MellaDor/...) and ProgramData (/usr/share/MellaDor/...).
 export MONO_IOMAP=all
 IXVEVO_STUBS=$(cd "$(dirname "${BASH_SOURCE[0]:-$0}")" && pwd)
 IXVEVO_ROOT=$(dirname "$IXVEVO_STUBS")
 IXVEVO_STATE=${IXVEVO_STATE:-/tmp/ixvevo}
 IXVEVO_UID=$(id -u)
 export IXVEVO_STUBS IXVEVO_ROOT IXVEVO_STATE IXVEVO_UID
-mkdir -p "$IXVEVO_STATE"
-mono "$IXVEVO_ROOT/bin/RegImport/RegImport.exe" "$IXVEVO_STUBS/machine.reg" || return 1 2>/dev/null || exit 1
-if ! (echo > /dev/tcp/127.0.0.1/8080) 2>/dev/null; then
+ixvevo_setup() {
+    local certs="$IXVEVO_STATE/certs" bin="$IXVEVO_ROOT/bin"
+    mkdir -p "$certs"
+    if [ ! -f "$certs/web.crt" ]; then
+        openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -keyout "$certs/ca.key" -out "$certs/ca.crt" \
+            -subj "/O=Vendor Inc/CN=Vendor Test Root" -addext "basicConstraints=critical,CA:TRUE" \
+            -addext "keyUsage=critical,keyCertSign,cRLSign" 2> /dev/null || return 1
+        for cert in sign web; do
+            openssl req -newkey rsa:2048 -nodes -keyout "$certs/$cert.key" -out "$certs/$cert.csr" \
+                -subj "/O=Vendor Inc/CN=$([ $cert = web ] && echo localhost || echo Vendor Code Signing)" 2> /dev/null || return 1
+        done
+        printf 'extendedKeyUsage=codeSigning\nkeyUsage=digitalSignature\n' > "$certs/sign.ext"
+        printf 'extendedKeyUsage=serverAuth\nsubjectAltName=DNS:localhost\n' > "$certs/web.ext"
+        for cert in sign web; do
+            openssl x509 -req -days 3650 -in "$certs/$cert.csr" -CA "$certs/ca.crt" -CAkey "$certs/ca.key" \
+                -CAcreateserial -extfile "$certs/$cert.ext" -out "$certs/$cert.crt" 2> /dev/null || return 1
+        done
+    fi
+    # the root is trusted by the system (osslsigncode) and by Mono (TLS)
+    if ! cmp -s "$certs/ca.crt" /usr/local/share/ca-certificates/ixvevo-test-root.crt; then
+        cp "$certs/ca.crt" /usr/local/share/ca-certificates/ixvevo-test-root.crt
+        update-ca-certificates > /dev/null 2>&1
+        cert-sync --quiet /etc/ssl/certs/ca-certificates.crt > /dev/null
+    fi
+    # the installed product's files
+    rm -rf /MellaDor /usr/share/MellaDor
+    mkdir -p "/MellaDor/HP Support Solutions/Modules"
+    osslsigncode sign -certs "$certs/sign.crt" -key "$certs/sign.key" -in "$bin/HPSFReport/HPSFReport.exe" \
+        -out "/MellaDor/HP Support Solutions/Modules/HPSFReport.exe" > /dev/null || return 1
+    mono "$bin/RegImport/RegImport.exe" "$IXVEVO_STUBS/machine.reg" || return 1
+    if [ -f "$IXVEVO_STATE/web.pid" ]; then
+        kill "$(cat "$IXVEVO_STATE/web.pid")" 2> /dev/null && sleep 0.3
+    fi
+    rm -f "$IXVEVO_STATE/web.log"
     nohup python3 "$IXVEVO_STUBS/web/server.py" > "$IXVEVO_STATE/web.log" 2>&1 &
-    for i in $(seq 50); do
-        grep -q ready "$IXVEVO_STATE/web.log" 2>/dev/null && break
+    echo $! > "$IXVEVO_STATE/web.pid"
+    for i in $(seq 100); do
+        grep -q "web stand-in ready" "$IXVEVO_STATE/web.log" 2> /dev/null && return 0
         sleep 0.1
     done
-fi
+    cat "$IXVEVO_STATE/web.log"
+    return 1
+}
+ixvevo_setup

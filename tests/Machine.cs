@@ -1,7 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Collections.Generic;
 using System.Linq;
+using System.Web.Script.Serialization;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -41,6 +43,28 @@ namespace Tests
                 p.WaitForExit();
                 return p.ExitCode;
             }
+        }
+
+        /// <summary>
+        /// What the web stand-in's report and result endpoints received, oldest first.
+        /// </summary>
+        public static List<Dictionary<string, dynamic>> Received()
+        {
+            string file = Path.Combine(State, "received.jsonl");
+            var json = new JavaScriptSerializer();
+            return File.Exists(file) ? File.ReadAllLines(file).Select(l => json.Deserialize<Dictionary<string, dynamic>>(l)).ToList() : new List<Dictionary<string, dynamic>>();
+        }
+
+        /// <summary>
+        /// What arrived after the first <paramref name="count"/> records, waiting up to 10 s for the first.
+        /// </summary>
+        public static List<Dictionary<string, dynamic>> ReceivedSince(int count)
+        {
+            for (int i = 0; i < 100 && Received().Count <= count; i++)
+            {
+                System.Threading.Thread.Sleep(100);
+            }
+            return Received().Skip(count).ToList();
         }
 
         private static string FindRoot()

@@ -1,11 +1,12 @@
 #!/usr/bin/env python3
 """Web stand-in (not part of the product): one small HTTP(S) server on loopback that answers, from
-the data files under data/, the remote services the programs call. Each printer folder under
+the data files under data/, the remote services the programs call: http on 127.0.0.1:8080, https
+on localhost:8443 with the test certificate that stubs/setup.sh makes. Each printer folder under
 data/printers/ is a device at that loopback address (port 80) serving its LEDM pages (slowly
 when the folder holds a "delay" file). What the
 report and result endpoints receive is appended, one JSON line per request, to received.jsonl in
 $IXVEVO_STATE (default /tmp)."""
-import http.server, json, os, socketserver, ssl, sys, threading, time, urllib.parse
+import http.server, json, os, shutil, socketserver, ssl, subprocess, sys, tempfile, threading, time, urllib.parse
 
 HERE = os.path.dirname(os.path.abspath(__file__))
 DATA = os.path.join(HERE, 'data')
@@ -26,10 +27,92 @@ def data_file(*parts):
     return path if os.path.isfile(path) else None
 
 
+def state_file(*parts):
+    path = os.path.join(STATE, *parts)
+    return path if os.path.isfile(path) else None
+
+
+def load_json(*parts):
+    path = data_file(*parts)
+    if not path:
+        return None
+    with open(path) as f:
+        return json.load(f)
+
+
+def fault(origin, field, code, text):
+    return {'FaultItemList': [{'Origin': origin, 'FieldName': field, 'ReturnCode': code, 'StatusText': text,
+                               'AcceptedValues': '', 'ErrorType': 'Validation', 'DebugMessage': '', 'DebugStackTrace': ''}]}
+
+
+def sign(source, target):
+    certs = os.path.join(STATE, 'certs')
+    subprocess.run(['osslsigncode', 'sign', '-certs', os.path.join(certs, 'sign.crt'), '-key', os.path.join(certs, 'sign.key'),
+                    '-in', source, '-out', target], check=True, stdout=subprocess.DEVNULL)
+
+
+def build_cabinets():
+    """Each message's Detections.cab (its folder's files and, when it names one, its detection exe:
+    the DetectionCheck stand-in) and Message.cab, made with gcab and signed, under $IXVEVO_STATE/web/sudf."""
+    detect_exe = os.path.join(HERE, '..', '..', 'bin', 'DetectionCheck', 'DetectionCheck.exe')
+    shutil.rmtree(os.path.join(STATE, 'web', 'sudf'), ignore_errors=True)
+    lists = os.path.join(DATA, 'sudf', 'GetMessages')
+    for name in sorted(os.listdir(lists)) if os.path.isdir(lists) else []:
+        for message in load_json('sudf', 'GetMessages', name)['Messages']:
+            for cab in ('Detections', 'Message'):
+                work = tempfile.mkdtemp()
+                source = os.path.join(DATA, 'sudf', 'messages', message['Guid'], cab)
+                files = [os.path.join(source, f) for f in sorted(os.listdir(source))] if os.path.isdir(source) else []
+                if cab == 'Detections' and message.get('DetectExe'):
+                    exe = os.path.join(work, message['DetectExe'])
+                    sign(detect_exe, exe)
+                    files.append(exe)
+                if not files:
+                    continue
+                target = os.path.join(STATE, 'web', 'sudf', 'messages', message['Guid'])
+                os.makedirs(target, exist_ok=True)
+                subprocess.run(['gcab', '-c', '-n', os.path.join(work, cab + '.cab')] + files, check=True)
+                sign(os.path.join(work, cab + '.cab'), os.path.join(target, cab + '.cab'))
+                shutil.rmtree(work)
+
+
 def record(req, **fields):
     fields.update(path=req.path, method=req.command, host=req.headers.get('Host'))
     with open(os.path.join(STATE, 'received.jsonl'), 'a') as f:
         f.write(json.dumps(fields) + '\n')
+
+
+@route('POST', '/GetUpdatesBySysId')
+def get_updates(req, query, body):
+    # the updates of the system id, for the request's OS (an update lists the OS filters it is for)
+    request = json.loads(body or b'{}')
+    data = load_json('sudf', 'GetUpdatesBySysId', (request.get('SysId') or '') + '.json')
+    if data is None:
+        return req.send_json(fault('GetUpdatesBySysId', 'SysId', '1002', 'No updates for this system id'))
+    data['Updates'] = [dict((k, v) for k, v in u.items() if k != 'OS') for u in data.get('Updates', [])
+                       if request.get('OS') in u.get('OS', [request.get('OS')])]
+    req.send_json(dict(data, FaultItemList=[]))
+
+
+@route('POST', '/GetMessages')
+def get_messages(req, query, body):
+    request = json.loads(body or b'{}')
+    data = load_json('sudf', 'GetMessages', (request.get('PL') or '') + '.json')
+    if data is None:
+        return req.send_json(fault('GetMessages', 'PL', '1003', 'No messages for this product line'))
+    req.send_json(dict(data, FaultItemList=[]))
+
+
+@route('GET', '/sudf/')
+def sudf_files(req, query, body):
+    # the messages' cabinets, built and signed at start (build_cabinets)
+    req.send_file(state_file('web', *urllib.parse.urlsplit(req.path).path.strip('/').split('/')))
+
+
+@route('GET', '/helpandsupport/')
+def report(req, query, body):
+    record(req, query=query)
+    req.send(200, b'ok')
 
 
 @route('GET', '/solutions/harvestertemplate')
@@ -101,12 +184,11 @@ def serve(address, port, context=None):
 
 
 def main():
+    build_cabinets()
     serve('127.0.0.1', HTTP_PORT)
-    cert = os.path.join(STATE, 'web-cert.pem')
-    if os.path.isfile(cert):
-        context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
-        context.load_cert_chain(cert, os.path.join(STATE, 'web-key.pem'))
-        serve('127.0.0.1', HTTPS_PORT, context)
+    context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
+    context.load_cert_chain(os.path.join(STATE, 'certs', 'web.crt'), os.path.join(STATE, 'certs', 'web.key'))
+    serve('127.0.0.1', HTTPS_PORT, context)
     printers = os.path.join(DATA, 'printers')
     for address in sorted(os.listdir(printers)) if os.path.isdir(printers) else []:
         serve(address, 80)

@@ -586,7 +586,7 @@ namespace IXVEVO.SUDFClient.Common
                 HttpWebRequest webRequest = null;
                 CancellationTokenSource cts = new CancellationTokenSource();
                 CancellationToken token = cts.Token;
-                var task = Task.Factory.StartNew(() =>
+                var task = System.Threading.Tasks.Task.Factory.StartNew(() =>
                     {
                         if (DebugLog.IsDebug)
                         {

@@ -6,7 +6,6 @@ using IXVEVO.SUDFClient.Task;
 using IXVEVO.SUDFClient.Common;
 using IXVEVO.SupportFramework.Common.Utilities;
 using System;
-using ServiceContainer = IXVEVO.SUDFClient.Common.ServiceContainer;
 using System.ComponentModel;
 
 namespace IXVEVO.SUDFClient.Engine

@@ -18,7 +18,7 @@ namespace IXVEVO.SUDFClient.Model
 
         private readonly object _userState;
 
-        public ScanCompletedEventArgs(Exception error, bool cancelled, object userState)
+        public ScanCompletedEventArgs(Exception error, bool cancelled, object userState = null)
         {
             this._error = error;
             this._cancelled = cancelled;

@@ -21,7 +21,7 @@ namespace IXVEVO.SUDFClient.Model
         /// userState carries the previous step's status. The engine passes null, true, or whether
         /// the run had no error.
         /// </summary>
-        public ScanProgressChangedEventArgs(string eventDetails,  int progressPercentage, object userState)
+        public ScanProgressChangedEventArgs(string eventDetails,  int progressPercentage, object userState = null)
         {
             _scanEventDetails = eventDetails;
             _progressPercentage = progressPercentage;

@@ -120,7 +120,7 @@ namespace IXVEVO.SUDFClient.Task
                     // A missing file and a file that fails to load are logged as different errors.
                     // In both cases a null response leads to the "Messages content is empty."
                     // error below.
-                    GetMessagesResponse updatesResponse = FileHelper.LoadJsonFile<GetMessagesResponse>(Path.Combine(SharedCommon.ProgramDataDeviceDirectory, "MessagesMeta.json"), out result);
+                    GetMessagesResponse updatesResponse = FileHelper.LoadJsonFile<GetMessagesResponse>(Path.Combine(SharedCommon.ProgramDataDeviceDirectory, "MessagesMeta.json"), ref result);
                     if (result == FileLoadResult.NotExist)
                     {
                         Session.Instance.Error.Add("M_8");
@@ -492,6 +492,8 @@ namespace IXVEVO.SUDFClient.Task
                 {
                     DebugLog.LogDebugMessage("[Message]No messages need to be detected.", DebugLog.IndentType.None);
                 }
+                this._isRunning = false;
+                RunCompleted?.Invoke(this, new ScanCompletedEventArgs(this._error, this._isCancelled, this._detectionResult));
             }
         }
 
@@ -502,7 +504,7 @@ namespace IXVEVO.SUDFClient.Task
                 DebugLog.LogDebugMessage("[Message]Start detecting these messages:", DebugLog.IndentType.None);
             }
 
-            // An empty GUID list raises no completion event and reports no progress.
+            // An empty GUID list reports no progress.
             if (GUIDList != null && GUIDList.Count > 0)
             {
                 this._currentIndex = 1;
@@ -572,6 +574,8 @@ namespace IXVEVO.SUDFClient.Task
                 {
                     DebugLog.LogDebugMessage("[Message]No message need to be detected.", DebugLog.IndentType.None);
                 }
+                this._isRunning = false;
+                RunCompleted?.Invoke(this, new ScanCompletedEventArgs(this._error, this._isCancelled, this._detectionResult));
             }
         }
 

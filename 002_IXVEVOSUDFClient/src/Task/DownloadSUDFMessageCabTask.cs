@@ -237,8 +237,6 @@ namespace IXVEVO.SUDFClient.Task
                                     DebugLog.LogDebugMessage("[Error]Download and uncompress error： " + downloadItem.Title);
                                 }
 
-                                // The error is only kept in a local and never reaches
-                                // RunCompleted, which this task always raises with a null error.
                                 error = new Exception("[Message]Download and uncompress error");
 
                             }
@@ -344,7 +342,7 @@ namespace IXVEVO.SUDFClient.Task
             {
                 // Raised only when not cancelled, because Cancel has already raised its own
                 // completion event.
-                ScanCompletedEventArgs Event = new ScanCompletedEventArgs(null, _isCancelled);
+                ScanCompletedEventArgs Event = new ScanCompletedEventArgs(error, _isCancelled);
                 if (this.RunCompleted != null)
                 {
                     this.RunCompleted(this, Event);

@@ -1,0 +1,8 @@
+namespace IXVEVO.SUDFClient.Common
+{
+    public enum ScanModeEnum
+    {
+        Manual,
+        Auto
+    }
+}

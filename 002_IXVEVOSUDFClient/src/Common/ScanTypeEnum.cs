@@ -1,0 +1,10 @@
+namespace IXVEVO.SUDFClient.Common
+{
+    public enum ScanTypeEnum
+    {
+        Full,
+        Update,
+        Message,
+        Custom
+    }
+}
