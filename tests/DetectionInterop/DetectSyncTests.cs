@@ -37,17 +37,17 @@ namespace Tests.DetectionInterop
         {
             DeviceCollectionClass devices = new DeviceDetectionClass().DetectSync();
             Assert.Equal(2, devices.Count);
-            DeviceClass first = devices[1];
-            Assert.Equal("127.0.0.2", first.IpAddress);
+            DeviceClass first = devices.DeviceList.Single(d => d.IpAddress == "127.0.0.2");
+            DeviceClass second = devices.DeviceList.Single(d => d.IpAddress == "127.0.0.3");
             Assert.Equal("Vendor OfficePrinter 8720", first.ModelName);
             Assert.Equal("CZ993A", first.ModelNumber);
             Assert.Equal("CN63K1Q0XY", first.FullSerialNumber);
             Assert.Equal("VOP8720-OFFICE", first.HostName);
             Assert.Equal("Vendor", first.DeviceManufacturer);
             Assert.True(first.IsDefaultPrinter);
-            Assert.Equal("PHBLM12345", devices[2].SerialNumber);
-            Assert.Equal("PHBLM12345ZZ", devices[2].FullSerialNumber);
-            Assert.False(devices[2].IsDefaultPrinter);
+            Assert.Equal("PHBLM12345", second.SerialNumber);
+            Assert.Equal("PHBLM12345ZZ", second.FullSerialNumber);
+            Assert.False(second.IsDefaultPrinter);
         }
 
         [Fact]
