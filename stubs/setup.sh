@@ -40,6 +40,11 @@ ixvevo_setup() {
     mkdir -p "/MellaDor/HP Support Solutions/Modules"
     osslsigncode sign -certs "$certs/sign.crt" -key "$certs/sign.key" -in "$bin/HPSFReport/HPSFReport.exe" \
         -out "/MellaDor/HP Support Solutions/Modules/HPSFReport.exe" > /dev/null || return 1
+    mkdir -p "/MellaDor/HP Support Framework"
+    osslsigncode sign -certs "$certs/sign.crt" -key "$certs/sign.key" -in "$bin/HPSF/HPSF.exe" \
+        -out "/MellaDor/HP Support Framework/HPSF.exe" > /dev/null || return 1
+    cp "$bin/HP.SupportAssistant.Engine/HP.SupportAssistant.Engine.dll" "/MellaDor/HP Support Framework/"
+    rm -rf "$HOME/.local/share/MellaDor"
     mono "$bin/RegImport/RegImport.exe" "$IXVEVO_STUBS/machine.reg" || return 1
     if [ -f "$IXVEVO_STATE/web.pid" ]; then
         kill "$(cat "$IXVEVO_STATE/web.pid")" 2> /dev/null && sleep 0.3

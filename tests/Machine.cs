@@ -33,16 +33,35 @@ namespace Tests
             }
         }
 
-        public static int Run(string file, string args)
+        public static int Run(string file, string args, params string[] environment)
         {
             var psi = new ProcessStartInfo(file, args) { UseShellExecute = false, WorkingDirectory = Root };
             psi.EnvironmentVariables["IXVEVO_STATE"] = State;
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+            foreach (string variable in environment)
+            {
+                psi.EnvironmentVariables[variable.Substring(0, variable.IndexOf('='))] = variable.Substring(variable.IndexOf('=') + 1);
+            }
             using (var p = Process.Start(psi))
             {
-                p.WaitForExit();
+                Assert.True(p.WaitForExit(180000), file + " " + args + " did not end");
                 return p.ExitCode;
             }
+        }
+
+        public static Process StartProgram(string program, string args)
+        {
+            var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(Root, "bin", program) + "\" " + args) { UseShellExecute = false, WorkingDirectory = Root };
+            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+            return Process.Start(psi);
+        }
+
+        /// <summary>
+        /// Runs a program of the build (bin/&lt;project&gt;/&lt;program&gt;) under Mono.
+        /// </summary>
+        public static int RunProgram(string program, string args, params string[] environment)
+        {
+            return Run("mono", "\"" + Path.Combine(Root, "bin", program) + "\" " + args, environment);
         }
 
         /// <summary>

@@ -6,7 +6,7 @@ data/printers/ is a device at that loopback address (port 80) serving its LEDM p
 when the folder holds a "delay" file). What the
 report and result endpoints receive is appended, one JSON line per request, to received.jsonl in
 $IXVEVO_STATE (default /tmp)."""
-import http.server, json, os, shutil, socketserver, ssl, subprocess, sys, tempfile, threading, time, urllib.parse
+import http.server, json, os, re, shutil, socketserver, ssl, subprocess, sys, tempfile, threading, time, urllib.parse
 
 HERE = os.path.dirname(os.path.abspath(__file__))
 DATA = os.path.join(HERE, 'data')
@@ -112,6 +112,34 @@ def sudf_files(req, query, body):
 @route('GET', '/helpandsupport/')
 def report(req, query, body):
     record(req, query=query)
+    req.send(200, b'ok')
+
+
+@route('GET', '/cache')
+def session_cache(req, query, body):
+    # what the web page cached for its session token: the signed-in customer and its data
+    data = load_json('profile', 'cache', query.get('cachetoken', '') + '.json')
+    req.send_json(data or fault('SessionCache', 'CacheToken', 'InvalidToken', 'The session has expired'))
+
+
+@route('GET', '/profile')
+def profile(req, query, body):
+    customer = re.search(r'CustomerId="([^"]*)"', req.headers.get('Authorization') or '')
+    data = customer and load_json('profile', 'profile', customer.group(1) + '.json')
+    req.send_json(data or fault('Profile', 'CustomerId', 'NotSignedIn', 'Unknown customer or session'))
+
+
+@route('POST', '/GetAllDeviceInfo')
+def all_device_info(req, query, body):
+    customer = (json.loads(body or b'{}').get('Credentials') or {}).get('CustomerId') or ''
+    data = load_json('profile', 'GetAllDeviceInfo', customer + '.json')
+    req.send_json(dict(data, FaultItemList=[]) if data else fault('GetAllDeviceInfo', 'CustomerId', 'NotSignedIn', 'Unknown customer'))
+
+
+@route('POST', '/renrotor/')
+def renrotor_result(req, query, body):
+    # the receiving end of the link handler's results
+    record(req, query=query, body=json.loads(body or b'null'))
     req.send(200, b'ok')
 
 

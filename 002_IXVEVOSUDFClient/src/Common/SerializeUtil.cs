@@ -5,12 +5,12 @@ using IXVEVO.SupportFramework.Common.Utilities;
 
 namespace IXVEVO.SUDFClient.Common
 {
-    internal static class SerializeUtil
+    public static class SerializeUtil
     {
         ///<summary>
         ///Serialize the object to string
         ///<summary>
-        internal static string Serialize<T>(T t)
+        public static string Serialize<T>(T t)
         {
             try
             {

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Reflection;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows.Forms;
 using System.Threading;
 using IXVEVO.SupportFramework.Common.Utilities;
@@ -59,8 +60,9 @@ namespace RENROTOR
                 // createNew is false when one already exists.
                 _activeHandle = new EventWaitHandle(false, EventResetMode.AutoReset, "Global\\HPWebProductsDetectionEvent", out createNew);
                 // A second instance exits only when a running copy carries the same session id, so
-                // requests for different sessions can still run side by side.
-                if (!createNew && IsProcessWithSameSessionIDExist(CommandLineParser.SessionId))
+                // requests for different sessions can still run side by side. Where named events are
+                // not shared between processes (Mono), the running copies are always looked at.
+                if ((!createNew || Environment.OSVersion.Platform != PlatformID.Win32NT) && IsProcessWithSameSessionIDExist(CommandLineParser.SessionId))
                 {
                     Environment.Exit(0);
                 }
@@ -128,6 +130,11 @@ namespace RENROTOR
             try
             {
                 Process[] processes = Process.GetProcessesByName("RENROTOR");
+                if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                {
+                    // Mono names the other copies after its runtime.
+                    processes = processes.Concat(Process.GetProcessesByName("mono-sgen")).Concat(Process.GetProcessesByName("mono")).ToArray();
+                }
                 if (processes == null)
                     return false;
 
@@ -140,11 +147,19 @@ namespace RENROTOR
                     StringBuilder builder = new StringBuilder();
                     // The command line of another process is read through WMI because Process does
                     // not expose it.
-                    using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT CommandLine FROM Win32_Process WHERE ProcessId = " + p.Id))
-                    foreach (ManagementObject item in searcher.Get())
+                    try
                     {
-                        builder.Append(item["CommandLine"]);
-                        builder.Append(" ");
+                        using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT CommandLine FROM Win32_Process WHERE ProcessId = " + p.Id))
+                        foreach (ManagementObject item in searcher.Get())
+                        {
+                            builder.Append(item["CommandLine"]);
+                            builder.Append(" ");
+                        }
+                    }
+                    catch (NotImplementedException)
+                    {
+                        // A host without WMI (Mono) has the command line in /proc.
+                        builder.Append(File.ReadAllText("/proc/" + p.Id + "/cmdline").Replace('\0', ' '));
                     }
                     string commandLine = builder.ToString();
                     // This is a substring test, so a session id that occurs inside a longer one

@@ -211,7 +211,7 @@ namespace RENROTOR.FullHealthScan
         {
             try
             {
-                string filePath = CommonUtils.ProgramFilesPath + @"\Hewlett-Packard\HP Support Framework\HPSF.exe";
+                string filePath = CommonUtils.ProgramFilesPath + @"\MellaDor\HP Support Framework\HPSF.exe";
                 // The process starts only if the executable passes the signature check; otherwise
                 // this returns false and the caller reports an error.
                 if (WinTrust.VerifyHPSignature(filePath))
@@ -220,7 +220,7 @@ namespace RENROTOR.FullHealthScan
                     // Runs HPSA straight into its analysis.
                     startInfo.Arguments = "/L Analysis";
                     startInfo.FileName = filePath;
-                    startInfo.WorkingDirectory = CommonUtils.ProgramFilesPath + @"\Hewlett-Packard\HP Support Framework";
+                    startInfo.WorkingDirectory = CommonUtils.ProgramFilesPath + @"\MellaDor\HP Support Framework";
 
                     _HPSAProcess = new Process();
                     _HPSAProcess.StartInfo = startInfo;

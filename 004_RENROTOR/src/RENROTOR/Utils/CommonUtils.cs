@@ -22,7 +22,7 @@ namespace RENROTOR.Utils
         {
             // Bitness of the OS is inferred from whether the WOW64 folder holds notepad.exe on the
             // system drive, not from an API call.
-            return File.Exists(Path.GetPathRoot(Environment.SystemDirectory) + "windows\\syswow64\\notepad.exe");
+            return !string.IsNullOrEmpty(Environment.SystemDirectory) && File.Exists(Path.GetPathRoot(Environment.SystemDirectory) + "windows\\syswow64\\notepad.exe");
         }
 
         /// <summary>

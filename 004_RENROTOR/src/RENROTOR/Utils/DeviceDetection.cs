@@ -7,7 +7,7 @@ using System.Web;
 using IXVEVO.SupportFramework.Common.Utilities;
 
 using Microsoft.Win32;
-using HP.SupportAssistant.Engine.Utils;
+using IXVEVO.SUDFClient.Common;
 
 namespace RENROTOR.Utils
 {
@@ -209,9 +209,11 @@ namespace RENROTOR.Utils
             bool isSystemDevice = false;
 
             // The last path segment of the key is the serial, or "Devices" for the system key.
-            var serialNo = deviceKey.Name.Substring(deviceKey.Name.LastIndexOf("\\") + 1);
+            // Mono keeps a trailing backslash in the name and lower-cases it.
+            string keyName = deviceKey.Name.TrimEnd('\\');
+            var serialNo = keyName.Substring(keyName.LastIndexOf("\\") + 1);
 
-            if (serialNo == "Devices") // System key value is "Devices".
+            if (string.Compare(serialNo, "Devices", true) == 0) // System key value is "Devices".
             {
                 // The system entry is emitted only on machines that SysInfo reports as HP.
                 // Otherwise an empty string marks it as skipped.

@@ -5,7 +5,6 @@ using System.Text;
 using IXVEVO.SUDFClient;
 using IXVEVO.SUDFClient.Model;
 using IXVEVO.SUDFClient.ScanResult;
-using IXVEVO.SUDFClient.Downloader;
 using IXVEVO.SUDFClient.ScanParams;
 using IXVEVO.SupportFramework.Common.Utilities;
 using System.Threading;

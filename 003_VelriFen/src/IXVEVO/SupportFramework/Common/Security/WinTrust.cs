@@ -87,6 +87,7 @@ namespace IXVEVO.SupportFramework.Common.Security
 
         private static X509Certificate VerifyWithOsslsigncode(string path)
         {
+            path = path.Replace('\\', '/');
             if (!File.Exists(path) || !Osslsigncode("verify -in \"" + path + "\"").TrimEnd().EndsWith("Succeeded"))
             {
                 return null;
