@@ -11,6 +11,9 @@ IXVEVO_ROOT=$(dirname "$IXVEVO_STUBS")
 IXVEVO_STATE=${IXVEVO_STATE:-/tmp/ixvevo}
 IXVEVO_UID=$(id -u)
 export IXVEVO_STUBS IXVEVO_ROOT IXVEVO_STATE IXVEVO_UID
+# schtasks.exe and net.exe (stubs/SchTasks, stubs/Net), taskkill and shutdown.exe (stubs/WindowsTools)
+# stand in for Windows' own
+case ":$PATH:" in *":$IXVEVO_ROOT/bin/WindowsTools:"*) ;; *) export PATH="$IXVEVO_ROOT/bin/WindowsTools:$IXVEVO_STUBS/WindowsTools:$PATH" ;; esac
 ixvevo_setup() {
     local certs="$IXVEVO_STATE/certs" bin="$IXVEVO_ROOT/bin"
     mkdir -p "$certs"
@@ -44,6 +47,13 @@ ixvevo_setup() {
     osslsigncode sign -certs "$certs/sign.crt" -key "$certs/sign.key" -in "$bin/HPSF/HPSF.exe" \
         -out "/MellaDor/HP Support Framework/HPSF.exe" > /dev/null || return 1
     cp "$bin/HP.SupportAssistant.Engine/HP.SupportAssistant.Engine.dll" "/MellaDor/HP Support Framework/"
+    # the updater, in the framework's Modules folder
+    cp "$bin/VelriFen/VelriFen.exe.config" "/MellaDor/HP Support Solutions/Modules/"
+    gacutil -i "$bin/HP.SupportFramework.Common/HP.SupportFramework.Common.dll" > /dev/null || return 1
+    osslsigncode sign -certs "$certs/sign.crt" -key "$certs/sign.key" -in "$bin/VelriFen/VelriFen.exe" \
+        -out "/MellaDor/HP Support Solutions/Modules/VelriFen.exe" > /dev/null || return 1
+    rm -f "$IXVEVO_STATE/tasks.json" "$IXVEVO_STATE/services.json" "$IXVEVO_STATE/shutdown.txt"
+    chmod +x "$bin"/WindowsTools/*.exe "$IXVEVO_STUBS"/WindowsTools/*
     rm -rf "$HOME/.local/share/MellaDor"
     mono "$bin/RegImport/RegImport.exe" "$IXVEVO_STUBS/machine.reg" || return 1
     if [ -f "$IXVEVO_STATE/web.pid" ]; then

@@ -24,10 +24,20 @@ namespace Tests
         {
             lock (Root)
             {
-                if (_ready)
+                if (!_ready)
                 {
-                    return;
+                    Reset();
                 }
+            }
+        }
+
+        /// <summary>
+        /// Seeds the machine again, for tests that change the installed product.
+        /// </summary>
+        public static void Reset()
+        {
+            lock (Root)
+            {
                 Assert.Equal(0, Run("bash", "-c \". stubs/setup.sh\""));
                 _ready = true;
             }

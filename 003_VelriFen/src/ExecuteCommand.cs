@@ -520,9 +520,10 @@ namespace VelriFen
         public bool UpdateFramework()
         {
             int retCodeFramework = Execute_f(false);
-            // Opted-out and home-page results count as success so the assistant install can still
-            // go ahead.
+            // Opted-out, home-page and up-to-date results count as success so the assistant install
+            // can still go ahead.
             return (retCodeFramework == (int)StatusCodeEnum.F_NotOptedIn
+                || retCodeFramework == (int)StatusCodeEnum.NoUpdates
                 || retCodeFramework == (int)StatusCodeEnum.UpdatedByHomePageON
                 || retCodeFramework == (int)StatusCodeEnum.Success);
         }

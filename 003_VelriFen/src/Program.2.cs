@@ -448,7 +448,7 @@ namespace VelriFen
                             )
                         {
                             TaskScheduleManager taskManager = new TaskScheduleManager();
-                            taskManager.PostponeTask("HP Support Solutions Framework Updater", new TimeSpan(1, 0, 0));
+                            taskManager.PostponeTask(TaskScheduleManager.UpdaterTask, new TimeSpan(1, 0, 0));
                             return false;
                         }
                     }
@@ -462,7 +462,7 @@ namespace VelriFen
                     if (!SharedCommon.ManulMode)
                     {
                         if (SharedCommon.isTaskRunning("HPSF") ||  // HPSF running
-                            !killVelriFen && SharedCommon.isTaskRunning("HPSFUpdater"))   // Previous updater running
+                            !killVelriFen && SharedCommon.isTaskRunning("VelriFen"))   // Previous updater running
                         {
                             TaskScheduleManager taskManager = new TaskScheduleManager();
                             taskManager.PostponeTask("Update Check", new TimeSpan(1, 0, 0));
@@ -474,11 +474,11 @@ namespace VelriFen
 
                 case "/a":
                 case "/m":
-                    if (!killVelriFen && SharedCommon.isTaskRunning("HPSFUpdater"))
+                    if (!killVelriFen && SharedCommon.isTaskRunning("VelriFen"))
                     {
                         // Signals the named event that the running updater listens on, so that
                         // instance surfaces instead of starting a second one.
-                        EventWaitHandle eventHandle = new EventWaitHandle(false, EventResetMode.AutoReset, "HP.SupportAssistant.VelriFen.ShowWindow");
+                        EventWaitHandle eventHandle = new EventWaitHandle(false, EventResetMode.AutoReset, "IXVEVO.SupportAssistant.VelriFen.ShowWindow");
                         eventHandle.Set();
                         return false;
                     }
@@ -581,6 +581,17 @@ namespace VelriFen
                     input += "del %0\r\n";
                 }
 
+                // This host (Mono) has no cmd.exe: the same steps go to /bin/sh
+                bool shell = Path.DirectorySeparatorChar == '/';
+                if (shell)
+                {
+                    fileName = Path.ChangeExtension(fileName, ".sh").Replace('\\', '/');
+                    input = "n=0\nwhile [ $n -le 60 ]; do n=$((n+1)); sleep 1\n"
+                        + "if [ -e \"$1\" ]; then mv \"$2\" \"$(dirname \"$2\")/$3\"; mv -f \"$1\" \"$2\"\n"
+                        + "else rm -rf \"$(dirname \"$1\")\"; mv -f \"$4\" \"$5\"; break; fi; done\n"
+                        + (DebugLog.IsDebug ? "" : "rm -f \"$0\"\n");
+                }
+
                 File.WriteAllText(fileName, input);
                 // Short pause after the write and before the script is launched.
                 Thread.Sleep(200);
@@ -598,6 +609,8 @@ namespace VelriFen
                 // replace the locked exe.
                 ProcessStartInfo processInfo = new ProcessStartInfo(fileName);
                 processInfo.Arguments = parameters;
+                if (shell)
+                    processInfo = new ProcessStartInfo("/bin/sh", "\"" + fileName + "\" " + parameters.Replace('\\', '/'));
                 processInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 Process.Start(processInfo);
 

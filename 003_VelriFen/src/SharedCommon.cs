@@ -21,7 +21,6 @@ using System.Net.Http;
 using System.Threading;
 using System.Net.NetworkInformation;
 using IXVEVO.SupportFramework.Common.Utilities;
-using Microsoft.Win32.TaskScheduler;
 
 namespace VelriFen
 {
@@ -824,7 +823,7 @@ namespace VelriFen
         {
             get
             {
-                return File.Exists(Path.GetPathRoot(Environment.SystemDirectory) + "\\windows\\syswow64\\notepad.exe");
+                return !string.IsNullOrEmpty(Environment.SystemDirectory) && File.Exists(Path.GetPathRoot(Environment.SystemDirectory) + "\\windows\\syswow64\\notepad.exe");
             }
         }
 
@@ -1057,6 +1056,12 @@ namespace VelriFen
                     {
                         processInfo.WorkingDirectory = workingDirectory;
                     }
+                    if (Path.DirectorySeparatorChar != '\\')
+                    {
+                        // Mono finds a program's assemblies only through paths with its own separators.
+                        processInfo.FileName = path.Replace('\\', Path.DirectorySeparatorChar);
+                        processInfo.WorkingDirectory = processInfo.WorkingDirectory.Replace('\\', Path.DirectorySeparatorChar);
+                    }
 
                     if (hideWindow)
                     {
@@ -1246,6 +1251,15 @@ namespace VelriFen
         internal static bool isTaskRunning(string name)
         {
             Process[] process = Process.GetProcessesByName(name);
+            if (Path.DirectorySeparatorChar == '/')
+            {
+                // Mono names the other managed programs "mono": their command line holds the program
+                process = process.Concat(Process.GetProcessesByName("mono").Concat(Process.GetProcessesByName("mono-sgen")).Where(p =>
+                {
+                    try { return p.Id != Process.GetCurrentProcess().Id && File.ReadAllText("/proc/" + p.Id + "/cmdline").Contains(name + ".exe"); }
+                    catch (IOException) { return false; }
+                })).ToArray();
+            }
             int processCount=1;
             if (String.Compare(name,"VelriFen",true) == 0 || String.Compare(name, "DrariRix", true) == 0)
             {
@@ -1275,9 +1289,16 @@ namespace VelriFen
 
             SecurityIdentifier sid = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
 
-            FileSecurity securityTreeFileInfo = treeFile.GetAccessControl();
-            securityTreeFileInfo.AddAccessRule(new FileSystemAccessRule(sid, FileSystemRights.FullControl, AccessControlType.Allow));
-            treeFile.SetAccessControl(securityTreeFileInfo);
+            try
+            {
+                FileSecurity securityTreeFileInfo = treeFile.GetAccessControl();
+                securityTreeFileInfo.AddAccessRule(new FileSystemAccessRule(sid, FileSystemRights.FullControl, AccessControlType.Allow));
+                treeFile.SetAccessControl(securityTreeFileInfo);
+            }
+            catch (PlatformNotSupportedException)
+            {
+                // a host without NTFS access lists (Mono) leaves the file as it is
+            }
         }
 
         [System.Security.Permissions.SecurityPermission(System.Security.Permissions.SecurityAction.LinkDemand, ControlThread = true)]

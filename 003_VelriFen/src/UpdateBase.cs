@@ -89,7 +89,7 @@ namespace VelriFen
                 // File.Move throws if the target already exists. The general catch below then
                 // reports failure.
                 File.Move(path2, destFileName);
-                UpdateBase._ssfConfigAssembly = Assembly.LoadFile(destFileName);
+                UpdateBase._ssfConfigAssembly = Assembly.LoadFile(Path.GetFullPath(destFileName.Replace('\\', Path.DirectorySeparatorChar)));
                 return true;
             }
             catch (WebException ex)

@@ -22,7 +22,7 @@ namespace VelriFen
         {
             if (CopyToTemp())
             {
-                if (UpgradeUtils.IsDORDALIO7)
+                if (UpgradeUtils.IsHPSA7)
                 {
                     if (SharedCommon.ManulMode)
                     {

@@ -31,7 +31,7 @@ namespace VelriFen
         internal UpgradeUpdater()
         {
             _serverConfigFile = "DORDALIO_Upgrade.xml";
-            if (UpgradeUtils.IsDORDALIO7)
+            if (UpgradeUtils.IsHPSA7)
             {
                 ServerLocation = UpdaterConfig.UpdaterBaseURL_7;
             }
@@ -112,7 +112,7 @@ namespace VelriFen
                  string now = DateTime.Now.ToString("yyyyMMdd:HHmmss");
                  if (DebugLog.IsDebug) DebugLog.LogDebugMessage("DORDALIO upgrade check datetime: " + now, DebugLog.IndentType.None);
                  SharedCommon.AddOrUpdateXmlNode(ref localXmlDoc, "LastCheck", now, localXmlDoc.DocumentElement);
-                Version locVer = new Version(SharedCommon.DORDALIOVersion);
+                Version locVer = new Version(SharedCommon.HPSAVersion);
                 //download the DORDALIOUpgrade.xml from server if there is network
                 if (SharedCommon.IsNetworkAvailable) { 
                     Stream configFileStream = LoadServerConfigFile();
@@ -189,7 +189,7 @@ namespace VelriFen
             downloadNet45 = false;
             needToInstallNet45 = false;
             net45RequreReboot = false;
-            if (UpgradeUtils.IsDORDALIO7 && !NetVersion.Is45orHigherInstalled())
+            if (UpgradeUtils.IsHPSA7 && !NetVersion.Is45orHigherInstalled())
             {
                 if (!SharedCommon.ManulMode)
                 {
@@ -272,7 +272,7 @@ namespace VelriFen
                     WebUtil.downloader.FtpTrackingNeeded = true;
                     flag = WebUtil.DownloadFileFromServer2(uri, localSetupFile, true);
                 }
-                if (flag || WebUtil.DownloadFileFromServer(true, uri, localSetupFile))
+                if (flag || WebUtil.DownloadFileFromServer(uri, localSetupFile, true))
                 {
                     if (!File.Exists(localSetupFile))
                     {
@@ -420,11 +420,13 @@ namespace VelriFen
             }
             else
             {
-                string Setup = Path.GetPathRoot(Environment.SystemDirectory) + @"SWSETUP\" + softpaqName + @"\Setup.exe";
+                // Mono has no system directory: the softpaq unpacks under this host's root
+                string systemRoot = Environment.SystemDirectory == "" ? "/" : Path.GetPathRoot(Environment.SystemDirectory);
+                string Setup = systemRoot + @"SWSETUP\" + softpaqName + @"\Setup.exe";
                 if (DebugLog.IsDebug) DebugLog.LogDebugMessage("Start setup: " + Setup, DebugLog.IndentType.None);
                 setupResultCode = SharedCommon.RunProcess(
-                    Path.GetPathRoot(Environment.SystemDirectory) + @"SWSETUP\" + softpaqName + @"\Setup.exe", true, "-s", setupTimeout,
-                    true, false, Path.GetPathRoot(Environment.SystemDirectory) + @"SWSETUP\" + softpaqName);
+                    systemRoot + @"SWSETUP\" + softpaqName + @"\Setup.exe", true, "-s", setupTimeout,
+                    true, false, systemRoot + @"SWSETUP\" + softpaqName);
                 if (DebugLog.IsDebug) DebugLog.LogDebugMessage("End setup: " + setupResultCode, DebugLog.IndentType.None);
                 SharedCommon.AddOrUpdateXmlNode(ref localXmlDoc, "Result", setupResultCode.ToString(), localXmlDoc.DocumentElement);
                 if (setupResultCode == 0)

@@ -8,9 +8,9 @@ using System.IO;
 using System.Linq;
 using Microsoft.Win32;
 
-class RegImport
+public class RegImport
 {
-    static int Main(string[] args)
+    public static int Main(string[] args)
     {
         RegistryKey key = null;
         foreach (string raw in File.ReadAllLines(args[0]))

@@ -6,7 +6,7 @@ data/printers/ is a device at that loopback address (port 80) serving its LEDM p
 when the folder holds a "delay" file). What the
 report and result endpoints receive is appended, one JSON line per request, to received.jsonl in
 $IXVEVO_STATE (default /tmp)."""
-import http.server, json, os, re, shutil, socketserver, ssl, subprocess, sys, tempfile, threading, time, urllib.parse
+import glob, hashlib, http.server, json, os, re, shutil, socketserver, ssl, subprocess, sys, tempfile, threading, time, urllib.parse
 
 HERE = os.path.dirname(os.path.abspath(__file__))
 DATA = os.path.join(HERE, 'data')
@@ -28,7 +28,11 @@ def data_file(*parts):
 
 
 def state_file(*parts):
-    path = os.path.join(STATE, *parts)
+    # names are matched ignoring case, as the Windows servers do
+    path = STATE
+    for part in parts:
+        names = os.listdir(path) if os.path.isdir(path) else []
+        path = os.path.join(path, next((n for n in names if n.lower() == part.lower()), part))
     return path if os.path.isfile(path) else None
 
 
@@ -76,6 +80,75 @@ def build_cabinets():
                 shutil.rmtree(work)
 
 
+def build_updater_server():
+    """The updater's server under $IXVEVO_STATE/web/SSF: SELRERIXConfig.cab (the signed
+    HP.SSF.Config.dll that stubs/ConfigBuilder makes from data/ssf/config) and a cabinet for each
+    folder named *.cab under data/ssf/cabs. A folder with install.reg or install.copy gets the
+    installer stand-in (setup.exe); include.txt lines "<bin path>[ > <name>]" add built programs.
+    Programs are signed, and so is every cabinet."""
+    bin_dir = os.path.join(HERE, '..', '..', 'bin')
+    target = os.path.join(STATE, 'web', 'SSF')
+    shutil.rmtree(target, ignore_errors=True)
+    os.makedirs(target)
+    work = tempfile.mkdtemp()
+    configs = sorted(glob.glob(os.path.join(DATA, 'ssf', 'config', '*.xml')))
+    subprocess.run(['mono', os.path.join(bin_dir, 'ConfigBuilder', 'ConfigBuilder.exe'), work] + configs, check=True)
+    os.makedirs(os.path.join(work, 'config'))
+    sign(os.path.join(work, 'HP.SSF.Config.dll'), os.path.join(work, 'config', 'HP.SSF.Config.dll'))
+    make_cab(os.path.join(work, 'config'), os.path.join(target, 'SELRERIXConfig.cab'))
+    cabs = os.path.join(DATA, 'ssf', 'cabs')
+    for folder in sorted(glob.glob(os.path.join(cabs, '**', '*.cab'), recursive=True)):
+        content = os.path.join(work, os.path.relpath(folder, cabs))
+        shutil.copytree(folder, content)
+        for here, _, files in os.walk(content):
+            if 'install.reg' in files or 'install.copy' in files:
+                for program in ('setup.exe', 'RegImport.exe'):
+                    shutil.copy(os.path.join(bin_dir, 'Installer', program), here)
+            if 'include.txt' in files:
+                for line in open(os.path.join(here, 'include.txt')).read().splitlines():
+                    source, _, name = (part.strip() for part in line.partition('>'))
+                    shutil.copy(os.path.join(bin_dir, source), os.path.join(here, name or os.path.basename(source)))
+                os.remove(os.path.join(here, 'include.txt'))
+            for name in os.listdir(here):
+                if name.endswith(('.exe', '.dll')):
+                    os.rename(os.path.join(here, name), os.path.join(here, name + '.unsigned'))
+                    sign(os.path.join(here, name + '.unsigned'), os.path.join(here, name))
+                    os.remove(os.path.join(here, name + '.unsigned'))
+        cab = os.path.join(target, os.path.relpath(folder, cabs))
+        os.makedirs(os.path.dirname(cab), exist_ok=True)
+        make_cab(content, cab)
+    shutil.rmtree(work)
+
+
+def build_softpaqs():
+    """Each folder under data/softpaq is a softpaq, $IXVEVO_STATE/web/softpaq/<folder>.exe: the
+    installer stand-in with, after it, the cabinet of the folder's files, its Setup.exe (the
+    installer again) and RegImport.exe, all signed."""
+    bin_dir = os.path.join(HERE, '..', '..', 'bin', 'Installer')
+    target = os.path.join(STATE, 'web', 'softpaq')
+    shutil.rmtree(target, ignore_errors=True)
+    os.makedirs(target)
+    for folder in sorted(glob.glob(os.path.join(DATA, 'softpaq', '*', ''))):
+        work = tempfile.mkdtemp()
+        content = os.path.join(work, 'content')
+        shutil.copytree(folder, content)
+        sign(os.path.join(bin_dir, 'setup.exe'), os.path.join(content, 'Setup.exe'))
+        sign(os.path.join(bin_dir, 'RegImport.exe'), os.path.join(content, 'RegImport.exe'))
+        make_cab(content, os.path.join(work, 'package.cab'))
+        with open(os.path.join(work, 'softpaq.exe'), 'wb') as softpaq:
+            for part in (os.path.join(bin_dir, 'setup.exe'), os.path.join(work, 'package.cab')):
+                softpaq.write(open(part, 'rb').read())
+        sign(os.path.join(work, 'softpaq.exe'), os.path.join(target, os.path.basename(folder.rstrip('/')) + '.exe'))
+        shutil.rmtree(work)
+
+
+def make_cab(folder, cab):
+    files = sorted(os.path.relpath(os.path.join(here, name), folder) for here, _, names in os.walk(folder) for name in names)
+    subprocess.run(['gcab', '-c', cab + '.unsigned'] + files, cwd=folder, check=True)
+    sign(cab + '.unsigned', cab)
+    os.remove(cab + '.unsigned')
+
+
 def record(req, **fields):
     fields.update(path=req.path, method=req.command, host=req.headers.get('Host'))
     with open(os.path.join(STATE, 'received.jsonl'), 'a') as f:
@@ -110,6 +183,7 @@ def sudf_files(req, query, body):
 
 
 @route('GET', '/helpandsupport/')
+@route('GET', '/SSF/report.html')
 def report(req, query, body):
     record(req, query=query)
     req.send(200, b'ok')
@@ -141,6 +215,24 @@ def renrotor_result(req, query, body):
     # the receiving end of the link handler's results
     record(req, query=query, body=json.loads(body or b'null'))
     req.send(200, b'ok')
+
+
+@route('GET', '/SSF/md5')
+def md5_service(req, query, body):
+    # the checksum of a softpaq and the server it is downloaded from (this one)
+    softpaq = state_file('web', 'softpaq', query.get('id', '') + '.exe')
+    md5 = hashlib.md5(open(softpaq, 'rb').read()).hexdigest() if softpaq else None
+    req.send_json({'Id': query.get('id'), 'Md5': md5, 'UrlPrefix': 'http://127.0.0.1:%d' % HTTP_PORT})
+
+
+@route('GET', '/pub/softpaq/')
+def softpaq_files(req, query, body):
+    req.send_file(state_file('web', 'softpaq', os.path.basename(urllib.parse.urlsplit(req.path).path)))
+
+
+@route('GET', '/SSF/')
+def updater_files(req, query, body):
+    req.send_file(state_file('web', *urllib.parse.urlsplit(req.path).path.strip('/').split('/')))
 
 
 @route('GET', '/solutions/harvestertemplate')
@@ -213,6 +305,8 @@ def serve(address, port, context=None):
 
 def main():
     build_cabinets()
+    build_updater_server()
+    build_softpaqs()
     serve('127.0.0.1', HTTP_PORT)
     context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
     context.load_cert_chain(os.path.join(STATE, 'certs', 'web.crt'), os.path.join(STATE, 'certs', 'web.key'))

@@ -1,5 +1,4 @@
 using IXVEVO.SupportFramework.Common.Utilities;
-using HPSAUpdater.Utilities;
 using Microsoft.Win32;
 using System;
 using System.Management;

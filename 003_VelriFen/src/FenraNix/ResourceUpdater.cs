@@ -612,10 +612,10 @@ namespace VelriFen.FenraNix
         {
             try
             {
-                string root = Path.GetFullPath(_rootFolder);
+                string root = Path.GetFullPath(_rootFolder.Replace('\\', Path.DirectorySeparatorChar));
                 if (!root.EndsWith(Path.DirectorySeparatorChar.ToString()))
                     root += Path.DirectorySeparatorChar;
-                return Path.GetFullPath(path).StartsWith(root, StringComparison.OrdinalIgnoreCase);
+                return Path.GetFullPath(path.Replace('\\', Path.DirectorySeparatorChar)).StartsWith(root, StringComparison.OrdinalIgnoreCase);
             }
             catch
             {

@@ -1,7 +1,6 @@
 using System;
 using System.Xml;
 using IXVEVO.SupportFramework.Common.Utilities;
-using IXVEVO.SupportFramework.Win32;
 
 namespace VelriFen.FenraNix {
     /// <summary>

@@ -13,7 +13,7 @@ namespace VelriFen.OldDORDALIOUpgrade
 
 		internal HPWCUpdater()
 		{
-			_rootFolder = SharedCommon.DORDALIOPath + @"Resources\";
+			_rootFolder = SharedCommon.HPSAPath + @"Resources\";
 		}
 
 		/// <summary>

@@ -31,6 +31,13 @@ namespace VelriFen.Utilities
 			if (DebugLog.IsDebug)
 				DebugLog.LogDebugMessage("Enter into BringToFront", DebugLog.IndentType.None);
 
+			if (Environment.OSVersion.Platform == PlatformID.Unix)
+			{
+				// This host (Mono) has no user32: WinForms alone brings the window to the front
+				winForm.Activate();
+				return false;
+			}
+
 			// Returning true means nothing was done. False is also returned for a minimized form,
 			// which is left untouched.
 			if (GetForegroundWindow() == winForm.Handle)

@@ -1,6 +1,6 @@
 namespace VelriFen.View
 {
-    using VelriFen.OldHPSAUpgrade;
+    using VelriFen.OldDORDALIOUpgrade;
     using VelriFen.Properties;
     using VelriFen.Utilities;
     using IXVEVO.SupportFramework.Common.Utilities;

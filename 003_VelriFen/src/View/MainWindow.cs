@@ -1,7 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Windows.Forms;
-using VelriFen.OldHPSAUpgrade;
+using VelriFen.OldDORDALIOUpgrade;
 using VelriFen.Utilities;
 using IXVEVO.SupportFramework.Common.Utilities;
 using System.Drawing;
@@ -27,6 +27,8 @@ namespace VelriFen.View
 		{
 			InitializeComponent();
 			IsSilent = silent;			
+			// Set before the handle exists: changing it later recreates the handle, which hangs under Mono
+			ShowInTaskbar = !silent;
 			MaximizeBox = false;
 
 			if (SharedCommon.IsBidirectionalLanguage)
@@ -503,7 +505,7 @@ namespace VelriFen.View
 			_Upgrade.ExecuteUpgrade();
             // The status is reset before closing so the close does not report the upgrade as
             // canceled or failed.
-            Report.CurrentStatus = StatusCodeEnum.None;			
+            Report.CurrentStatus = (int)StatusCodeEnum.None;			
 			Close();
 		}
 

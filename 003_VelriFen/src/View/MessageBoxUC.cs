@@ -38,7 +38,7 @@ namespace VelriFen.View
 			InitializeComponent();
             // The same condition picks Segoe UI for the message labels, so buttons and labels stay
             // in one font family.
-            if (UpgradeUtils.IsDORDALIO7)
+            if (UpgradeUtils.IsHPSA7)
             {
                 this.hpButton1.Font = this.hpButton2.Font = new System.Drawing.Font("Segoe UI", 9.75F, System.Drawing.FontStyle.Bold);
             }
@@ -82,7 +82,7 @@ namespace VelriFen.View
 		{
 			Label label = new Label();
 			label.AutoSize = true;
-            if (UpgradeUtils.IsDORDALIO7)
+            if (UpgradeUtils.IsHPSA7)
             {
                 label.Font = isFirstAdded ? new System.Drawing.Font("Segoe UI", 12F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)))
                                               : new System.Drawing.Font("Segoe UI", 12F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
@@ -104,11 +104,11 @@ namespace VelriFen.View
 		/// Adds a message whose matching phrase becomes clickable. Only the two known link texts
 		/// get a click handler, and the help address gets an extra link area.
 		/// </summary>
-		public void AddMessageLink(string text, string linkText, int marginTop = 0, int marginLeft = 0)
+		public void AddMessageLink(string text, string linkText = null, int marginTop = 0, int marginLeft = 0)
 		{
 			LinkLabel linklabel = new LinkLabel();
 			linklabel.AutoSize = true;
-            if (UpgradeUtils.IsDORDALIO7)
+            if (UpgradeUtils.IsHPSA7)
             {
                 linklabel.Font = isFirstAdded ? new System.Drawing.Font("Segoe UI", 12F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)))
                                               : new System.Drawing.Font("Segoe UI", 12F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
@@ -127,7 +127,7 @@ namespace VelriFen.View
             string uiLang = SharedCommon.UILanguage;
             if (index >= 0)
             {
-                if (linkText == "HP Network Check")
+                if (linkText == "IXVEVO Network Check")
                 {
                     // Thai and Arabic shift the start of the link area by a fixed amount per
                     // phrase. The length stays that of the phrase, so these offsets must change if
@@ -144,7 +144,7 @@ namespace VelriFen.View
                     linklabel.LinkArea = new System.Windows.Forms.LinkArea(index, linkText.Length);
                     linklabel.LinkClicked += new System.Windows.Forms.LinkLabelLinkClickedEventHandler(linkLabelHPNC_LinkClicked);
                 }
-                else if (linkText == "HP Support Assistant")
+                else if (linkText == "IXVEVO Support Assistant")
                 {
                     switch (uiLang)
                     {
@@ -199,7 +199,7 @@ namespace VelriFen.View
 			{
 				// "/p 65" is passed unchanged. Errors such as a missing exe are swallowed, so a
 				// click can silently do nothing.
-				Process.Start(SharedCommon.DORDALIOPath + @"Resources\HPNetworkCheck\HPNetworkCheck.exe", "/p 65");
+				Process.Start(SharedCommon.HPSAPath + @"Resources\HPNetworkCheck\HPNetworkCheck.exe", "/p 65");
 			}
 			catch { }
 		}
@@ -248,7 +248,7 @@ namespace VelriFen.View
 		/// </summary>
 		public string GetNoNetworkText()
 		{
-			string hpncPath = SharedCommon.DORDALIOPath + @"Resources\HPNetworkCheck\HPNetworkCheck.exe";
+			string hpncPath = SharedCommon.HPSAPath + @"Resources\HPNetworkCheck\HPNetworkCheck.exe";
 			if (Report.IsHPMachine && File.Exists(hpncPath) && WinTrust.VerifyHPSignature(hpncPath))
 			{
                 return VelriFen.Utilities.Localization.Instance.GetTranslationFromKey("InternetRetry");

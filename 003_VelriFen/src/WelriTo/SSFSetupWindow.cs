@@ -9,14 +9,9 @@ using System.IO;
 using System.IO.Compression;
 using System.Security.Principal;
 using System.Windows.Forms;
-using IXVEVO.SupportFramework.SupportUtils;
 using System.Security.Cryptography;
-using HPSAUpdater.Utilities;
-using HPSAUpdater.Diagnostic;
 using IXVEVO.SupportFramework.Common;
 using IXVEVO.SupportFramework.Common.Utilities;
-using VelriFen.Diagnostic;
-using VelriFen.SelfUpdate;
 using VelriFen.Utilities;
 using VelriFen.FenraNix;
 
@@ -43,7 +38,7 @@ namespace VelriFen.WelriTo
             buttonCancel.Text = Localization.Instance.GetTranslationFromKey("Cancel");
             this.Load += SSFSetupWindow_Load;
 
-            Report.CurrentStatus = StatusEnum.Install;
+            Report.CurrentStatus = (int)StatusEnum.Install;
             WebUtil.downloader = new WebDownloader(SharedCommon.ManulMode);
             WebUtil.downloader.OnDownloadProgress += new WebDownloader.WebDownloadEventHandler(downloader_OnDownloadProgress);
             if (NetVersion.Is45orHigherInstalled() && !SharedCommon.Net45DownloadAndInstall)

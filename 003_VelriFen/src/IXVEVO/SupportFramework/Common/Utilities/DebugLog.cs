@@ -6,9 +6,9 @@ using System.Text;
 namespace IXVEVO.SupportFramework.Common.Utilities
 {
     /// <summary>
-    /// The process-wide debug log: timestamped, indented lines kept in memory and written to
-    /// %TEMP%\&lt;appName&gt;.log by Flush (and when the process exits). Debug logging is on when
-    /// the environment variable IXVEVO_DEBUG is "1" at Init time.
+    /// The process-wide debug log: timestamped, indented lines written to %TEMP%\&lt;appName&gt;.log
+    /// as they come (Flush writes what a failed write left behind). Debug logging is on when the
+    /// environment variable IXVEVO_DEBUG is "1" at Init time.
     /// </summary>
     public static class DebugLog
     {
@@ -73,6 +73,7 @@ namespace IXVEVO.SupportFramework.Common.Utilities
                     _indent++;
                 }
             }
+            Flush();
         }
 
         public static void Flush(bool close = false)

@@ -11,14 +11,16 @@ namespace IXVEVO.SupportFramework.Common.Utilities
     public static class DynamicInvoke
     {
         /// <summary>
-        /// Loads the assembly (a file path, or a name found beside the program), finds the type and
+        /// Loads the assembly (a file path, or a name found beside the program or in the GAC), finds the type and
         /// calls the member on the instance (instanceCall) or the type: a method of that name
         /// taking args (accessors such as set_X included), else a property or field. Returns
         /// what it returns; an exception of the member is thrown as it is.
         /// </summary>
         public static object Invoke(string assembly, string typeName, string member, object[] args = null, object instance = null, bool instanceCall = false, bool nonPublic = false)
         {
-            Assembly asm = File.Exists(assembly) ? Assembly.LoadFrom(assembly) : Assembly.Load(assembly);
+#pragma warning disable 618 // the GAC is searched by a partial name only through LoadWithPartialName
+            Assembly asm = File.Exists(assembly) ? Assembly.LoadFrom(assembly) : Assembly.LoadWithPartialName(assembly) ?? Assembly.Load(assembly);
+#pragma warning restore 618
             Type type = asm.GetType(typeName, true);
             BindingFlags flags = BindingFlags.Public | (instanceCall ? BindingFlags.Instance : BindingFlags.Static) | (nonPublic ? BindingFlags.NonPublic : 0);
             object target = instanceCall ? instance : null;

@@ -80,24 +80,16 @@ namespace IXVEVO.SupportFramework.Common.Utilities
             {
                 Directory.CreateDirectory(directory);
                 bool windows = Environment.OSVersion.Platform == PlatformID.Win32NT;
-                var startInfo = new ProcessStartInfo(windows ? "expand.exe" : "cabextract",
-                    windows ? string.Format("\"{0}\" -F:* \"{1}\"", cabinet, directory) : string.Format("-q -d \"{0}\" \"{1}\"", directory, cabinet))
+                if (!windows)
                 {
-                    UseShellExecute = false,
-                    CreateNoWindow = true,
-                    RedirectStandardOutput = true,
-                    RedirectStandardError = true
-                };
-                using (Process process = Process.Start(startInfo))
+                    cabinet = cabinet.Replace('\\', '/');
+                    directory = directory.Replace('\\', '/');
+                }
+                if (ProcessHelper.RunTool(windows ? "expand.exe" : "cabextract",
+                    windows ? string.Format("\"{0}\" -F:* \"{1}\"", cabinet, directory) : string.Format("-q -d \"{0}\" \"{1}\"", directory, cabinet)) == 0)
                 {
-                    process.StandardOutput.ReadToEnd();
-                    process.StandardError.ReadToEnd();
-                    process.WaitForExit();
-                    if (process.ExitCode == 0)
-                    {
-                        result = FileLoadResult.Successful;
-                        return true;
-                    }
+                    result = FileLoadResult.Successful;
+                    return true;
                 }
             }
             catch (Exception e)

@@ -3,7 +3,7 @@ using System.Windows.Forms;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 
-namespace RENROTOR.Controls
+namespace SolutionsFrameworkService.HPDIA.Controls
 {
     /// <summary>
     /// Custom-drawn button with blue or red fill, hover highlight and an optional white link style.

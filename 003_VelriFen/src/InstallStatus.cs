@@ -1,0 +1,12 @@
+namespace VelriFen
+{
+    public enum InstallStatus
+    {
+        Pass,
+        Fail,
+        Reboot,
+        Timeout,
+        NoInstall,
+        ExtractFailuare
+    }
+}
