@@ -40,18 +40,17 @@ ixvevo_setup() {
     fi
     # the installed product's files
     rm -rf /MellaDor /usr/share/MellaDor
-    mkdir -p "/MellaDor/HP Support Solutions/Modules"
-    osslsigncode sign -certs "$certs/sign.crt" -key "$certs/sign.key" -in "$bin/HPSFReport/HPSFReport.exe" \
-        -out "/MellaDor/HP Support Solutions/Modules/HPSFReport.exe" > /dev/null || return 1
-    mkdir -p "/MellaDor/HP Support Framework"
-    osslsigncode sign -certs "$certs/sign.crt" -key "$certs/sign.key" -in "$bin/HPSF/HPSF.exe" \
-        -out "/MellaDor/HP Support Framework/HPSF.exe" > /dev/null || return 1
+    mkdir -p "/MellaDor/HP Support Solutions/Modules" "/MellaDor/HP Support Framework"
+    # the programs, signed: the report engine and the updater in the framework's Modules folder, HPSF.exe in the app's
+    for program in "HPSFReport/HPSFReport.exe:/MellaDor/HP Support Solutions/Modules" \
+        "VelriFen/VelriFen.exe:/MellaDor/HP Support Solutions/Modules" "HPSF/HPSF.exe:/MellaDor/HP Support Framework"; do
+        local built=${program%%:*}
+        osslsigncode sign -certs "$certs/sign.crt" -key "$certs/sign.key" -in "$bin/$built" \
+            -out "${program#*:}/${built#*/}" > /dev/null || return 1
+    done
     cp "$bin/HP.SupportAssistant.Engine/HP.SupportAssistant.Engine.dll" "/MellaDor/HP Support Framework/"
-    # the updater, in the framework's Modules folder
     cp "$bin/VelriFen/VelriFen.exe.config" "/MellaDor/HP Support Solutions/Modules/"
     gacutil -i "$bin/HP.SupportFramework.Common/HP.SupportFramework.Common.dll" > /dev/null || return 1
-    osslsigncode sign -certs "$certs/sign.crt" -key "$certs/sign.key" -in "$bin/VelriFen/VelriFen.exe" \
-        -out "/MellaDor/HP Support Solutions/Modules/VelriFen.exe" > /dev/null || return 1
     rm -f "$IXVEVO_STATE/tasks.json" "$IXVEVO_STATE/services.json" "$IXVEVO_STATE/shutdown.txt"
     chmod +x "$bin"/WindowsTools/*.exe "$IXVEVO_STUBS"/WindowsTools/*
     rm -rf "$HOME/.local/share/MellaDor"

@@ -45,6 +45,18 @@ namespace Tests
 
         public static int Run(string file, string args, params string[] environment)
         {
+            using (var p = Start(file, args, environment))
+            {
+                Assert.True(p.WaitForExit(180000), file + " " + args + " did not end");
+                return p.ExitCode;
+            }
+        }
+
+        /// <summary>
+        /// Starts a program with the stand-ins' state folder, MONO_IOMAP and the given NAME=value variables.
+        /// </summary>
+        public static Process Start(string file, string args, params string[] environment)
+        {
             var psi = new ProcessStartInfo(file, args) { UseShellExecute = false, WorkingDirectory = Root };
             psi.EnvironmentVariables["IXVEVO_STATE"] = State;
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
@@ -52,18 +64,12 @@ namespace Tests
             {
                 psi.EnvironmentVariables[variable.Substring(0, variable.IndexOf('='))] = variable.Substring(variable.IndexOf('=') + 1);
             }
-            using (var p = Process.Start(psi))
-            {
-                Assert.True(p.WaitForExit(180000), file + " " + args + " did not end");
-                return p.ExitCode;
-            }
+            return Process.Start(psi);
         }
 
         public static Process StartProgram(string program, string args)
         {
-            var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(Root, "bin", program) + "\" " + args) { UseShellExecute = false, WorkingDirectory = Root };
-            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-            return Process.Start(psi);
+            return Start("mono", "\"" + Path.Combine(Root, "bin", program) + "\" " + args);
         }
 
         /// <summary>

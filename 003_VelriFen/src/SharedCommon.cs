@@ -1254,9 +1254,10 @@ namespace VelriFen
             if (Path.DirectorySeparatorChar == '/')
             {
                 // Mono names the other managed programs "mono": their command line holds the program
+                int self = Process.GetCurrentProcess().Id;
                 process = process.Concat(Process.GetProcessesByName("mono").Concat(Process.GetProcessesByName("mono-sgen")).Where(p =>
                 {
-                    try { return p.Id != Process.GetCurrentProcess().Id && File.ReadAllText("/proc/" + p.Id + "/cmdline").Contains(name + ".exe"); }
+                    try { return p.Id != self && File.ReadAllText("/proc/" + p.Id + "/cmdline").Contains(name + ".exe"); }
                     catch (IOException) { return false; }
                 })).ToArray();
             }

@@ -121,13 +121,12 @@ def build_updater_server():
 
 
 def build_softpaqs():
-    """Each folder under data/softpaq is a softpaq, $IXVEVO_STATE/web/softpaq/<folder>.exe: the
+    """Each folder under data/softpaq is a softpaq, $IXVEVO_STATE/web/pub/softpaq/<folder>/<folder>.exe: the
     installer stand-in with, after it, the cabinet of the folder's files, its Setup.exe (the
     installer again) and RegImport.exe, all signed."""
     bin_dir = os.path.join(HERE, '..', '..', 'bin', 'Installer')
-    target = os.path.join(STATE, 'web', 'softpaq')
+    target = os.path.join(STATE, 'web', 'pub', 'softpaq')
     shutil.rmtree(target, ignore_errors=True)
-    os.makedirs(target)
     for folder in sorted(glob.glob(os.path.join(DATA, 'softpaq', '*', ''))):
         work = tempfile.mkdtemp()
         content = os.path.join(work, 'content')
@@ -138,7 +137,9 @@ def build_softpaqs():
         with open(os.path.join(work, 'softpaq.exe'), 'wb') as softpaq:
             for part in (os.path.join(bin_dir, 'setup.exe'), os.path.join(work, 'package.cab')):
                 softpaq.write(open(part, 'rb').read())
-        sign(os.path.join(work, 'softpaq.exe'), os.path.join(target, os.path.basename(folder.rstrip('/')) + '.exe'))
+        name = os.path.basename(folder.rstrip('/'))
+        os.makedirs(os.path.join(target, name))
+        sign(os.path.join(work, 'softpaq.exe'), os.path.join(target, name, name + '.exe'))
         shutil.rmtree(work)
 
 
@@ -174,12 +175,6 @@ def get_messages(req, query, body):
     if data is None:
         return req.send_json(fault('GetMessages', 'PL', '1003', 'No messages for this product line'))
     req.send_json(dict(data, FaultItemList=[]))
-
-
-@route('GET', '/sudf/')
-def sudf_files(req, query, body):
-    # the messages' cabinets, built and signed at start (build_cabinets)
-    req.send_file(state_file('web', *urllib.parse.urlsplit(req.path).path.strip('/').split('/')))
 
 
 @route('GET', '/helpandsupport/')
@@ -220,18 +215,17 @@ def renrotor_result(req, query, body):
 @route('GET', '/SSF/md5')
 def md5_service(req, query, body):
     # the checksum of a softpaq and the server it is downloaded from (this one)
-    softpaq = state_file('web', 'softpaq', query.get('id', '') + '.exe')
+    softpaq = state_file('web', 'pub', 'softpaq', query.get('id', ''), query.get('id', '') + '.exe')
     md5 = hashlib.md5(open(softpaq, 'rb').read()).hexdigest() if softpaq else None
     req.send_json({'Id': query.get('id'), 'Md5': md5, 'UrlPrefix': 'http://127.0.0.1:%d' % HTTP_PORT})
 
 
-@route('GET', '/pub/softpaq/')
-def softpaq_files(req, query, body):
-    req.send_file(state_file('web', 'softpaq', os.path.basename(urllib.parse.urlsplit(req.path).path)))
-
-
+@route('GET', '/sudf/')
 @route('GET', '/SSF/')
-def updater_files(req, query, body):
+@route('GET', '/pub/softpaq/')
+def built_files(req, query, body):
+    # what the stand-in built and signed at start under $IXVEVO_STATE/web: the messages' cabinets
+    # (build_cabinets), the updater's server (build_updater_server) and the softpaqs (build_softpaqs)
     req.send_file(state_file('web', *urllib.parse.urlsplit(req.path).path.strip('/').split('/')))
 
 

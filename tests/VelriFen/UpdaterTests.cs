@@ -37,11 +37,7 @@ namespace Tests.VelriFen
 
         private static Process Start(string args)
         {
-            var psi = new ProcessStartInfo("mono", "\"" + Updater + "\" " + args) { UseShellExecute = false };
-            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-            psi.EnvironmentVariables["IXVEVO_STATE"] = Machine.State;
-            psi.EnvironmentVariables["PATH"] = Path.Substring(5);
-            return Process.Start(psi);
+            return Machine.Start("mono", "\"" + Updater + "\" " + args, Path);
         }
 
         private static void Seed(string reg)

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Net.Security;
 using System.Runtime.InteropServices;
@@ -109,19 +108,9 @@ namespace IXVEVO.SupportFramework.Common.Security
 
         private static string Osslsigncode(string arguments)
         {
-            var startInfo = new ProcessStartInfo("osslsigncode", arguments)
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true
-            };
-            using (Process process = Process.Start(startInfo))
-            {
-                string output = process.StandardOutput.ReadToEnd();
-                process.StandardError.ReadToEnd();
-                process.WaitForExit();
-                return output;
-            }
+            string output;
+            ProcessHelper.RunTool("osslsigncode", arguments, out output);
+            return output;
         }
     }
 }
