@@ -22,6 +22,10 @@ namespace DetectionInterop
             {
                 return _deviceList;
             }
+            private set
+            {
+                _deviceList = value;
+            }
         }
 
         /// <summary>
@@ -42,8 +46,8 @@ namespace DetectionInterop
         }
 
         /// <summary>
-        /// The index is 1-based, so 1 returns the first device. An index above Count, or a null
-        /// list, returns null.
+        /// The index is 1-based, so 1 returns the first device. An index below 1 or above Count, or
+        /// a null list, returns null.
         /// </summary>
         public DeviceClass this[int index]
         {
@@ -53,7 +57,7 @@ namespace DetectionInterop
                 {
                     return null;
                 }
-                if (index <= this._deviceList.Count)
+                if (index >= 1 && index <= this._deviceList.Count)
                 {
                     return this._deviceList[index-1];
                 }

@@ -357,13 +357,14 @@ namespace DetectionInterop
             if(printerRegisterKey != null)
             {
                 // The value is tested by containment against both IP and host name, so it may hold
-                // either, or extra text around them.
+                // either, or extra text around them; an IP must stand whole, not inside a longer one.
                 string printerIP = (string)printerRegisterKey.GetValue("HPEWSIPAddress", string.Empty);
+                printerRegisterKey.Close();
                 if (!string.IsNullOrEmpty(printerIP))
                 {
                     for (int i = 0; i < deviceList.Count; i++)
                     {
-                        if (printerIP.Contains(deviceList[i].IpAddress))
+                        if (!string.IsNullOrEmpty(deviceList[i].IpAddress) && Regex.IsMatch(printerIP, @"(?<![\w.])" + Regex.Escape(deviceList[i].IpAddress) + @"(?![\w.])"))
                         {
                             _tracer.Debug("[SetDefaultPrinterForNetworkPrinters] By compare IP in HPEWSIPAddress, set IsDefaultPrinter to true for printer " + deviceList[i].SerialNumber);
                             deviceList[i].IsDefaultPrinter = true;
@@ -547,6 +548,7 @@ namespace DetectionInterop
 
                 ipAddress = (string)registryKey.GetValue("IPAddress", string.Empty, RegistryValueOptions.DoNotExpandEnvironmentNames);
                 hostName = (string)registryKey.GetValue("HostName", string.Empty, RegistryValueOptions.DoNotExpandEnvironmentNames);
+                registryKey.Close();
 
                 _tracer.Debug("[GetDefaultPrinterAddress] IPAddress : " + ipAddress);
                 _tracer.Debug("[GetDefaultPrinterAddress] HostName : " + hostName);

@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
 using DetectionInterop;
 using Microsoft.Win32;
 using Xunit;
@@ -48,6 +50,13 @@ namespace Tests.DetectionInterop
             Assert.Equal("PHBLM12345", second.SerialNumber);
             Assert.Equal("PHBLM12345ZZ", second.FullSerialNumber);
             Assert.False(second.IsDefaultPrinter);
+
+            // the list goes through the data contract serializer and back
+            var serializer = new DataContractSerializer(typeof(DeviceCollectionClass));
+            var stream = new MemoryStream();
+            serializer.WriteObject(stream, devices);
+            stream.Position = 0;
+            Assert.Equal(2, ((DeviceCollectionClass)serializer.ReadObject(stream)).Count);
         }
 
         [Fact]
