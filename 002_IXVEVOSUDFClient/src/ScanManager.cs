@@ -132,7 +132,7 @@ namespace IXVEVO.SUDFClient
         private void SetSessionInfo(SUDFParams p)
         {
             Session.Instance.Init();
-            string sessionID = p.SessionID;
+            string sessionID = p?.SessionID;
             // A session id in the registry takes precedence over p.SessionID; without it a new
             // GUID is used, so p.SessionID is never the final value.
             object regSessionId = RegistryHelper.GetLMSoftwareKeyValue("MellaDor\\HPActiveSupport\\HPSF\\Targeting", "SessionId");
@@ -145,8 +145,9 @@ namespace IXVEVO.SUDFClient
             Session.Instance.SessionID = sessionID;
             Session.Instance.Mode = "1";
             // Session mode is the inverse of Auto: "1" gives "0", "0" gives "1", empty keeps the
-            // default "1", and any other value is copied as is.
-            if (!string.IsNullOrEmpty(p.Auto))
+            // default "1", and any other value is copied as is. Params that are not SUDFParams keep
+            // the defaults.
+            if (p != null && !string.IsNullOrEmpty(p.Auto))
             {
                 if (string.Compare(p.Auto, "1") == 0)
                 {
@@ -161,7 +162,7 @@ namespace IXVEVO.SUDFClient
                     Session.Instance.Mode = p.Auto;
                 }
             }
-            Session.Instance.OptinString = p.Optin;
+            Session.Instance.OptinString = p?.Optin;
         }
 
         /// <summary>

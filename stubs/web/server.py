@@ -63,6 +63,8 @@ def build_cabinets():
     lists = os.path.join(DATA, 'sudf', 'GetMessages')
     for name in sorted(os.listdir(lists)) if os.path.isdir(lists) else []:
         for message in load_json('sudf', 'GetMessages', name)['Messages']:
+            if os.path.isdir(os.path.join(STATE, 'web', 'sudf', 'messages', message['Guid'])):
+                continue  # listed for another product line too
             for cab in ('Detections', 'Message'):
                 work = tempfile.mkdtemp()
                 source = os.path.join(DATA, 'sudf', 'messages', message['Guid'], cab)

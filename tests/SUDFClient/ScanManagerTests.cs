@@ -22,9 +22,9 @@ namespace Tests.SUDFClient
             Machine.Setup();
         }
 
-        private static SUDFParams Params(string sysId = "8438")
+        private static SUDFParams Params(string sysId = "8438", string productLine = "KV")
         {
-            return new SUDFParams { Client = "RENROTOR", SysId = sysId, ProductLine = "KV", Language = "en-us", Country = "us", Auto = "3", Optin = "true" };
+            return new SUDFParams { Client = "RENROTOR", SysId = sysId, ProductLine = productLine, Language = "en-us", Country = "us", Auto = "3", Optin = "true" };
         }
 
         private static ScanCompletedEventArgs Scan(Action<ScanManager> start, Action<ScanManager, ScanProgressChangedEventArgs> onProgress = null)
@@ -75,6 +75,22 @@ namespace Tests.SUDFClient
             Assert.True(File.Exists(Solutions + Applies + ".html"));
             Assert.True(File.Exists(Solutions + "solutions.css"));
             Assert.False(File.Exists(Solutions + "7f1e2d3c-0000-4000-8000-000000000b02.html"));
+
+            // a solution that the server lacks fails the scan
+            string cab = Path.Combine(Machine.State, "web/sudf/messages", Applies, "Message.cab");
+            File.Move(cab, cab + ".away");
+            File.Delete(Devices + "DownloadedResource.json");
+            try
+            {
+                Assert.NotNull(Scan(m => m.ScanSUDFMessageAsync(Params())).Error);
+            }
+            finally
+            {
+                File.Move(cab + ".away", cab);
+            }
+
+            // a product line with common files only has nothing to detect
+            Assert.Empty(Scan(m => m.ScanSUDFMessageAsync(Params(productLine: "CM"))).ScanResult);
         }
 
         [Fact]
@@ -93,6 +109,8 @@ namespace Tests.SUDFClient
         [Fact]
         public void CustomScansDetectFromTheLastUpdateList()
         {
+            // scan params of another kind start a scan too
+            Assert.NotNull(Scan(m => m.ScanSUDFUpdateAsync(new CustomScanParams())));
             Scan(m => m.ScanSUDFUpdateAsync(Params()));
             var result = Scan(m => m.ScanSUDFCustomAsync(new CustomScanParams()));
             Assert.Equal(new[] { "sp141100", "sp140512" }, Codes(result.ScanResult));
@@ -145,6 +163,12 @@ namespace Tests.SUDFClient
                 var result = Scan(m => m.ScanSUDFMessageAsync(Params()));
                 Assert.Empty(result.ScanResult);
                 Assert.Contains("M_7", Machine.ReceivedSince(reports).Single()["query"]["error"]);
+
+                // a cab the server does not have is a failed download, not a bad signature
+                File.Delete(served);
+                reports = Machine.Received().Count;
+                Assert.Empty(Scan(m => m.ScanSUDFMessageAsync(Params())).ScanResult);
+                Assert.DoesNotContain("M_7", Machine.ReceivedSince(reports).Single()["query"]["error"]);
             }
             finally
             {

@@ -140,11 +140,11 @@ namespace IXVEVO.SUDFClient.Common
 					{
 						array2 = ProtectedData.Unprotect(array, entropy, DataProtectionScope.LocalMachine);
 					}
+					registryKey.Close();
 					if (array2 != null && array2.Length != 0)
 					{
 						return Encoding.Unicode.GetString(array2);
 					}
-					registryKey.Close();
 				}
 			}
 			catch (Exception ex)

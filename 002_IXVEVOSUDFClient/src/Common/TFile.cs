@@ -95,13 +95,8 @@ namespace IXVEVO.SUDFClient.Common
 
 		public override int GetHashCode()
 		{
-			// A uint above int.MaxValue would wrap when cast, so all such sizes hash to
-			// int.MaxValue.
-			if (Size <= int.MaxValue)
-			{
-				return (int)Size;
-			}
-			return int.MaxValue;
+			// Hashes what Equals compares, Path and Name ignoring case, so equal files hash alike.
+			return StringComparer.CurrentCultureIgnoreCase.GetHashCode(FullName);
 		}
 
 		public override bool Equals(object obj)
@@ -127,7 +122,7 @@ namespace IXVEVO.SUDFClient.Common
 		{
 			if ((object)a == null)
 			{
-				return false;
+				return (object)b == null;
 			}
 			return a.Equals(b);
 		}

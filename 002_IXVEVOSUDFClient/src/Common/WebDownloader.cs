@@ -243,8 +243,9 @@ namespace IXVEVO.SUDFClient.Common
                 DebugLog.LogDebugMessage("[Info]Total time taken for " + _remoteFileUrl + " is: " + diff.ToString(), DebugLog.IndentType.None);
             }
             // Checked again here because the job-based path never runs the check before this
-            // point. A file with a bad signature is deleted inside isValidLocalFile.
-            if (!isValidLocalFile())
+            // point. A file with a bad signature is deleted inside isValidLocalFile. A cancelled or
+            // failed download keeps its status.
+            if (this._downloadStatus != DownloadStatusType.Cancelled && this._downloadStatus != DownloadStatusType.Failed && !isValidLocalFile())
             {
                 this._downloadStatus = DownloadStatusType.SignatureError;
             }
@@ -331,7 +332,11 @@ namespace IXVEVO.SUDFClient.Common
                     {
                         int percentage = 0;
 
-                        percentage = (int)((transferred * 100) / this._downloadSize);
+                        // An unknown size leaves the percentage at 0.
+                        if (this._downloadSize > 0)
+                        {
+                            percentage = (int)((transferred * 100) / this._downloadSize);
+                        }
 
                         if (this.OnDownloadProgress != null)
                         {
@@ -605,8 +610,13 @@ namespace IXVEVO.SUDFClient.Common
                 catch (WebException webex)
                 {
                     HttpWebResponse webResponse = (HttpWebResponse)webex.Response;
-                    _errorCode = webResponse.StatusCode.ToString();
-                    webResponse.Close();
+                    if (webResponse != null)
+                    {
+                        _errorCode = webResponse.StatusCode.ToString();
+                        webResponse.Close();
+                    }
+                    this._downloadStatus = DownloadStatusType.Failed;
+                    this.RaiseCompletionEvent();
                 }
                 catch (Exception ex)
                 {
@@ -615,11 +625,10 @@ namespace IXVEVO.SUDFClient.Common
                     {
                         DebugLog.LogDebugMessage("[Exception]Exception initiating download: " + ex.Message, DebugLog.IndentType.None);
                     }
-                    // A start failure raises OnDownloadComplete with status Failed and does not go
-                    // through RaiseCompletionEvent, so _isDownloading is not cleared here.
+                    // A start failure ends the download as Failed through RaiseCompletionEvent, which
+                    // raises OnDownloadError and clears _isDownloading.
                     this._downloadStatus = DownloadStatusType.Failed;
-                    if (OnDownloadComplete != null)
-                       OnDownloadComplete(this, null);
+                    this.RaiseCompletionEvent();
                 }
             }
         }
@@ -630,15 +639,17 @@ namespace IXVEVO.SUDFClient.Common
         /// </summary>
         private void jobTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
+            // Checked before the try, so a tick that returns here does not clear the guard that the
+            // running tick holds.
+            if (this.TimerSync)
+            {
+                return;
+            }
+
+            this.TimerSync = true;
+
             try
             {
-                if (this.TimerSync)
-                {
-                    return;
-                }
-
-                this.TimerSync = true;
-
                 if (_transferType == 0)
                 {
                     // Stays Queued if GetState throws, so a single failed read counts as no
@@ -656,7 +667,9 @@ namespace IXVEVO.SUDFClient.Common
                         }
                         else
                         {
-                            downloadState = BG_JOB_STATE.BG_JOB_STATE_ERROR;
+                            // CancelDownload releases the job, so no job after a cancel is the
+                            // cancelled state, not an error to retry with WebClient.
+                            downloadState = _downloadStatus == DownloadStatusType.Cancelled ? BG_JOB_STATE.BG_JOB_STATE_CANCELLED : BG_JOB_STATE.BG_JOB_STATE_ERROR;
                         }
                     }
                     catch (Exception ex)
@@ -687,7 +700,7 @@ namespace IXVEVO.SUDFClient.Common
                     {
                         _errorCode = "-2";
                         _downloadStatus = DownloadStatusType.Cancelled;
-
+                        this.RaiseCompletionEvent();
                     }
                     else if (_downloadJob != null)
                     {   

@@ -357,6 +357,10 @@ namespace IXVEVO.SUDFClient.Common
                          partitionName +
                          "'} where AssocClass = Win32_LogicalDiskToPartition");
                     searcher.Query = oq;
+                    if (col != null)
+                    {
+                        col.Dispose();
+                    }
                     col = searcher.Get();
                     foreach (ManagementObject mo in col)
                     {

@@ -83,26 +83,28 @@ namespace IXVEVO.SUDFClient.Detector
                     // rather than through the shell.
                     psInfo.UseShellExecute = false;
                    
-                    Process ps = new Process();
-                    ps.StartInfo = psInfo;
-
-                    if (DebugLog.IsDebug)
+                    using (Process ps = new Process())
                     {
-                        _logString.AppendDebuglogFormatString("[Message]" + _message.Title + " Start process.");
-                    }
+                        ps.StartInfo = psInfo;
 
-                    //run process
-                    ps.Start();
+                        if (DebugLog.IsDebug)
+                        {
+                            _logString.AppendDebuglogFormatString("[Message]" + _message.Title + " Start process.");
+                        }
 
-                    // Waits up to 50 seconds; on timeout the process is left running and its exit
-                    // code is not read.
-                    if (!ps.WaitForExit(50000))
-                    {
-                        result = DetedtionResult.Timeout;
-                    }
-                    else
-                    {
-                       result = GetResult(ps);
+                        //run process
+                        ps.Start();
+
+                        // Waits up to 50 seconds; on timeout the process is left running and its exit
+                        // code is not read.
+                        if (!ps.WaitForExit(50000))
+                        {
+                            result = DetedtionResult.Timeout;
+                        }
+                        else
+                        {
+                           result = GetResult(ps);
+                        }
                     }
                 }
                 else
@@ -118,16 +120,18 @@ namespace IXVEVO.SUDFClient.Detector
                     }
                 }
             }
-            catch (Win32Exception)
+            catch (Win32Exception ex)
             {
+                Session.Instance.Error.Add(string.Format("M_17:{0}", ex.Message));
             }
-            catch (NullReferenceException)
+            catch (NullReferenceException ex)
             {
+                Session.Instance.Error.Add(string.Format("M_17:{0}", ex.Message));
             }
             catch (Exception ex)
             {
-                // Only exceptions other than Win32Exception and NullReferenceException reach here
-                // and are recorded in the session's errors; those two are swallowed with no log.
+                // Win32Exception and NullReferenceException are recorded in the session's errors
+                // too, but not logged.
                 Session.Instance.Error.Add(string.Format("M_17:{0}", ex.Message));
 
                 if (DebugLog.IsDebug)

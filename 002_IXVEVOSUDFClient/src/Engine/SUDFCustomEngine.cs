@@ -49,8 +49,8 @@ namespace IXVEVO.SUDFClient.Engine
 
 
         /// <summary>
-        /// Repeat calls do nothing. Cancellation is passed on to the task, and the completion event
-        /// reports it through Cancelled.
+        /// Repeat calls do nothing until the next StartAsync. Cancellation is passed on to the task,
+        /// and the completion event reports it through Cancelled.
         /// </summary>
         public void Cancel()
         {
@@ -71,6 +71,7 @@ namespace IXVEVO.SUDFClient.Engine
             // Clears any cached proxy before each scan, so a proxy change since the last scan is
             // picked up.
             WebUtil.ClearWebProxy();
+            this._isCancelled = false;
             BackgroundWorker worker = new BackgroundWorker();
             worker.DoWork += new DoWorkEventHandler(Worker_DoWork);
             worker.RunWorkerAsync(sudfParams);

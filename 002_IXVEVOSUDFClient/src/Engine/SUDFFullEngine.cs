@@ -8,6 +8,7 @@ using IXVEVO.SUDFClient.Task;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Runtime.CompilerServices;
 using System.Threading;
 
 namespace IXVEVO.SUDFClient.Engine
@@ -303,9 +304,8 @@ namespace IXVEVO.SUDFClient.Engine
             }
             else
             {
-                // The cancel path passes the update download error, not the message download error
-                // just stored.
-                FireCompletedEvent(_updateDownloadError, e.UserState);
+                // The cancel path passes the message download error just stored.
+                FireCompletedEvent(_messageDownloadError, e.UserState);
             }
         }
 
@@ -323,9 +323,8 @@ namespace IXVEVO.SUDFClient.Engine
             }
             else
             {
-                // The cancel path again passes the update download error, not the resource
-                // download error.
-                FireCompletedEvent(_updateDownloadError, e.UserState);
+                // The cancel path passes the resource download error just stored.
+                FireCompletedEvent(_resourceDownloadError, e.UserState);
             }
         }
 
@@ -344,7 +343,8 @@ namespace IXVEVO.SUDFClient.Engine
             _weight = 0.4;
 
             // The two detections run on separate workers at the same time, so their completion
-            // handlers can run on different threads and both touch _result and the finish flags.
+            // handlers can run on different threads; the handler is synchronized because both
+            // touch _result and the finish flags.
             var worker_detect = new BackgroundWorker();
             worker_detect.DoWork += new DoWorkEventHandler(DetectUpdateWorker_DoWork);
             worker_detect.RunWorkerAsync();
@@ -383,6 +383,7 @@ namespace IXVEVO.SUDFClient.Engine
             _detectUpdateTask.Run(new CustomScanParams());
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void _detectTask_RunCompleted(object sender, ScanCompletedEventArgs e)
         {
             // Results are appended from both detections; a null or non-list user state adds

@@ -144,8 +144,8 @@ namespace IXVEVO.SUDFClient.Engine
             {
                 // The status of step 2 reflects whether the download failed; detection still runs
                 // after a failed download.
-                ReportProgressChanged("[3] - [Collecting standard inventory]", 10, this._downloadError == null);
-                ReportProgressChanged("[4] - [Detecting SysID objects]", 10, true);
+                ReportProgressChanged("[3] - [Collecting standard inventory]", 15, this._downloadError == null);
+                ReportProgressChanged("[4] - [Detecting SysID objects]", 15, true);
                 CustomScanParams scanParams = new CustomScanParams();
                 _detectUpdateTask.Run(scanParams);
             }

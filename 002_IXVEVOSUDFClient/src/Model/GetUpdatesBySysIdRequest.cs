@@ -22,11 +22,7 @@ namespace IXVEVO.SUDFClient.Model
         [DataMember(Name = "OS")]
         public string OS { get; set; }
 
-        /// <summary>
-        /// This shares the data member name "OS" with the OS property above. A data contract
-        /// serializer rejects duplicate names, so one of the two must be renamed before use.
-        /// </summary>
-        [DataMember(Name = "OS")]
+        [DataMember(Name = "Auto")]
         public string Auto { get; set; }
     }
 }

@@ -97,8 +97,8 @@ namespace IXVEVO.SUDFClient.Report
         }
         internal string OptinString { get; set; }
         /// <summary>
-        /// Sends nothing unless IsOptin allows it. The values are appended without URL encoding, so
-        /// a value that holds '&amp;' or '=' shifts the fields that follow.
+        /// Sends nothing unless IsOptin allows it. The values are appended without URL encoding, but
+        /// for the error list, whose messages may hold '&amp;', '=' or '#'.
         /// </summary>
         internal void SendReport()
         {
@@ -145,7 +145,7 @@ namespace IXVEVO.SUDFClient.Report
                     }
                     if (!string.IsNullOrEmpty(error))
                     {
-                        postArgs.Append("&Error=" + error);
+                        postArgs.Append("&Error=" + Uri.EscapeDataString(error));
                     }
 
                     if (DebugLog.IsDebug)

@@ -521,9 +521,10 @@ namespace IXVEVO.SUDFClient.Task
                         DebugLog.LogDebugMessage("[Message]Guid=" + guid, DebugLog.IndentType.None);
                     }
 
-                    // The GUID match ignores case. Find returns null when no catalog entry
-                    // matches, and the task below uses message without checking it.
+                    // The GUID match ignores case. A GUID with no catalog entry is skipped.
                     var message = messageLibrary.Find(o => o.Guid.Equals(guid, StringComparison.InvariantCultureIgnoreCase));
+                    if (message == null)
+                        continue;
 
                     // Run detect message task
                     taskList.Add(System.Threading.Tasks.Task.Run(() =>
@@ -538,9 +539,11 @@ namespace IXVEVO.SUDFClient.Task
                             {
                                 DebugLog.LogDebugMessage("[Message]Add detect result " + message.Title, DebugLog.IndentType.None);
                             }
+                            // A detector that ends after the run has reported adds nothing.
                             lock (_detectionResult)
                             {
-                                _detectionResult.Add(new SUDFMessageResult(message));
+                                if (_isRunning)
+                                    _detectionResult.Add(new SUDFMessageResult(message));
                             }
                         }
                         else if (detectionResult == DetedtionResult.Exception)
@@ -549,10 +552,13 @@ namespace IXVEVO.SUDFClient.Task
                         }
                     }));
                 }
-                // After 60 seconds the run reports completion while tasks may still be adding to
-                // _detectionResult. The WaitAll result is ignored here.
+                // After 60 seconds the run reports completion; tasks still running then no longer
+                // add to _detectionResult. The WaitAll result is ignored here.
                 System.Threading.Tasks.Task.WaitAll(taskList.ToArray(), 60 * 1000);
-                this._isRunning = false;
+                lock (_detectionResult)
+                {
+                    this._isRunning = false;
+                }
                 this.ReportProgressChanged("End detect SUDF messages.", 100);
 
                 if (this._hasDetectionException)

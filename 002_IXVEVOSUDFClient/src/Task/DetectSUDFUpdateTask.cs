@@ -15,6 +15,7 @@ namespace IXVEVO.SUDFClient.Task
     {
         private bool _isRunning;
         private bool _isCancelled;
+        private readonly object _runLock = new object();
 
         /// <summary>
         /// Task is completed
@@ -32,20 +33,24 @@ namespace IXVEVO.SUDFClient.Task
         public void Cancel()
         {
             // RunCompleted fires here at most once per run, with cancelled set and no results;
-            // StartDetect then skips its own completion event, so listeners never get two.
-            if (_isRunning && !_isCancelled)
+            // StartDetect then skips its own completion event, so listeners never get two. The
+            // lock keeps this check apart from the end of StartDetect.
+            lock (_runLock)
             {
-                if (DebugLog.IsDebug)
+                if (_isRunning && !_isCancelled)
                 {
-                    DebugLog.LogDebugMessage("[Update]Cancel SUDF update detect task.", DebugLog.IndentType.None);
+                    if (DebugLog.IsDebug)
+                    {
+                        DebugLog.LogDebugMessage("[Update]Cancel SUDF update detect task.", DebugLog.IndentType.None);
+                    }
+
+                    // Cancel
+                    _isCancelled = true;
+
+                    // Task is cancelled.
+                    var e = new ScanCompletedEventArgs(null, _isCancelled, null);
+                    RunCompleted?.Invoke(this, e);
                 }
-
-                // Cancel
-                _isCancelled = true;
-
-                // Task is cancelled.
-                var e = new ScanCompletedEventArgs(null, _isCancelled, null);
-                RunCompleted?.Invoke(this, e);
             }
         }
 
@@ -61,6 +66,7 @@ namespace IXVEVO.SUDFClient.Task
             }
 
             _isRunning = true;
+            _isCancelled = false;
             Exception exception = null;
             //Detect param
             var param = scanParams as CustomScanParams;
@@ -161,7 +167,10 @@ namespace IXVEVO.SUDFClient.Task
 
             // Cleared before the final reports, so a Cancel arriving after this point does
             // nothing.
-            _isRunning = false;
+            lock (_runLock)
+            {
+                _isRunning = false;
+            }
             // End
             ReportProgressChanged("End detect SUDF updates.", 100);
             // Recorded even for a cancelled or failed run; it is then "0", because cancellation

@@ -32,12 +32,14 @@ namespace IXVEVO.SUDFClient.Task
                 if (_isCancelled)
                     return;
                 _isCancelled = true;
+                // Locked against Run removing a downloader from the cache meanwhile.
                 if (_currentDownloaderCache != null)
-                    foreach (var item in _currentDownloaderCache)
-                    {
-                        item.CancelDownload();
-                        item.Dispose();
-                    }
+                    lock (_objLock)
+                        foreach (var item in _currentDownloaderCache)
+                        {
+                            item.CancelDownload();
+                            item.Dispose();
+                        }
                 // The args carry no error and mark the run as cancelled, so Run does not raise its
                 // own completion afterwards unless a common package failed.
                 ScanCompletedEventArgs args = new ScanCompletedEventArgs(null, _isCancelled);
@@ -107,7 +109,8 @@ namespace IXVEVO.SUDFClient.Task
                             DebugLog.LogDebugMessage("[Message]Start download URL: " + downloadURL);
 
                         WebDownloader downloader = new WebDownloader(downloadURL, localFilePath, 10, 600);
-                        _currentDownloaderCache.Add(downloader);
+                        lock (_objLock)
+                            _currentDownloaderCache.Add(downloader);
 
                         System.Threading.Tasks.Task task = System.Threading.Tasks.Task.Factory.StartNew(downloaderObj =>
                         {
@@ -131,10 +134,11 @@ namespace IXVEVO.SUDFClient.Task
                             if (statusType == DownloadStatusType.Downloaded)
                             {
                                 decompressSucceed = FileHelper.Uncompress(localFilePath, SharedCommon.SUDFDirectory, out loadFileResult);
-                                // downloadedList is shared with the waiting thread; a package is
-                                // only recorded as installed once extraction succeeded.
+                                // downloadedList is shared with the waiting thread, so it is locked; a
+                                // package is only recorded as installed once extraction succeeded.
                                 if (decompressSucceed)
-                                    downloadedList.Add(downloadItem);
+                                    lock (downloadedList)
+                                        downloadedList.Add(downloadItem);
                             }
                             else if (statusType == DownloadStatusType.SignatureError)
                             {
@@ -221,7 +225,8 @@ namespace IXVEVO.SUDFClient.Task
                                 return true;
                             });
                         }
-                        _currentDownloaderCache.Remove(downloader);
+                        lock (_objLock)
+                            _currentDownloaderCache.Remove(downloader);
                         // isCommonFailed is set inside the worker task, so it is only seen here if
                         // the task finished within the wait; a common package that times out does
                         // not break the loop here.
@@ -242,7 +247,8 @@ namespace IXVEVO.SUDFClient.Task
 
                     // The saved record is the packages extracted this run plus the unchanged ones;
                     // packages that failed are left out, so they are retried on the next run.
-                    localData.AddRange(downloadedList);
+                    lock (downloadedList)
+                        localData.AddRange(downloadedList);
                     localData.AddRange(noNeedDownloadList);
                 }
                 else
@@ -269,7 +275,8 @@ namespace IXVEVO.SUDFClient.Task
                 if (noNeedDownloadList != null)
                 {
                     List<SUDFMessageDownloadResource> localData = new List<SUDFMessageDownloadResource>();
-                    localData.AddRange(downloadedList);
+                    lock (downloadedList)
+                        localData.AddRange(downloadedList);
                     localData.AddRange(noNeedDownloadList);
                     FileHelper.SaveFile(SerializeUtil.Serialize(localData), SharedCommon.ProgramDataDeviceDirectory, "DownloadedResource.json");
                 }
@@ -426,11 +433,12 @@ namespace IXVEVO.SUDFClient.Task
             // Disposing cancels and disposes every downloader still in the cache, such as one
             // whose wait was interrupted by an exception.
             if (_currentDownloaderCache != null)
-                foreach (var item in _currentDownloaderCache)
-                {
-                    item.CancelDownload();
-                    item.Dispose();
-                }
+                lock (_objLock)
+                    foreach (var item in _currentDownloaderCache)
+                    {
+                        item.CancelDownload();
+                        item.Dispose();
+                    }
         }
 
         public event EventHandler<ScanCompletedEventArgs> RunCompleted;

@@ -18,7 +18,7 @@ namespace IXVEVO.SUDFClient.Task
     internal class DownloadSUDFMessageCabTask : ITask, IDisposable
     {
         /// <summary>
-        /// Not read anywhere in this class.
+        /// Guards _currentDownloaderCache between Run and Cancel or Dispose.
         /// </summary>
         static object _objLock = new object();
         private bool _isCancelled = false;
@@ -55,10 +55,13 @@ namespace IXVEVO.SUDFClient.Task
 
                 if (_currentDownloaderCache!=null)
                 {
-                    foreach (WebDownloader downloader in _currentDownloaderCache)
+                    lock (_objLock)
                     {
-                        downloader.CancelDownload();
-                        downloader.Dispose();
+                        foreach (WebDownloader downloader in _currentDownloaderCache)
+                        {
+                            downloader.CancelDownload();
+                            downloader.Dispose();
+                        }
                     }
                 }
 
@@ -166,7 +169,10 @@ namespace IXVEVO.SUDFClient.Task
                         // Starts the download on a LongRunning task so the outer loop can give up
                         // after a fixed wait while the download keeps its own limits.
                         WebDownloader downloader = new WebDownloader(messageDownloadPath, tempMessageZipFile, 10, 600);
-                        _currentDownloaderCache.Add(downloader);
+                        lock (_objLock)
+                        {
+                            _currentDownloaderCache.Add(downloader);
+                        }
                         System.Threading.Tasks.Task subTask = System.Threading.Tasks.Task.Factory.StartNew((downloaderObj) =>
                         {
                             WebDownloader currentDownloader = downloaderObj as WebDownloader;
@@ -283,7 +289,10 @@ namespace IXVEVO.SUDFClient.Task
                                 });
                         }
 
-                        _currentDownloaderCache.Remove(downloader);
+                        lock (_objLock)
+                        {
+                            _currentDownloaderCache.Remove(downloader);
+                        }
 
                         // Integer division, so 1 of 3 cabs reports 33 percent.
                         ReportProgressChanged("Download message cab " + downloadItem.Title, currentMessageIndex * 100 / messageCount);
@@ -442,10 +451,13 @@ namespace IXVEVO.SUDFClient.Task
             // Stops any download still in flight; the downloaders are not removed from the list.
             if (_currentDownloaderCache != null)
             {
-                foreach (WebDownloader downloader in _currentDownloaderCache)
+                lock (_objLock)
                 {
-                    downloader.CancelDownload();
-                    downloader.Dispose();
+                    foreach (WebDownloader downloader in _currentDownloaderCache)
+                    {
+                        downloader.CancelDownload();
+                        downloader.Dispose();
+                    }
                 }
             }
         }

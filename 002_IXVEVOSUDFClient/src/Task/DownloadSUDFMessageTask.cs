@@ -56,6 +56,7 @@ namespace IXVEVO.SUDFClient.Task
             }
 
             _isRunning = true;
+            _isCancelled = false;
             Exception error = null;
 
             SUDFParams currentScanParams = sudfParams as SUDFParams;
