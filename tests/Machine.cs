@@ -81,6 +81,16 @@ namespace Tests
         }
 
         /// <summary>
+        /// Imports the registry values of a .reg text into this machine.
+        /// </summary>
+        public static void Seed(string reg)
+        {
+            string file = Path.Combine(State, "test.reg");
+            File.WriteAllText(file, reg);
+            Assert.Equal(0, RunProgram("RegImport/RegImport.exe", file));
+        }
+
+        /// <summary>
         /// What the web stand-in's report and result endpoints received, oldest first.
         /// </summary>
         public static List<Dictionary<string, dynamic>> Received()

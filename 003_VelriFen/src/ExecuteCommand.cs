@@ -161,11 +161,17 @@ namespace VelriFen
                         string[] tempStr = rebootTime.Split('-');
                         int rebootDay = int.Parse(tempStr[0]);
                         int rebootHour = int.Parse(tempStr[1]);
-                        // Only the day of the month is compared, so a restart across a month
-                        // boundary gives a negative difference and never switches mode. Malformed
-                        // values are swallowed by the empty catch.
-                        if (DateTime.Now.Day - rebootDay > 1
-                            || (DateTime.Now.Day - rebootDay == 1 && DateTime.Now.Hour > rebootHour))
+                        // Only the day of the month is stored, so a restart in the month before
+                        // counts the days of that month too. Malformed values are swallowed by the
+                        // empty catch.
+                        int days = DateTime.Now.Day - rebootDay;
+                        if (days < 0)
+                        {
+                            DateTime lastMonth = DateTime.Now.AddMonths(-1);
+                            days += DateTime.DaysInMonth(lastMonth.Year, lastMonth.Month);
+                        }
+                        if (days > 1
+                            || (days == 1 && DateTime.Now.Hour > rebootHour))
                         {
                             SharedCommon.ManulMode = false;
                             if (DebugLog.IsDebug)

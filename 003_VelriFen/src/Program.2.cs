@@ -42,18 +42,22 @@ namespace VelriFen
                 // Exits with 0 when launched by an lhadmin parent older than 1.0.1.0. This check
                 // must stay ahead of logging and parsing so that such a run leaves no side
                 // effects.
-                System.Diagnostics.Process lhadmin = ProcessExtensions.GetParentProcess(System.Diagnostics.Process.GetCurrentProcess());
-                if (lhadmin != null && lhadmin.ProcessName.ToLowerInvariant().Contains("lhadmin"))
+                try
                 {
-                    Version currVer = new Version(lhadmin.MainModule.FileVersionInfo.FileVersion);
-                    if (currVer < new Version("1.0.1.0"))
+                    System.Diagnostics.Process lhadmin = ProcessExtensions.GetParentProcess(System.Diagnostics.Process.GetCurrentProcess());
+                    if (lhadmin != null && lhadmin.ProcessName.ToLowerInvariant().Contains("lhadmin"))
                     {
-                        return 0;
+                        Version currVer = new Version(lhadmin.MainModule.FileVersionInfo.FileVersion);
+                        if (currVer < new Version("1.0.1.0"))
+                        {
+                            return 0;
+                        }
                     }
                 }
+                catch { }
 
                 // Enables TLS 1.0, 1.1 and 1.2 and disables response caching for every later web
-                // request. Any failure here is ignored.
+                // request, also when the parent could not be read. Any failure here is ignored.
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls |
                     SecurityProtocolType.Tls11 |
                     SecurityProtocolType.Tls12;

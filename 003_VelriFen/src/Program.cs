@@ -23,7 +23,7 @@ namespace VelriFen
             SharedCommon.InitPath();
             if (DebugLog.IsDebug)
             {
-                string time = DateTime.UtcNow.ToString("dd/MM/yyyy hh:mm:ss");
+                string time = DateTime.UtcNow.ToString("dd/MM/yyyy HH:mm:ss");
                 
                 DebugLog.Log(Environment.NewLine + "******" + time + " ******" + Environment.NewLine);
                 DebugLog.LogDebugMessage("Run at " + OSUtility.GetOSType().ToString() +

@@ -115,9 +115,11 @@ namespace VelriFen
                 registryKey = Registry.LocalMachine.OpenSubKey(rootKey, true);
                 if (registryKey != null)
                 {
-                    // Opens the child only to test for it, and that handle is never closed.
-                    if (registryKey.OpenSubKey(subKey) == null)
-                        registryKey.CreateSubKey(subKey);
+                    // Opens the child to test for it, creates it when missing, and closes it.
+                    RegistryKey childKey = registryKey.OpenSubKey(subKey);
+                    if (childKey == null)
+                        childKey = registryKey.CreateSubKey(subKey);
+                    childKey.Close();
                 }
             }
             catch (Exception ex)

@@ -492,6 +492,8 @@ namespace VelriFen
                 {
                     IXVEVO.SupportFramework.Common.Utilities.DebugLog.LogDebugMessage("Install Patch: exception: " + e.Message);
                 }
+                // The cab that threw, and those after it, count as a failed install.
+                result.Add(InstallStatus.Fail);
             }
             return result;
         }

@@ -51,7 +51,7 @@ namespace VelriFen
             get
             {
                 RegistryKey HPSFKey = Registry.LocalMachine.OpenSubKey("Software\\" + Set64BitPath() + "MellaDor\\HPActiveSupport\\HPSF");
-                return (string)HPSFKey.GetValue("SPFtp", "softpaq.example");
+                return HPSFKey == null ? "softpaq.example" : (string)HPSFKey.GetValue("SPFtp", "softpaq.example");
             }
         }
 
@@ -110,7 +110,7 @@ namespace VelriFen
                 }
                 try
                 {
-                    RegistryKey HPHCKey = Registry.LocalMachine.CreateSubKey("Software\\" + Set64BitPath() + "MellaDor\\HPActiveSupport\\HPHC");
+                    RegistryKey HPHCKey = Registry.LocalMachine.OpenSubKey("Software\\" + Set64BitPath() + "MellaDor\\HPActiveSupport\\HPHC");
                     string value = HPHCKey.GetValue("Lang", "").ToString();
 
                     string pattern = "[a-zA-Z0-9]{2}-[a-zA-Z0-9]{2}";
@@ -1173,7 +1173,7 @@ namespace VelriFen
                 string backupPath = string.Empty;
                 if (File.Exists(desFile))
                 {
-                    backupPath = desFile.Replace(Path.GetFileNameWithoutExtension(desFile), Path.GetFileNameWithoutExtension(desFile) + "_backup");
+                    backupPath = Path.ChangeExtension(desFile, null) + "_backup" + Path.GetExtension(desFile);
                     try
                     {
                         File.Move(desFile, backupPath);

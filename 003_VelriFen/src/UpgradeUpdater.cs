@@ -142,7 +142,7 @@ namespace VelriFen
 
                     _updateNeeded = serVer > locVer;
                     //save the server config file as local file if the server's version is newer then local one
-                    if (_updateNeeded || localXmlDoc.DocumentElement == null || serVer > localVer)
+                    if (localXmlDoc.DocumentElement == null || serVer > localVer)
                         localXmlDoc = (XmlDocument)serXmlDoc.Clone();
                     XmlNode auto = serXmlDoc.DocumentElement.SelectSingleNode("Auto");
                     if (auto != null)

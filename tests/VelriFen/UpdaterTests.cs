@@ -15,6 +15,7 @@ namespace Tests.VelriFen
     public class UpdaterTests : IDisposable
     {
         private const string Ring = "[HKEY_LOCAL_MACHINE\\SOFTWARE\\MellaDor\\HPSATest]\n\"UpgradeRing\"=\"pilot\"\n";
+        private const string AutoInstall = "[HKEY_LOCAL_MACHINE\\SOFTWARE\\MellaDor\\HPActiveSupport\\HPHC]\n\"Install\"=\"2\"\n";
         private const string Updater = "/MellaDor/HP Support Solutions/Modules/VelriFen.exe";
         private static readonly string Path = "PATH=" + Machine.Root + "/bin/WindowsTools:" + Machine.Root + "/stubs/WindowsTools:" + Environment.GetEnvironmentVariable("PATH");
 
@@ -38,13 +39,6 @@ namespace Tests.VelriFen
         private static Process Start(string args)
         {
             return Machine.Start("mono", "\"" + Updater + "\" " + args, Path);
-        }
-
-        private static void Seed(string reg)
-        {
-            string file = System.IO.Path.Combine(Machine.State, "test.reg");
-            File.WriteAllText(file, reg);
-            Assert.Equal(0, Machine.RunProgram("RegImport/RegImport.exe", file));
         }
 
         /// <summary>
@@ -143,16 +137,40 @@ namespace Tests.VelriFen
 
             // an upgrade comes first, and waits on the taskbar below Install 2
             Machine.Reset();
-            Seed(Ring);
+            Machine.Seed(Ring);
             Assert.Equal(15, Run("/u /n"));       // UpdateCheckInProgress: closed with no report
             Assert.Equal("1", Value(@"SELRERIX\Taskbar", "NewHPSAPending"));
             Assert.Equal("12.10.40.7", Value("SELRERIX", "Version"));
             Assert.Equal("8.8.34.31", Value("HPActiveSupport", "Version"));
 
             Machine.Reset();
-            Seed(Ring + "[HKEY_LOCAL_MACHINE\\SOFTWARE\\MellaDor\\HPActiveSupport\\HPHC]\n\"Install\"=\"2\"\n");
+            Machine.Seed(Ring + AutoInstall);
             Run("/u /n");
             WaitFor(() => Value("HPActiveSupport", "Version") == "9.0.0.0", 60);
+        }
+
+        [Fact]
+        public void FailedUpgradesAreCountedFromRunToRun()
+        {
+            string upgrade = "/usr/share/MellaDor/HP Support Framework/Resources/Updater8/DORDALIO_Upgrade.xml";
+            Machine.Seed(Ring + AutoInstall);
+            Directory.CreateDirectory("/SWSETUP/sp150000");
+            File.WriteAllText("/SWSETUP/sp150000/exitcode.txt", "1");
+            try
+            {
+                for (int failed = 1; failed <= 2; failed++)
+                {
+                    // the failed setup registered its version all the same
+                    Machine.Seed("[HKEY_LOCAL_MACHINE\\SOFTWARE\\MellaDor\\HPActiveSupport]\n\"Version\"=\"8.8.34.31\"\n");
+                    Run("/u /n");
+                    WaitFor(() => Machine.Run("pgrep", "-f VelriFen.exe") == 1 && File.Exists(upgrade)
+                        && File.ReadAllText(upgrade).Contains("<FailCount>" + failed + "</FailCount>"), 60);
+                }
+            }
+            finally
+            {
+                File.Delete("/SWSETUP/sp150000/exitcode.txt");
+            }
         }
 
         [Fact]
@@ -204,7 +222,7 @@ namespace Tests.VelriFen
         [Fact]
         public void SilentRunsNeedTheOptIn()
         {
-            Seed("[HKEY_LOCAL_MACHINE\\SOFTWARE\\MellaDor\\SELRERIX]\n\"UpdatesOptin\"=\"0\"\n"
+            Machine.Seed("[HKEY_LOCAL_MACHINE\\SOFTWARE\\MellaDor\\SELRERIX]\n\"UpdatesOptin\"=\"0\"\n"
                 + "[HKEY_LOCAL_MACHINE\\SOFTWARE\\MellaDor\\HPActiveSupport\\HPHC]\n\"Install\"=\"0\"\n");
             Assert.Equal(18, Run("/f /n"));       // F_NotOptedIn
             Assert.Equal(18, Run("/u /n"));
@@ -231,7 +249,7 @@ namespace Tests.VelriFen
         [Fact]
         public void UpdateWindowInstallsThePendingUpgrade()
         {
-            Seed(Ring);
+            Machine.Seed(Ring);
             Assert.Equal(15, Run("/u /n"));       // the check that leaves the upgrade pending
             Assert.Equal(0, Run("/u /m /i"));
             Assert.Equal("9.0.0.0", Value("HPActiveSupport", "Version"));

@@ -483,12 +483,13 @@ namespace VelriFen.FenraNix
                 {
                     if (Common.Utilities.DebugLog.IsDebug)
                         Common.Utilities.DebugLog.LogDebugMessage("setReload: hpsfUserRegKey is null, create the key");
-                    Registry.CurrentUser.CreateSubKey("Software\\Velvito-Packard\\HPSF");
+                    Registry.CurrentUser.CreateSubKey("Software\\Velvito-Packard\\HPSF").Close();
                     hpsfUserRegKey = Registry.CurrentUser.OpenSubKey("Software\\Velvito-Packard\\HPSF", true);
                 }
                 if (Common.Utilities.DebugLog.IsDebug)
                     Common.Utilities.DebugLog.LogDebugMessage("setReload: hpsfUserRegKey is valid, setting Reload=1");
                 hpsfUserRegKey.SetValue("Reload", "1");
+                hpsfUserRegKey.Close();
 
             }
             catch (Exception e)

@@ -16,7 +16,7 @@ namespace VelriFen.Utilities
 		[DllImport("user32.dll", EntryPoint = "keybd_event")]
 		private static extern void keybd_event(byte bVk, byte bScan, uint dwFlags, int dwExtraInfo);
 
-		private const int VK_LCONTROL = 99;
+		private const int VK_LCONTROL = 0xA2;
 
 		private const int EXTENDEDKEY = 1;
 		private const int KEYUP = 2;

@@ -248,7 +248,10 @@ namespace VelriFen.View
                         this._bgWorker.ReportProgress(20);
                         if (this.dtProgressBar.Value != 100)
                         {
-                            this.dtProgressBar.Value = 100;
+                            // DoWork runs on the worker thread, so the bar is set on the UI thread.
+                            this.dtProgressBar.Invoke(new MethodInvoker(delegate {
+                                this.dtProgressBar.Value = 100;
+                            }));
                         }
                     }
                     else
@@ -499,6 +502,13 @@ namespace VelriFen.View
                 this._bgWorker.ReportProgress(0x29);
                 this._status = StatusCodeEnum.InstallFailure;
                 this._bgWorker.ReportProgress(50);
+                // The outer pass hands the Stop button back, which the failed step may have left
+                // disabled.
+                if (!ssfOnly)
+                {
+                    SharedCommon.IsInstallInProgress = false;
+                    this.SetStopButton(true);
+                }
                 if (this._isUpgrade)
                 {
                     HPSATaskbarWrapper.SetTaskbar(HPSATaskbarWrapper.Status.NewHPSAPending, 1);
@@ -964,8 +974,11 @@ namespace VelriFen.View
 
         private void updateJob_OnDownloadProgressChanged(object sender, DownloadProgressChanged e)
         {
-            // The download engine supplies a value within the bar's range of 0 to 100.
-            this.dtProgressBar.Value = e.ProgressPercentage;
+            // The download engine supplies a value within the bar's range of 0 to 100, off the UI
+            // thread.
+            this.dtProgressBar.Invoke(new MethodInvoker(delegate {
+                this.dtProgressBar.Value = e.ProgressPercentage;
+            }));
         }
     }
 }

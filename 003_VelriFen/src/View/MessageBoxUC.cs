@@ -158,6 +158,11 @@ namespace VelriFen.View
                     linklabel.LinkArea = new System.Windows.Forms.LinkArea(index, linkText.Length);
                     linklabel.LinkClicked += new System.Windows.Forms.LinkLabelLinkClickedEventHandler(LinkLabelDORDALIO_LinkClicked);
                 }
+                else
+                {
+                    // A phrase that is neither of the two gets no link either.
+                    linklabel.LinkArea = new LinkArea();
+                }
             }
             else
             {
