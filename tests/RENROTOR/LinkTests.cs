@@ -66,6 +66,10 @@ namespace Tests.RENROTOR
             Assert.False(Registered("HPWebProductsDetection3"));
             Assert.False(Registered("HPWebProductsDetection2"));
             Assert.Equal("{\"schemes\":{\"mailto\":{\"action\":4}}}", File.ReadAllText(Path.Combine(profile, "handlers.json")));
+            // the scheme as the first entry takes the comma after it along
+            File.WriteAllText(Path.Combine(profile, "handlers.json"), "{\"schemes\":{\"hpwebproductsdetection3\":{\"action\":2},\"mailto\":{\"action\":4}}}");
+            Assert.Equal(0, Machine.RunProgram("RENROTOR/RENROTOR.exe", "/Unregister", "HOME=" + home));
+            Assert.Equal("{\"schemes\":{\"mailto\":{\"action\":4}}}", File.ReadAllText(Path.Combine(profile, "handlers.json")));
         }
 
         [Fact]
@@ -86,6 +90,18 @@ namespace Tests.RENROTOR
             // the printer the user removed is left out
             Assert.Null(Device(result, "TH0AB1CD2E"));
             Assert.False(result["body"].ContainsKey("Updates"));
+
+            // a product type that is not a number does not stop the list
+            string devices = "[HKEY_LOCAL_MACHINE\\SOFTWARE\\MellaDor\\HPActiveSupport\\Devices]\n\"ProductType\"=";
+            Machine.Seed(devices + "\"PC\"\n");
+            try
+            {
+                Assert.NotNull(Device(Open("devices", "/").Single(), "CN63K1Q0XY"));
+            }
+            finally
+            {
+                Machine.Seed(devices + "\"5\"\n");
+            }
         }
 
         [Fact]
@@ -96,6 +112,7 @@ namespace Tests.RENROTOR
             Assert.Equal("OK", both["Status"]["Updates"]);
             List<Dictionary<string, dynamic>> updates = Items(both["Updates"]);
             Assert.Equal(new[] { "sp141100:Warning", "sp140512:Alert" }, updates.Select(u => u["SpName"] + ":" + u["Severity"]));
+            Assert.Equal("System BIOS Update for \"EliteBook 840 G8\"", updates[1]["Title"]);
             var only = Open("updates2", "&timeout=60&updatesscan=2").Single()["body"];
             Assert.False(only.ContainsKey("Devices"));
             Assert.Equal(2, Items(only["Updates"]).Count);
@@ -121,6 +138,11 @@ namespace Tests.RENROTOR
         [Fact]
         public void TheFullHealthScanSignsInRunsTheAnalysisAndSignsOut()
         {
+            string profile = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "MellaDor/HP Support Framework/Profile/Profile.json");
+            // KeepSignedIn asked for, after other cached data: the profile stays
+            Assert.Equal("OK", Open("keep", HealthScan + "KEEP").Last()["body"]["Status"]["HealthScan"]);
+            Assert.True(File.Exists(profile));
+
             var statuses = Open("health", HealthScan + "T0K3N").Select(r => r["body"]["Status"]["HealthScan"] + "@" + r["query"]["progress"]).ToList();
             Assert.Equal("InProgress@0", statuses.First());
             Assert.Equal("OK@100", statuses.Last());
@@ -129,7 +151,7 @@ namespace Tests.RENROTOR
                 Assert.Equal("2", key.GetValue("Install"));
             }
             // KeepSignedIn was not asked for: the profile is gone again
-            Assert.False(File.Exists(Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "MellaDor/HP Support Framework/Profile/Profile.json")));
+            Assert.False(File.Exists(profile));
         }
 
         [Fact]

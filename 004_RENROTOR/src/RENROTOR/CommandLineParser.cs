@@ -78,9 +78,9 @@ namespace RENROTOR
                 cmdargs = args.Length == 2 ? args[1] : args[0];
 
                 cmdargs = cmdargs.Trim();
-                // A trailing "/" is dropped, e.g. "...&lc=en/" becomes "...&lc=en". An empty
-                // argument cannot reach this point.
-                if (cmdargs.Substring((cmdargs.Length - 1)) == "/")
+                // A trailing "/" is dropped, e.g. "...&lc=en/" becomes "...&lc=en". A blank
+                // argument is empty here and stays so.
+                if (cmdargs.EndsWith("/"))
                     cmdargs = cmdargs.Substring(0, (cmdargs.Length - 1));
 
                 if (DebugLog.IsDebug)

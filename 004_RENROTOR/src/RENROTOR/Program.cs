@@ -216,10 +216,14 @@ namespace RENROTOR
                 }
 
                 // A leading comma is removed with the entry so the remaining list stays valid
-                // JSON.
+                // JSON; the first entry takes the comma that follows it instead.
                 if (text[indexOfProtocol - 1] == ',')
                 {
                     indexOfProtocol--;
+                }
+                else if (index + 1 < text.Length && text[index + 1] == ',')
+                {
+                    index++;
                 }
 
                 string oldString = text.Substring(indexOfProtocol, index - indexOfProtocol + 1);

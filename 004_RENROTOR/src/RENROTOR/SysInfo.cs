@@ -148,7 +148,7 @@ namespace RENROTOR
             {
                 try
                 {
-                    ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "Select * from Win32_ComputerSystemProduct");
+                    using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "Select * from Win32_ComputerSystemProduct"))
                     foreach (ManagementObject obj in searcher.Get())
                     {
                         // If there are several results, the last one wins.
@@ -454,9 +454,9 @@ namespace RENROTOR
             if (key == null) return;
             ProductNumber = (string)key.GetValue("ProductNumber", string.Empty);
             ProductName = (string)key.GetValue("ProductName", string.Empty);
-            // Throws if ProductType is stored as text that is not a number, or as a value that is
-            // not a string; callers do not catch this.
-            ProductType = Convert.ToInt32((string)key.GetValue("ProductType", "-1"));
+            // Text that is not a number counts as a missing value; a number value is read too.
+            int productType;
+            ProductType = int.TryParse(Convert.ToString(key.GetValue("ProductType", "-1")), out productType) ? productType : -1;
             SerialNumber = (string)key.GetValue("SerialNumber", string.Empty);
             ProductLineCode = (string)key.GetValue("ProductLineCode", string.Empty);
         }

@@ -332,6 +332,7 @@ namespace RENROTOR.FullHealthScan
                 string keyPath = @"Software\" + CommonUtils.Set64BitPath() + @"Hewlett-Packard\HPActiveSupport\HPHC";
                 RegistryKey machineKey = Registry.LocalMachine.OpenSubKey(keyPath);
                 if (machineKey != null)
+                using (machineKey)
                 {
                     // Returns an empty string when the key or value is missing, and that differs
                     // from "1", so the level is then forced and restored.

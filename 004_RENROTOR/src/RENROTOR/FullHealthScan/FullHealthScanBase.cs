@@ -133,13 +133,20 @@ namespace RENROTOR.FullHealthScan
                     if (cacheResObj.Data != null)
                     {
                         // Takes Data as raw JSON text rather than re-serializing the object. The
-                        // copy runs from the first "{" after the key to the first "}" after that.
-                        // An index of 0 is skipped as well as not found.
+                        // copy runs from the first "{" after the key to the "}" that closes it, past
+                        // any nested object. An index of 0 is skipped as well as not found.
                         int dataIndex = cacheRes.IndexOf("\"Data\":");
                         if (dataIndex > 0)
                         {
                             dataIndex = cacheRes.IndexOf("{", dataIndex);
-                            int dataEndIndex = cacheRes.IndexOf("}", dataIndex);
+                            int dataEndIndex = dataIndex;
+                            for (int depth = 0; dataEndIndex < cacheRes.Length; dataEndIndex++)
+                            {
+                                if (cacheRes[dataEndIndex] == '{')
+                                    depth++;
+                                else if (cacheRes[dataEndIndex] == '}' && --depth == 0)
+                                    break;
+                            }
                             _data = cacheRes.Substring(dataIndex, dataEndIndex - dataIndex + 1);
                         }
                     }
@@ -208,6 +215,7 @@ namespace RENROTOR.FullHealthScan
                 // Get the progress value from the registry
                 RegistryKey hkey = Registry.LocalMachine.OpenSubKey(_progressRegPath);
                 if (hkey != null)
+                using (hkey)
                 {
                     // handle HPSA progress
                     if (CommonUtils.HPSADesktopIsInstalled())
@@ -264,9 +272,9 @@ namespace RENROTOR.FullHealthScan
         {
             try
             { 
-                // Sets the tick so that 20 ticks of 5% cover the timeout. Timeout is in seconds
-                // and uses integer division. For example, 600 gives 30000 ms and 30 gives 1000 ms.
-                int progressTimerInterval = CommandLineParser.Timeout / 20 * 1000;
+                // Sets the tick so that 20 ticks of 5% cover the timeout. Timeout is in seconds.
+                // For example, 600 gives 30000 ms and 30 gives 1500 ms.
+                int progressTimerInterval = CommandLineParser.Timeout * 1000 / 20;
                 // A due time of 0 fires the first tick at once, so 0% is posted right away.
                 _progressTimer = new Timer(progressTimerMethod, null, 0, progressTimerInterval);
 

@@ -417,11 +417,10 @@ namespace RENROTOR.FullHealthScan
                                     "AddOrModifyDeviceProperty", new object[] { string.Empty, "NickProfile", device.DeviceProperty.NickName, RegistryValueKind.String },
                                     serviceInstance, true, false);
                             }
-                            else
+                            else if (device.SerialNumber != SysInfo.SerialNumber)
                             {
-                                // Covers every device that is not the base device, including this
-                                // machine's serial when it has no nickname or the nickname is
-                                // unchanged.
+                                // Covers every device that is not the base device; the base device
+                                // with no nickname or an unchanged one needs nothing.
                                 string nickProfile = GetNickProfile(device.SerialNumber);
                                 if (!string.IsNullOrEmpty(device.DeviceProperty.NickName)
                                     && nickProfile != device.DeviceProperty.NickName)
@@ -542,7 +541,10 @@ namespace RENROTOR.FullHealthScan
                                     // Converts the date from yyyy-MM-dd to the short date pattern
                                     // of the current UI culture. The parse and the output both use
                                     // the en-US culture.
-                                    snKey.SetValue("EOSDate", FormatDateTime(value.ToString(), "yyyy-MM-dd", CultureInfo.CurrentUICulture.DateTimeFormat.ShortDatePattern));
+                                    // A date in another format is not stored.
+                                    string eosDate = FormatDateTime(value.ToString(), "yyyy-MM-dd", CultureInfo.CurrentUICulture.DateTimeFormat.ShortDatePattern);
+                                    if (eosDate != null)
+                                        snKey.SetValue("EOSDate", eosDate);
                                     continue;
                                 }
                                 snKey.SetValue(p.Name, value);

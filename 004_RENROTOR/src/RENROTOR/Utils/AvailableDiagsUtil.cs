@@ -36,7 +36,9 @@ namespace RENROTOR.Utils
                 // The install path is read from the registry and joined to file names by plain
                 // concatenation, so HPSF.exe is found only if the stored path ends with a
                 // backslash.
-                string hpsaHome = (string)Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\" + CommonUtils.Set64BitPath() + "MellaDor\\HPActiveSupport").GetValue("Path", string.Empty);
+                string hpsaHome;
+                using (Microsoft.Win32.RegistryKey hpsaKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\" + CommonUtils.Set64BitPath() + "MellaDor\\HPActiveSupport"))
+                    hpsaHome = (string)hpsaKey.GetValue("Path", string.Empty);
                 string hpsaVersion = FileVersionInfo.GetVersionInfo(hpsaHome + "HPSF.exe").FileVersion;
                 IList diagList = null;
                 string assemblyName = hpsaHome + "\\HP.SupportAssistant.Engine.dll";

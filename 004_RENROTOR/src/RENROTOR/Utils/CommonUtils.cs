@@ -77,7 +77,7 @@ namespace RENROTOR.Utils
 
         /// <summary>
         /// Counts as installed only when the key exists, both Version and Path are non-empty, and
-        /// HPSF.exe exists under Path. The opened key is not disposed.
+        /// HPSF.exe exists under Path.
         /// </summary>
         internal static bool HPSADesktopIsInstalled()
         {
@@ -91,6 +91,7 @@ namespace RENROTOR.Utils
             //Check if there are values in registry "Version" and the files exist as expected.
             string hpsaVersion = (string)rkSet.GetValue("Version", string.Empty);
             string hpsaHome = (string)rkSet.GetValue("Path", string.Empty);
+            rkSet.Close();
             if (!string.IsNullOrEmpty(hpsaHome) && File.Exists(Path.Combine(hpsaHome, "HPSF.exe")) && !string.IsNullOrEmpty(hpsaVersion))
             {
                 return true;

@@ -8,6 +8,7 @@ using IXVEVO.SUDFClient.ScanResult;
 using IXVEVO.SUDFClient.ScanParams;
 using IXVEVO.SupportFramework.Common.Utilities;
 using System.Threading;
+using System.Web;
 
 namespace RENROTOR.Utils
 {
@@ -44,9 +45,6 @@ namespace RENROTOR.Utils
             {
                 DebugLog.LogDebugMessage("UpdatesUtil - _scanManager_RunCompleted() - ENTRY");
             }
-            //Set _scanCompleted to true.
-            _scanCompleted = true;
-
             // A non-empty result counts as success even when Error is set; errors are looked at
             // only when nothing came back.
             if (e.ScanResult != null && e.ScanResult.Count > 0)
@@ -73,9 +71,9 @@ namespace RENROTOR.Utils
                             severity = "Info";
                             break;
                     }
-                    // Values are inserted without JSON escaping, so a quote or backslash in a
-                    // title or URL yields invalid JSON.
-                    strUpdates.Append("{" + string.Format("\"SpName\": \"{0}\", \"Title\": \"{1}\", \"Url\": \"{2}\", \"Severity\": \"{3}\"", sudfUpdates.Code, sudfUpdates.Title, sudfUpdates.Location, severity) + "},");
+                    // Values are JSON-escaped, so a quote or backslash in a title or URL stays
+                    // valid JSON.
+                    strUpdates.Append("{" + string.Format("\"SpName\": \"{0}\", \"Title\": \"{1}\", \"Url\": \"{2}\", \"Severity\": \"{3}\"", HttpUtility.JavaScriptStringEncode(sudfUpdates.Code), HttpUtility.JavaScriptStringEncode(sudfUpdates.Title), HttpUtility.JavaScriptStringEncode(sudfUpdates.Location), severity) + "},");
                 }
                 // Drops the trailing comma after the last object; the list is known to be
                 // non-empty here, so Length is at least 3.
@@ -130,8 +128,9 @@ namespace RENROTOR.Utils
                 }
             }
 
-            // Signalled last, after the list and status are written, so a waiter woken by it reads
-            // the final values.
+            // Set last, after the list and status are written, so a waiter woken by the event or
+            // seeing _scanCompleted reads the final values.
+            _scanCompleted = true;
             _scanCompletedEvent.Set();
         }
 
