@@ -40,7 +40,7 @@ namespace VellaTia.Harvesters
                 // Each path must be an absolute URI; a plain relative path throws
                 // UriFormatException here, which is not caught.
                 var myUri = new Uri(filepath);
-                var fileinfo = new FileInfo(myUri.AbsolutePath);
+                var fileinfo = new FileInfo(myUri.LocalPath);
                 if (!fileinfo.Exists)
                 {
                     yield break;
@@ -49,11 +49,11 @@ namespace VellaTia.Harvesters
                 string fileText;
                 try
                 {
-                    fileText = File.ReadAllText(myUri.AbsolutePath);
+                    fileText = File.ReadAllText(myUri.LocalPath);
                 }
                 catch (UnauthorizedAccessException e)
                 {
-                    DebugLog.LogDebugMessage(string.Format("Unable to access file '{0}': {1}", myUri.AbsolutePath, e));
+                    DebugLog.LogDebugMessage(string.Format("Unable to access file '{0}': {1}", myUri.LocalPath, e));
                     yield break;
                 }
 

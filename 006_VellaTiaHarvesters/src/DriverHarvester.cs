@@ -42,7 +42,7 @@ namespace VellaTia.Harvesters
             const string DriverNameRegHive = "DsSpooler";
             foreach (var printerKeyName in baseRegKey.GetSubKeyNames())
             {
-                // Each printer's subkey is opened here, but it is kept only when its address
+                // Each printer's subkey is opened here, and it is kept only when its address
                 // matches.
                 driverRegKey = baseRegKey.OpenSubKey(printerKeyName);
 
@@ -75,6 +75,9 @@ namespace VellaTia.Harvesters
                 {
                     // Null reference exceptions can occur if the chosen registry key doesn't contain our expected subkeys
                 }
+
+                // not the printer at the host
+                driverRegKey.Close();
             }
 
             // No printer address matched the host, so there is no driver to report.

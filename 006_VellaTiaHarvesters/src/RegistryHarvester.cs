@@ -117,10 +117,10 @@ namespace VellaTia.Harvesters
                 yield break;
             }
 
-            // One "Registry" file is yielded per template, and each one holds the text of every
-            // earlier template too, because the builder is never cleared.
+            // One "Registry" file is yielded per template, holding that template's values only.
             foreach (TemplateFile templateFile in templateFiles)
             {
+                sb.Clear();
                 try
                 {
                     foreach (MatchData match in templateFile.Matches.Matches)
@@ -136,10 +136,9 @@ namespace VellaTia.Harvesters
                         string str32 = string.Format(@"SOFTWARE\{0}", fileName.Substring(0,index));
                         string val = fileName.Substring(index+1, fileName.Length - index - 1);
 
-                        // When the Wow6432Node key exists the plain key is never tried, even if
-                        // the value is missing there.
+                        // When the Wow6432Node key lacks the value, the plain key is tried.
                         RegistryKey key = root.OpenSubKey(str6432);
-                        if (key != null)
+                        if (key != null && key.GetValue(val) != null)
                         {
                             // Binary values are treated as packed dates; anything that is not a
                             // string prints as empty.

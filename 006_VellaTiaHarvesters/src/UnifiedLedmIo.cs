@@ -18,6 +18,11 @@ namespace VellaTia.Harvesters
 	{
 		private readonly IUnifiedIoContract _proxy;
 	    Process _process;
+	    /// <summary>
+	    /// Set once Initialize went through; until then the reader answers that the address does not
+	    /// verify.
+	    /// </summary>
+	    private readonly bool _initialized;
 
 		public UnifiedLedmIo(UnifiedLedmSource source, string host)
 		{
@@ -63,12 +68,15 @@ namespace VellaTia.Harvesters
                         if (DebugLog.IsDebug)
                             DebugLog.LogDebugMessage("[UnifiedLedmIo] Call _proxy.Initialize() succeed.");
 
+                        _initialized = true;
                         break;
                     }
                     catch (EndpointNotFoundException exception)
                     {
                         if (DebugLog.IsDebug)
                             DebugLog.LogDebugMessage(string.Format("[UnifiedLedmIo] [{0}] EndpointNotFoundException: {1}", i, exception.Message));
+                        // the next attempt makes its own factory and channel
+                        f.Abort();
                     }
                     catch (Exception exception)
                     {
@@ -129,7 +137,7 @@ namespace VellaTia.Harvesters
 
 	    public bool VerifyAddress()
 		{
-			return _proxy.VerifyAddress();
+			return _initialized && _proxy.VerifyAddress();
 		}
 
 		public string GetLedmData(string ledmFilePath)

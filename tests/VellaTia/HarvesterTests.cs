@@ -75,9 +75,9 @@ namespace Tests.VellaTia
         [Fact]
         public void RegistryHarvesterReportsSeededValuesAndMissingOnes()
         {
-            var file = new RegistryHarvester().HarvestFiles("", new[] { Files("registry").Single(), Match(@"MellaDor\HPActiveSupport\Missing", "Gone") }).Last();
-            Assert.Equal("Registry", file.Filename);
-            Assert.Equal("Support app version: 8.8.34.31\nGone: \n", file.Text);
+            var files = new RegistryHarvester().HarvestFiles("", new[] { Files("registry").Single(), Match(@"MellaDor\HPActiveSupport\Missing", "Gone") }).ToList();
+            Assert.Equal("Registry", files[0].Filename);
+            Assert.Equal(new[] { "Support app version: 8.8.34.31\n", "Gone: \n" }, files.Select(f => f.Text));
             Assert.Equal("Other: no\n", new RegistryHarvester().HarvestFiles("", new[] { Match(@"NoSuchVendor\App\Ver", "Other") }).Single().Text);
             Assert.Empty(new RegistryHarvester().HarvestFiles("", new[] { Match("NoBackslash", "X") }));
         }
@@ -107,7 +107,7 @@ namespace Tests.VellaTia
         [Fact]
         public void CustomHarvesterReturnsTheLogFilesItIsGivenAndTheTemplates()
         {
-            string dir = Path.Combine(Machine.State, "logs");
+            string dir = Path.Combine(Machine.State, "log files");
             Directory.CreateDirectory(dir);
             File.WriteAllText(Path.Combine(dir, "a.log"), "first");
             File.WriteAllText(Path.Combine(dir, "b.log"), "second");
