@@ -23,9 +23,9 @@ namespace VellaTia.Controller
 
         private static System.Uri BuildHtsUri( System.Uri baseUri )
         {
-            // Appends to the existing path instead of replacing it, so a base of /api gives
+            // Appends to the existing path instead of replacing it, so a base of /api or /api/ gives
             // /api/solutions/harvestertemplate.
-            return new UriBuilder( baseUri ) { Path = baseUri.AbsolutePath + "/solutions/harvestertemplate" }.Uri;
+            return new UriBuilder( baseUri ) { Path = baseUri.AbsolutePath.TrimEnd( '/' ) + "/solutions/harvestertemplate" }.Uri;
         }
     }
 }
