@@ -1,3 +1,4 @@
+using DetectionInterop.USB;
 using HP.Imaging.Wjp.Sdk.Core.Framework;
 using HP.IndependentDiscovery;
 using IXVEVO.SupportFramework.Common.Utilities;
@@ -20,7 +21,7 @@ namespace DetectionInterop
     /// </summary>
     public class DeviceDetectionClass
     {
-        private DetectionInterop.USB.USBPrinterDetecter m_USBPrinterDetecter = new DetectionInterop.USB.USBPrinterDetecter();
+        private USBPrinterDetecter m_USBPrinterDetecter = new USBPrinterDetecter();
         private static ITracer _tracer = InstrumentationFactory.CreateTracer(typeof(DeviceDetectionClass));
         private AutoResetEvent _completeEvent = new AutoResetEvent(false);
 
@@ -140,11 +141,11 @@ namespace DetectionInterop
                 helper.IPBroadcastRetries = _ipBroadcastRetries;
                 helper.IPBroadcastTimeout = _ipBroadcastTimeout * 1000;
 
-                DiscoveryCredentials credentials = new HP.IndependentDiscovery.DiscoveryCredentials();
+                DiscoveryCredentials credentials = new DiscoveryCredentials();
                 credentials.snmpV1credentials = new string[]{};
                 credentials.snmpV3credentials = new SnmpV3Credential[]{};
 
-                HPSADiscoveryObject tmpObj = new HPSADiscoveryObject(DiscoveryComplete);
+                HPSADiscoveryObject discoveryObject = new HPSADiscoveryObject(DiscoveryComplete);
                 DiscoveryFacade facade = new DiscoveryFacade();
                 facade.NotificationSlice = 100;
                 facade.ThreadPoolSize = 512;
@@ -154,7 +155,7 @@ namespace DetectionInterop
                 facade.EnablePCConnectDiscovery = true;
 
                 Guid discoveryId = Guid.NewGuid();
-                facade.StartDiscovery(discoveryId, "", true, 1, credentials, tmpObj);
+                facade.StartDiscovery(discoveryId, "", true, 1, credentials, discoveryObject);
 
                 // WaitOne has no timeout of its own. Returning depends entirely on
                 // DiscoveryComplete setting the event.
@@ -439,8 +440,8 @@ namespace DetectionInterop
             {
                 for (int i = 0; i < deviceList.Count; i++)
                 {
-                    string tmpNumberPart = GetNumberPartFromModelName(deviceList[i].ModelName);
-                    if (string.Compare(numberPart, tmpNumberPart, true) == 0)
+                    string deviceNumberPart = GetNumberPartFromModelName(deviceList[i].ModelName);
+                    if (string.Compare(numberPart, deviceNumberPart, true) == 0)
                     {
                         _tracer.Debug("[SetDefaultPrinterForNetworkPrinters] By compare number part in model name, Set IsDefaultPrinter to true for printer " + deviceList[i].SerialNumber);
                         deviceList[i].IsDefaultPrinter = true;
@@ -450,15 +451,15 @@ namespace DetectionInterop
 
                 // Uses the first two digit runs of the token as a range. For the token "100-200",
                 // a device whose token's first number is 150 matches. With only one digit run,
-                // tmp3 is "" and Convert.ToInt32 throws, so this step is skipped.
+                // the second is "" and Convert.ToInt32 throws, so this step is skipped.
                 try
                 {
-                    string tmp1 = Regex.Match(numberPart, @"\d+").Value;
-                    int tmp2 = numberPart.IndexOf(tmp1) + tmp1.Length;
-                    string tmp3 = Regex.Match(numberPart.Substring(tmp2), @"\d+").Value;
+                    string firstDigits = Regex.Match(numberPart, @"\d+").Value;
+                    int firstDigitsEnd = numberPart.IndexOf(firstDigits) + firstDigits.Length;
+                    string secondDigits = Regex.Match(numberPart.Substring(firstDigitsEnd), @"\d+").Value;
 
-                    int number1 = Convert.ToInt32(tmp1);
-                    int number2 = Convert.ToInt32(tmp3);
+                    int number1 = Convert.ToInt32(firstDigits);
+                    int number2 = Convert.ToInt32(secondDigits);
 
                     for (int i = 0; i < deviceList.Count; i++)
                     {
@@ -466,8 +467,8 @@ namespace DetectionInterop
                         {
                             // A device whose model has no digits throws here and is skipped
                             // without ending the loop.
-                            int tmpNumber = Convert.ToInt32(Regex.Match(GetNumberPartFromModelName(deviceList[i].ModelName), @"\d+").Value);
-                            if ((number1 <= tmpNumber && tmpNumber <= number2) || (number2 <= tmpNumber && tmpNumber <= number1))
+                            int deviceNumber = Convert.ToInt32(Regex.Match(GetNumberPartFromModelName(deviceList[i].ModelName), @"\d+").Value);
+                            if ((number1 <= deviceNumber && deviceNumber <= number2) || (number2 <= deviceNumber && deviceNumber <= number1))
                             {
                                 _tracer.Debug("[SetDefaultPrinterForNetworkPrinters] By compare number range, Set IsDefaultPrinter to true for printer " + deviceList[i].SerialNumber);
                                 deviceList[i].IsDefaultPrinter = true;

@@ -273,10 +273,7 @@ namespace DetectionInterop.USB
             return m_deviceDataList.Count;
         }
     }
-}
 
-namespace DetectionInterop.USB
-{
     /// <summary>
     /// The USB printers of this PC: HPSetupDiDetection's device data turned into DeviceClass
     /// records. The port name (USB001…) is kept in IpAddress, where the default-printer check
