@@ -150,10 +150,10 @@ namespace VellaTia.Harvesters
                 yield break;
             }
 
-            var dh = new RegistryHarvester();
+            var registryHarvester = new RegistryHarvester();
             // Strips the hive prefix, so "HKEY_LOCAL_MACHINE\SYSTEM\..." becomes "SYSTEM\...", the
             // path passed to RegistryHarvester.
-            foreach (var file in dh.HarvestFiles(driverVersionModRegKey.Name.Substring(driverVersionModRegKey.Name.IndexOf(@"\", System.StringComparison.InvariantCulture) + 1), null))
+            foreach (var file in registryHarvester.HarvestFiles(driverVersionModRegKey.Name.Substring(driverVersionModRegKey.Name.IndexOf(@"\", System.StringComparison.InvariantCulture) + 1), null))
             {
                 yield return file;
             }

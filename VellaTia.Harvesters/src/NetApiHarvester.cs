@@ -21,7 +21,7 @@ namespace VellaTia.Harvesters
             // Lines end in "\n" only, not the platform newline; the placeholder order must match
             // the argument list.
             var envVarData = string.Format(
-                "OS Version String: {0}" + "\n" +
+                "OS Version String: {0}\n" +
                 "OS Service Pack: {1}\n" +
                 "OS Platform: {2}\n" +
                 "OS Version Build: {3}\n" +

@@ -145,12 +145,11 @@ namespace VellaTia.Harvesters
                             if (key.GetValue(val) != null && key.GetValue(val).GetType().FullName.Equals("System.Byte[]"))
                             {
                                 string convdate = ConvertByteKeytoDateString(key.GetValue(val));
-                                sb.AppendFormat("{0}: {1}\n", (object) match.Name, (object) convdate);
+                                sb.AppendFormat("{0}: {1}\n", match.Name, convdate);
                             }
                             else
                             {
-                                string tmp = key.GetValue(val) as string;
-                                sb.AppendFormat("{0}: {1}\n", (object) match.Name, (object) tmp);
+                                sb.AppendFormat("{0}: {1}\n", match.Name, key.GetValue(val) as string);
                             }
                         }
                         else
@@ -162,12 +161,11 @@ namespace VellaTia.Harvesters
                                 if (key.GetValue(val) != null && key.GetValue(val).GetType().FullName.Equals("System.Byte[]"))
                                 {
                                     string convdate = ConvertByteKeytoDateString(key.GetValue(val));
-                                    sb.AppendFormat("{0}: {1}\n", (object) match.Name, (object) convdate);
+                                    sb.AppendFormat("{0}: {1}\n", match.Name, convdate);
                                 }
                                 else
                                 {
-                                    string tmp = key.GetValue(val) as string;
-                                    sb.AppendFormat("{0}: {1}\n", (object) match.Name, (object) tmp);
+                                    sb.AppendFormat("{0}: {1}\n", match.Name, key.GetValue(val) as string);
                                 }
                             }
                             else
@@ -176,11 +174,11 @@ namespace VellaTia.Harvesters
                                 string valAsString = GetValueFrom64RegistryKey(root.Name, str32, val);
                                 if (valAsString != null)
                                 {
-                                    sb.AppendFormat("{0}: {1}\n", (object) match.Name, (object) valAsString);
+                                    sb.AppendFormat("{0}: {1}\n", match.Name, valAsString);
                                 }
                                 else
                                 {
-                                    sb.AppendFormat("{0}: no\n", (object) match.Name);
+                                    sb.AppendFormat("{0}: no\n", match.Name);
                                 }
                             }
                         }
@@ -237,8 +235,7 @@ namespace VellaTia.Harvesters
                 }
                 else
                 {
-                    string sRet = GetRegKey64AsString(handle, regKeyName, RegSAM.WOW64_64Key, regValueName);
-                    return sRet;
+                    return GetRegKey64AsString(handle, regKeyName, RegSAM.WOW64_64Key, regValueName);
                 }
             }
             return null;
@@ -258,9 +255,9 @@ namespace VellaTia.Harvesters
                 byte[] month = new byte[] { newArray[2], newArray[3] };
                 byte[] day = new byte[] { newArray[6], newArray[7] };
 
-                UInt16 iday = (UInt16)BitConverter.ToUInt16(day, 0);
-                UInt16 imonth = (UInt16)BitConverter.ToUInt16(month, 0);
-                UInt16 iyear = (UInt16)BitConverter.ToUInt16(year, 0);
+                UInt16 iday = BitConverter.ToUInt16(day, 0);
+                UInt16 imonth = BitConverter.ToUInt16(month, 0);
+                UInt16 iyear = BitConverter.ToUInt16(year, 0);
                 return iyear.ToString() + imonth.ToString("D2") + iday.ToString("D2");
             }
             catch
@@ -279,12 +276,12 @@ namespace VellaTia.Harvesters
 
         private static String GetRegKey64Type(UIntPtr inHive, String inKeyName, RegSAM in32or64key, String inPropertyName)
         {
-            int hresult = 0;
+            int hKey = 0;
             try
             {
                 // A nonzero status means the key was not opened, and the caller sees null.
-                uint lResult = RegOpenKeyEx(inHive, inKeyName, 0, (int)RegSAM.QueryValue | (int)in32or64key, out hresult);
-                if (lResult != (uint)0)
+                uint lResult = RegOpenKeyEx(inHive, inKeyName, 0, (int)RegSAM.QueryValue | (int)in32or64key, out hKey);
+                if (lResult != 0)
                 {
                     return null;
                 }
@@ -295,24 +292,24 @@ namespace VellaTia.Harvesters
                 StringBuilder sb = new StringBuilder(1024);
                 // The query's status is ignored; a missing value leaves the type Unknown, which is
                 // still returned as a name.
-                RegQueryValueExString(hresult, inPropertyName, 0, ref resultType, sb, ref nSize);
+                RegQueryValueExString(hKey, inPropertyName, 0, ref resultType, sb, ref nSize);
                 return resultType.ToString();
             }
             finally
             {
                 // The key is closed on every path once opened, including when the query throws.
-                if (hresult != 0)
-                    RegCloseKey(hresult);
+                if (hKey != 0)
+                    RegCloseKey(hKey);
             }
         }
 
         private static String GetRegKey64AsString(UIntPtr inHive, String inKeyName, RegSAM in32or64key, String inPropertyName)
         {
-            int hresult = 0;
+            int hKey = 0;
             try
             {
-                uint lResult = RegOpenKeyEx(inHive, inKeyName, 0, (int)RegSAM.QueryValue | (int)in32or64key, out hresult);
-                if (lResult != (uint)0)
+                uint lResult = RegOpenKeyEx(inHive, inKeyName, 0, (int)RegSAM.QueryValue | (int)in32or64key, out hKey);
+                if (lResult != 0)
                 {
                     return null;
                 }
@@ -320,23 +317,23 @@ namespace VellaTia.Harvesters
                 RegistryValueKind resultType = RegistryValueKind.Unknown;
                 uint nSize = 1024;   // limit value to 1 Kb
                 StringBuilder sb = new StringBuilder(1024);
-                RegQueryValueExString(hresult, inPropertyName, 0, ref resultType, sb, ref nSize);
+                RegQueryValueExString(hKey, inPropertyName, 0, ref resultType, sb, ref nSize);
                 return sb.ToString();
             }
             finally
             {
-                if (hresult != 0)
-                    RegCloseKey(hresult);
+                if (hKey != 0)
+                    RegCloseKey(hKey);
             }
         }
 
         private static byte[] GetRegKey64AsByteArray(UIntPtr inHive, String inKeyName, RegSAM in32or64key, String inPropertyName)
         {
-            int hresult = 0;
+            int hKey = 0;
             try
             {
-                uint lResult = RegOpenKeyEx(inHive, inKeyName, 0, (int)RegSAM.QueryValue | (int)in32or64key, out hresult);
-                if (lResult != (uint)0)
+                uint lResult = RegOpenKeyEx(inHive, inKeyName, 0, (int)RegSAM.QueryValue | (int)in32or64key, out hKey);
+                if (lResult != 0)
                 {
                     return null;
                 }
@@ -346,17 +343,17 @@ namespace VellaTia.Harvesters
                 uint nSize = (uint)sbb.Length;   // limit value to 1 Kb
                 // The first call reports the value's true byte count in nSize; the second reads it
                 // into an array of exactly that length.
-                RegQueryValueExByteArray(hresult, inPropertyName, 0, ref resultType, sbb, ref nSize);
+                RegQueryValueExByteArray(hKey, inPropertyName, 0, ref resultType, sbb, ref nSize);
 
                 // actual byte array with the matching sie
-                sbb = new byte[(int)nSize];
-                RegQueryValueExByteArray(hresult, inPropertyName, 0, ref resultType, sbb, ref nSize);
+                sbb = new byte[nSize];
+                RegQueryValueExByteArray(hKey, inPropertyName, 0, ref resultType, sbb, ref nSize);
                 return sbb;
             }
             finally
             {
-                if (hresult != 0)
-                    RegCloseKey(hresult);
+                if (hKey != 0)
+                    RegCloseKey(hKey);
             }
         } 
 

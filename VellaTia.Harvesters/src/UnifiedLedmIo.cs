@@ -46,20 +46,20 @@ namespace VellaTia.Harvesters
                 // try for 10 times to launch the unified IO service
                 for (int i = 0; i < 10; i++)
                 {
-                    var sa = UnifiedIoEndpoint.GetServiceEndpoint(guid);
+                    var address = UnifiedIoEndpoint.GetServiceEndpoint(guid);
 
-                    var f = new ChannelFactory<IUnifiedIoContract>(
+                    var factory = new ChannelFactory<IUnifiedIoContract>(
                         UnifiedIoEndpoint.CreateBinding(),
-                        new EndpointAddress(sa));
+                        new EndpointAddress(address));
 
                     // prevent the client from freezing up
-                    f.Faulted += OnChannelFaulted;
+                    factory.Faulted += OnChannelFaulted;
 
-                    _proxy = f.CreateChannel();
+                    _proxy = factory.CreateChannel();
 
-                    var l = (IContextChannel) _proxy;
+                    var channel = (IContextChannel) _proxy;
                     // Ten-minute operation timeout for slow device reads.
-                    l.OperationTimeout = new TimeSpan(0, 10, 0);
+                    channel.OperationTimeout = new TimeSpan(0, 10, 0);
 
                     try
                     {
@@ -76,7 +76,7 @@ namespace VellaTia.Harvesters
                         if (DebugLog.IsDebug)
                             DebugLog.LogDebugMessage(string.Format("[UnifiedLedmIo] [{0}] EndpointNotFoundException: {1}", i, exception.Message));
                         // the next attempt makes its own factory and channel
-                        f.Abort();
+                        factory.Abort();
                     }
                     catch (Exception exception)
                     {
