@@ -15,13 +15,13 @@ namespace VellaTia.Controller
         {
             // The response is expected to be JSON; the serializer maps its fields onto
             // HarvesterTemplate by name.
-            string jsonResult = GetReponse( productQuery );
+            string jsonResult = GetResponse( productQuery );
             JavaScriptSerializer js = new JavaScriptSerializer();
             HarvesterTemplate template = js.Deserialize<HarvesterTemplate>( jsonResult );
             return template;
         }
 
-        private static System.Uri BuildHtsUri( System.Uri baseUri )
+        private static Uri BuildHtsUri( Uri baseUri )
         {
             // Appends to the existing path instead of replacing it, so a base of /api or /api/ gives
             // /api/solutions/harvestertemplate.

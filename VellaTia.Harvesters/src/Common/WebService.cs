@@ -5,7 +5,7 @@ using System.Text;
 namespace VellaTia.Common
 {
     /// <summary>
-    /// A web service at one address: GetReponse sends the query to it and returns the body.
+    /// A web service at one address: GetResponse sends the query to it and returns the body.
     /// </summary>
     public abstract class WebService
     {
@@ -16,7 +16,7 @@ namespace VellaTia.Common
 
         public Uri ServiceUri { get; private set; }
 
-        protected string GetReponse(string query)
+        protected string GetResponse(string query)
         {
             using (var client = new WebClient { Encoding = Encoding.UTF8 })
             {
