@@ -93,7 +93,7 @@ namespace IXVEVO.SUDFClient
         /// Unlike the other scans, no client, mode or session is set up here, and ScanType is set
         /// before the previous engine is cancelled.
         /// </summary>
-        public void ScanSUDFCustomAsync(IParams singlefParams)
+        public void ScanSUDFCustomAsync(IParams customParams)
         {
             SharedCommon.ScanType = ScanTypeEnum.Custom;
             Cancel();
@@ -102,17 +102,17 @@ namespace IXVEVO.SUDFClient
             _engine.ScanCompleted+=Engine_ScanCompleted;
             _engine.ScanProgressChanged+=_engine_ScanProgressChanged;
 
-            _engine.StartAsync(singlefParams);
+            _engine.StartAsync(customParams);
         }
 
         /// <summary>
         /// Runs detection synchronously on the caller's thread, with no engine, no progress events
         /// and no report.
         /// </summary>
-        public List<IScanResult> ScanSUDFCustom(IParams singlefParams)
+        public List<IScanResult> ScanSUDFCustom(IParams customParams)
         {
             SharedCommon.ScanType = ScanTypeEnum.Custom;
-            return new DetectSUDFUpdateTask().StartDetect(singlefParams);
+            return new DetectSUDFUpdateTask().StartDetect(customParams);
         }
         /// <summary>
         /// Handlers are detached before the reference is dropped so late events from a cancelled

@@ -66,11 +66,10 @@ namespace IXVEVO.SUDFClient.Common
 					{
 						fileStream = new FileStream(filePath, FileMode.Open);
 						int length = (int)fileStream.Length;
-						byte[] array = new byte[length];
-						array = DecryptDataFromStream(GetRandomEntropy(), DataProtectionScope.LocalMachine, fileStream, length);
+						byte[] decrypted = DecryptDataFromStream(GetRandomEntropy(), DataProtectionScope.LocalMachine, fileStream, length);
 						// Trim drops leading and trailing whitespace that was present when the
 						// text was saved.
-						return Encoding.Unicode.GetString(array).Trim();
+						return Encoding.Unicode.GetString(decrypted).Trim();
 					}
 					catch (Exception ex)
 					{
@@ -110,8 +109,8 @@ namespace IXVEVO.SUDFClient.Common
 				RegistryKey registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\" + RegistryHelper.Set64BitPath() + "\\Velvito-Calmelix\\HPActiveSupport\\Protected", writable: true);
 				if (registryKey != null)
 				{
-					byte[] array = ProtectedData.Protect(Encoding.Unicode.GetBytes(value), entropy, DataProtectionScope.LocalMachine);
-					registryKey.SetValue(name, array, RegistryValueKind.Binary);
+					byte[] protectedValue = ProtectedData.Protect(Encoding.Unicode.GetBytes(value), entropy, DataProtectionScope.LocalMachine);
+					registryKey.SetValue(name, protectedValue, RegistryValueKind.Binary);
 					registryKey.Close();
 				}
 			}
@@ -129,21 +128,21 @@ namespace IXVEVO.SUDFClient.Common
 			try
 			{
 				byte[] entropy = GetRandomEntropy();
-				byte[] array = null;
+				byte[] protectedValue = null;
 				RegistryKey registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\" + RegistryHelper.Set64BitPath() + "\\Velvito-Calmelix\\HPActiveSupport\\Protected");
 				if (registryKey != null)
 				{
-					array = (byte[])registryKey.GetValue(name, null);
-					byte[] array2 = null;
+					protectedValue = (byte[])registryKey.GetValue(name, null);
+					byte[] value = null;
 					// A missing or empty value returns string.Empty, the same as a failed decrypt.
-					if (array != null && array.Length != 0)
+					if (protectedValue != null && protectedValue.Length != 0)
 					{
-						array2 = ProtectedData.Unprotect(array, entropy, DataProtectionScope.LocalMachine);
+						value = ProtectedData.Unprotect(protectedValue, entropy, DataProtectionScope.LocalMachine);
 					}
 					registryKey.Close();
-					if (array2 != null && array2.Length != 0)
+					if (value != null && value.Length != 0)
 					{
-						return Encoding.Unicode.GetString(array2);
+						return Encoding.Unicode.GetString(value);
 					}
 				}
 			}
@@ -159,17 +158,17 @@ namespace IXVEVO.SUDFClient.Common
 
 		private bool internalEncryptFile(byte[] fileContent, string destinationPath)
 		{
-			bool flag = false;
+			bool encrypted = false;
 			FileStream fileStream = null;
 			try
 			{
 				fileStream = new FileStream(destinationPath, FileMode.Create);
 				// FileMode.Create has already truncated the file, so empty content leaves a
 				// zero-length file and returns false.
-				flag = EncryptDataToStream(fileContent, GetRandomEntropy(), DataProtectionScope.LocalMachine, fileStream) > 0;
+				encrypted = EncryptDataToStream(fileContent, GetRandomEntropy(), DataProtectionScope.LocalMachine, fileStream) > 0;
 				if (DebugLog.IsDebug)
 				{
-					DebugLog.LogDebugMessage("internalEncrptFile result: " + flag);
+					DebugLog.LogDebugMessage("internalEncrptFile result: " + encrypted);
 				}
 			}
 			catch (Exception ex)
@@ -188,7 +187,7 @@ namespace IXVEVO.SUDFClient.Common
 			}
 			// Called after the stream is closed, whatever the encryption outcome.
 			FileACLUtil.RemoveFileSecurity(destinationPath);
-			return flag;
+			return encrypted;
 		}
 
 		/// <summary>
@@ -222,11 +221,11 @@ namespace IXVEVO.SUDFClient.Common
 			int result = 0;
 			try
 			{
-				byte[] array = ProtectedData.Protect(buffer, entropy, scope);
-				if (stream.CanWrite && array != null)
+				byte[] protectedBuffer = ProtectedData.Protect(buffer, entropy, scope);
+				if (stream.CanWrite && protectedBuffer != null)
 				{
-					stream.Write(array, 0, array.Length);
-					result = array.Length;
+					stream.Write(protectedBuffer, 0, protectedBuffer.Length);
+					result = protectedBuffer.Length;
 				}
 			}
 			catch (Exception ex)
@@ -249,14 +248,14 @@ namespace IXVEVO.SUDFClient.Common
 			{
 				return new byte[0];
 			}
-			byte[] array = new byte[length];
+			byte[] protectedBuffer = new byte[length];
 			byte[] result = null;
 			try
 			{
 				if (stream.CanRead)
 				{
-					stream.Read(array, 0, length);
-					return ProtectedData.Unprotect(array, entropy, scope);
+					stream.Read(protectedBuffer, 0, length);
+					return ProtectedData.Unprotect(protectedBuffer, entropy, scope);
 				}
 				if (DebugLog.IsDebug)
 				{

@@ -37,11 +37,11 @@ namespace IXVEVO.SUDFClient.Detector
         /// <summary>
         /// Runs the message's detection exe and returns its result.
         /// </summary>
-        internal DetedtionResult ValidateSUDFMessageAsync(SUDFMessage message)
+        internal DetectionResult ValidateSUDFMessageAsync(SUDFMessage message)
         {
             // Stays Failed when validation rejects the exe or arguments, and when any exception is
             // thrown.
-            DetedtionResult result = DetedtionResult.Failed;
+            DetectionResult result = DetectionResult.Failed;
             _logString = new StringBuilder();
             try
             {
@@ -99,7 +99,7 @@ namespace IXVEVO.SUDFClient.Detector
                         // code is not read.
                         if (!ps.WaitForExit(50000))
                         {
-                            result = DetedtionResult.Timeout;
+                            result = DetectionResult.Timeout;
                         }
                         else
                         {
@@ -163,9 +163,9 @@ namespace IXVEVO.SUDFClient.Detector
             return Path.GetFullPath(path).StartsWith(basePath, StringComparison.OrdinalIgnoreCase);
         }
 
-        private DetedtionResult GetResult(Process process)
+        private DetectionResult GetResult(Process process)
         {
-            DetedtionResult result = DetedtionResult.Failed;
+            DetectionResult result = DetectionResult.Failed;
             try
             {
                 if (DebugLog.IsDebug)
@@ -187,16 +187,16 @@ namespace IXVEVO.SUDFClient.Detector
                     if (string.Compare(exitCode, "1") == 0)
                     {
 
-                        result = DetedtionResult.Success;
+                        result = DetectionResult.Success;
                     }
                     //fail detection
                     else if (string.Compare(exitCode, "0") == 0)
                     {
-                        result = DetedtionResult.Failed;
+                        result = DetectionResult.Failed;
                     }
                     else
                     {
-                        result = DetedtionResult.Exception;
+                        result = DetectionResult.Exception;
                     }
 
 

@@ -148,7 +148,7 @@ namespace IXVEVO.SUDFClient.Engine
             _downloadMessageCabTask = new DownloadSUDFMessageCabTask();
 
             _downloadMessageTask.RunCompleted += new EventHandler<ScanCompletedEventArgs>(_downloadMessageTask_RunCompleted);
-            _downloadUpdateTask.RunCompleted += new EventHandler<ScanCompletedEventArgs>(_downloaUpdateTask_RunCompleted);
+            _downloadUpdateTask.RunCompleted += new EventHandler<ScanCompletedEventArgs>(_downloadUpdateTask_RunCompleted);
             _downloadResourcesTask.RunCompleted += new EventHandler<ScanCompletedEventArgs>(_downloadResourcesTask_RunCompleted);
             // Both detection tasks share one completion handler, which tells them apart by the
             // sender's runtime type and joins them once both have reported.
@@ -245,7 +245,7 @@ namespace IXVEVO.SUDFClient.Engine
             _downloadUpdateTask.Run(_params);
         }
 
-        void _downloaUpdateTask_RunCompleted(object sender, ScanCompletedEventArgs e)
+        void _downloadUpdateTask_RunCompleted(object sender, ScanCompletedEventArgs e)
         {
             if (DebugLog.IsDebug)
             {

@@ -7,17 +7,17 @@ namespace IXVEVO.SUDFClient.Model
     /// </summary>
     internal class MessageDetectionCompletedEventArgs : EventArgs
     {
-        private DetedtionResult _result;
+        private DetectionResult _result;
 
         private SUDFMessage _message;
 
-        internal MessageDetectionCompletedEventArgs(DetedtionResult result, SUDFMessage message)
+        internal MessageDetectionCompletedEventArgs(DetectionResult result, SUDFMessage message)
         {
             _result = result;
             _message = message;
         }
 
-        internal DetedtionResult Result
+        internal DetectionResult Result
         {
             get { return _result; }
         }

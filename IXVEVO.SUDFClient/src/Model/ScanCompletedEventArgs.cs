@@ -54,12 +54,7 @@ namespace IXVEVO.SUDFClient.Model
         {
             get
             {
-                List<IScanResult> result = _userState as List<IScanResult>;
-                if (result != null)
-                {
-                    return result;
-                }
-                return null;
+                return _userState as List<IScanResult>;
             }
         }
     }

@@ -68,7 +68,7 @@ namespace IXVEVO.SUDFClient.Report
                 // OS parameters again.
                 if (string.IsNullOrEmpty(_os))
                 {
-                    _os = new OSParamsCreator().Creat().FirstOrDefault();
+                    _os = new OSParamsCreator().Create().FirstOrDefault();
                 }
                 return _os;
             }
@@ -357,11 +357,11 @@ namespace IXVEVO.SUDFClient.Report
                     string sku = "";
                     string arch = "";
                     string osVersion = "";
-                    foreach (ManagementObject tmp in searcher.Get())
+                    foreach (ManagementObject os in searcher.Get())
                     {
-                        sku = tmp["OperatingSystemSKU"].ToString();
-                        arch = tmp["OSArchitecture"].ToString();
-                        osVersion = tmp["Version"].ToString();
+                        sku = os["OperatingSystemSKU"].ToString();
+                        arch = os["OSArchitecture"].ToString();
+                        osVersion = os["Version"].ToString();
                     }
                     // Falls back to Environment.OSVersion when the WMI version string does not
                     // split or parse. That value may differ from WMI on systems without a

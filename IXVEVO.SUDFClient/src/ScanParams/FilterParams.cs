@@ -36,7 +36,7 @@ namespace IXVEVO.SUDFClient.ScanParams
         /// Builds OS filter strings from the embedded OS parameter rules and local system
         /// information. It returns an empty list when no rule matches the detected prefix.
         /// </summary>
-        internal List<string> Creat()
+        internal List<string> Create()
         {
             List<string> filterList = new List<string>();
             // Line breaks are removed and everything before the first brace is dropped before

@@ -353,7 +353,7 @@ namespace IXVEVO.SUDFClient.Task
                                     var detector = new MessageDetector();
                                     var detectionResult = detector.ValidateSUDFMessageAsync(libraryItem);
 
-                                    if (detectionResult == DetedtionResult.DISPLAY)
+                                    if (detectionResult == DetectionResult.DISPLAY)
                                     {
                                         if (DebugLog.IsDebug)
                                         {
@@ -368,7 +368,7 @@ namespace IXVEVO.SUDFClient.Task
 
 
                                     }
-                                    else if (detectionResult == DetedtionResult.Exception)
+                                    else if (detectionResult == DetectionResult.Exception)
                                     {
 
                                         this._hasDetectionException = true;
@@ -533,7 +533,7 @@ namespace IXVEVO.SUDFClient.Task
                         // Nothing adds names to _runningDetections in this method, so this remove
                         // usually finds nothing.
                         _runningDetections.Remove(message.DetectExe);
-                        if (detectionResult == DetedtionResult.DISPLAY)
+                        if (detectionResult == DetectionResult.DISPLAY)
                         {
                             if (DebugLog.IsDebug)
                             {
@@ -546,7 +546,7 @@ namespace IXVEVO.SUDFClient.Task
                                     _detectionResult.Add(new SUDFMessageResult(message));
                             }
                         }
-                        else if (detectionResult == DetedtionResult.Exception)
+                        else if (detectionResult == DetectionResult.Exception)
                         {
                             this._hasDetectionException = true;
                         }
@@ -596,7 +596,7 @@ namespace IXVEVO.SUDFClient.Task
                 lock (_objLock)
                 {
                     _runningDetections.Remove(e.Message.DetectExe);
-                    if (e.Result == DetedtionResult.DISPLAY)
+                    if (e.Result == DetectionResult.DISPLAY)
                     {
                         if (DebugLog.IsDebug)
                         {
@@ -605,7 +605,7 @@ namespace IXVEVO.SUDFClient.Task
                         _detectionResult.Add(new SUDFMessageResult(e.Message));
 
                     }
-                    else if (e.Result == DetedtionResult.Exception)
+                    else if (e.Result == DetectionResult.Exception)
                     {
 
                         this._hasDetectionException = true;

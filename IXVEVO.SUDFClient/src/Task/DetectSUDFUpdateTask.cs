@@ -320,9 +320,9 @@ namespace IXVEVO.SUDFClient.Task
                     // Titles being equal, versions are compared by Code with any "sp" removed
                     // case-insensitively, so "SP3" and "3" both parse to 3. Codes that don't parse
                     // as integers compare equal and keep no defined order.
-                    bool consist = int.TryParse(a.Code.ToLower().Replace("sp", ""), out int codeA);
-                    bool consist2 = int.TryParse(b.Code.ToLower().Replace("sp", ""), out int codeB);
-                    if (consist && consist2)
+                    bool codeAParsed = int.TryParse(a.Code.ToLower().Replace("sp", ""), out int codeA);
+                    bool codeBParsed = int.TryParse(b.Code.ToLower().Replace("sp", ""), out int codeB);
+                    if (codeAParsed && codeBParsed)
                     {
                         // Reversed operands put the highest code first within a title, e.g. codes
                         // 5, 12, 7 sort as 12, 7, 5.

@@ -94,7 +94,7 @@ namespace IXVEVO.SUDFClient.Task
 
                     OSParamsCreator creator = new OSParamsCreator();
                     // Only the first OS value from the creator is sent; with none, OS stays null.
-                    request.OS = creator.Creat().FirstOrDefault();
+                    request.OS = creator.Create().FirstOrDefault();
 
                     // Manual scans send "0" and every other mode sends "1".
                     request.Auto = SharedCommon.ScanMode == ScanModeEnum.Manual ? "0" : "1";

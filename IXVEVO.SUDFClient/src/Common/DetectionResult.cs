@@ -4,7 +4,7 @@ namespace IXVEVO.SUDFClient.Common
     /// The outcome of a message's detection; DISPLAY (the message applies and is shown) is the
     /// Success of the detection exe.
     /// </summary>
-    public enum DetedtionResult
+    public enum DetectionResult
     {
         Failed,
         Success,
