@@ -27,7 +27,7 @@ namespace RENROTOR
             // catch can still be recorded.
             DebugLog.Init(Application.ProductName, false, false);
             if(DebugLog.IsDebug)
-                DebugLog.LogDebugMessage("============Begin " + Application.ProductName + " v" + Application.ProductVersion.ToString() + "============", DebugLog.IndentType.None);
+                DebugLog.LogDebugMessage("============Begin " + Application.ProductName + " v" + Application.ProductVersion + "============", DebugLog.IndentType.None);
 
             RENROTOR.Utils.CommonUtils.IsRENROTOR9 = false;
 
@@ -97,7 +97,7 @@ namespace RENROTOR
                     refAssembly.Add("HP.SUDFClient.dll");
                     // The helper assemblies are resolved from the SUDF folder next to the entry
                     // assembly, so this path must be set before the loader is initialized.
-                    HPSACommon.ParentPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location) + "\\SUDF";
+                    HPSACommon.ParentPath = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + "\\SUDF";
                     CommonAssemblyLoader.Initialize(refAssembly);
 
                     Application.Run(new frmMain());

@@ -26,24 +26,23 @@ namespace RENROTOR.Utils
         }
 
         /// <summary>
-        /// Despite the local's name, this reports only whether the current process is 64-bit, based
-        /// on pointer size (8 bytes).
+        /// Whether the current process is 64-bit, based on pointer size (8 bytes).
         /// </summary>
         public static bool Is64BitProcess
         {
             get
             {
-                bool isWow64;
+                bool is64BitProcess;
                 if (IntPtr.Size == 8)
                 {
-                    isWow64 = true;
+                    is64BitProcess = true;
                 }
                 else
                 {
-                    isWow64 = false;
+                    is64BitProcess = false;
                 }
 
-                return isWow64;
+                return is64BitProcess;
             }
         }
 
