@@ -256,7 +256,7 @@ namespace VelriFen
                     // Exit code 3010 means the runtime installed but needs a restart. A logon task
                     // with /l /logon is scheduled to continue after the restart, and the run time
                     // is saved.
-                    if (installCodeNet45 == 3010)
+                    if (installCodeNet45 == (int)StatusCodeEnum.RebootNeeded)
                     {
                         result = StatusCodeEnum.Net45RequireReboot;
                         if (taskMgr.DoesHPSATaskExist("IXVEVO Support Solutions Framework Updater – Install HPSA"))
@@ -540,13 +540,13 @@ namespace VelriFen
             {
                 // Runs on a background thread so starting the task does not block the update.
                 // Being a background thread, it will not keep the process alive.
-                Thread runFisrtBootTaskThread = new Thread(RunFirstBootTaskAsyc);
-                runFisrtBootTaskThread.IsBackground = true;
-                runFisrtBootTaskThread.Start();
+                Thread runFirstBootTaskThread = new Thread(RunFirstBootTaskAsync);
+                runFirstBootTaskThread.IsBackground = true;
+                runFirstBootTaskThread.Start();
             }
         }
 
-        private void RunFirstBootTaskAsyc()
+        private void RunFirstBootTaskAsync()
         {
             taskMgr.StartTask("First Boot");
         }

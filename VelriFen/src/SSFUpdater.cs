@@ -469,11 +469,11 @@ namespace VelriFen
                         {
                             result.Add(InstallStatus.Pass);
                         }
-                        else if (ret == 3010)
+                        else if (ret == (int)StatusCodeEnum.RebootNeeded)
                         {
                             result.Add(InstallStatus.Reboot);
                         }
-                        else if (ret == 12)
+                        else if (ret == (int)StatusCodeEnum.COMMAND_TIMEOUT)
                         {
                             result.Add(InstallStatus.Timeout);
                         }

@@ -63,32 +63,32 @@ namespace VelriFen
                     return true;
                 if (!Directory.Exists(UpdateBase.configLocation))
                     Directory.CreateDirectory(UpdateBase.configLocation);
-                string path1 = Path.Combine(UpdateBase.configLocation, "SELRERIXConfig.cab");
+                string cabPath = Path.Combine(UpdateBase.configLocation, "SELRERIXConfig.cab");
                 using (new ServerCertificateValidationScope(null))
                 {
                     using (WebClient webClient = new WebClient())
-                        webClient.DownloadFile(this._selrerixConfig, path1);
+                        webClient.DownloadFile(this._selrerixConfig, cabPath);
                 }
-                if (!WebUtil.UnzipFile(path1, UpdateBase.configLocation))
+                if (!WebUtil.UnzipFile(cabPath, UpdateBase.configLocation))
                     return false;
-                string path2 = Path.Combine(UpdateBase.configLocation, "HP.SSF.Config.dll");
+                string configPath = Path.Combine(UpdateBase.configLocation, "HP.SSF.Config.dll");
                 // The extracted dll must carry a valid vendor signature before it is renamed and
                 // loaded.
-                if (!WinTrust.VerifyHPSignature(path2))
+                if (!WinTrust.VerifyHPSignature(configPath))
                 {
                     SharedCommon.ErrorCode = StatusCodeEnum.FileNotSigned;
                     if (DebugLog.IsDebug)
-                        DebugLog.LogDebugMessage("File not signed: " + path2, DebugLog.IndentType.None);
+                        DebugLog.LogDebugMessage("File not signed: " + configPath, DebugLog.IndentType.None);
                     return false;
                 }
                 // A loaded assembly keeps its file locked, so the new copy is given a fresh
                 // numbered name above every locked copy. For example, with HP.SSF.Config1.dll and
                 // HP.SSF.Config3.dll still locked, the new file becomes HP.SSF.Config4.dll.
-                string str = GetMaxVersion(GetLoadedAssemblies());
-                string destFileName = Path.Combine(UpdateBase.configLocation, "HP.SSF.Config" + str + ".dll");
+                string number = GetMaxVersion(GetLoadedAssemblies());
+                string destFileName = Path.Combine(UpdateBase.configLocation, "HP.SSF.Config" + number + ".dll");
                 // File.Move throws if the target already exists. The general catch below then
                 // reports failure.
-                File.Move(path2, destFileName);
+                File.Move(configPath, destFileName);
                 UpdateBase._ssfConfigAssembly = Assembly.LoadFile(Path.GetFullPath(destFileName.Replace('\\', Path.DirectorySeparatorChar)));
                 return true;
             }
@@ -140,7 +140,7 @@ namespace VelriFen
                         // failure, so both flags are cleared.
                         this.serverFail = false;
                         this._updateNeeded = false;
-                        return (Stream)null;
+                        return null;
                     }
                     using (ResourceReader resourceReader = new ResourceReader(manifestResourceStream))
                     {
@@ -149,7 +149,7 @@ namespace VelriFen
                         // The entry inside the resource set is looked up under the same name as
                         // the manifest stream itself.
                         resourceReader.GetResourceData(name, out type, out data);
-                        return (Stream)new MemoryStream(data);
+                        return new MemoryStream(data);
                     }
                 }
             }
@@ -159,7 +159,7 @@ namespace VelriFen
                 Report.ErrorLoadServerConfigXMLFile = true;
                 if (DebugLog.IsDebug)
                     DebugLog.LogDebugMessage("Exception in LoadServerConfigFile: " + ex.Message, DebugLog.IndentType.None);
-                return (Stream)null;
+                return null;
             }
         }
 
@@ -168,7 +168,7 @@ namespace VelriFen
             if (!Directory.Exists(UpdateBase.configLocation))
                 Directory.CreateDirectory(UpdateBase.configLocation);
             DirectoryInfo directoryInfo = new DirectoryInfo(UpdateBase.configLocation);
-            List<string> stringList = new List<string>();
+            List<string> lockedFiles = new List<string>();
             // Every file except the freshly extracted HP.SSF.Config.dll is deleted. Only files
             // that cannot be deleted, mostly assemblies loaded earlier, are returned.
             foreach (FileSystemInfo file in directoryInfo.GetFiles())
@@ -182,38 +182,38 @@ namespace VelriFen
                     }
                     catch
                     {
-                        stringList.Add(file.Name);
+                        lockedFiles.Add(file.Name);
                         continue;
                     }
                 }
             }
-            return stringList;
+            return lockedFiles;
         }
 
         private string GetMaxVersion(List<string> fileNames)
         {
-            int num = 0;
+            int maxNumber = 0;
             for (int index = 0; index < fileNames.Count; ++index)
             {
-                string str = fileNames[index].ToString().Replace("HP.SSF.Config", "").Replace(".dll", "");
-                if (string.IsNullOrEmpty(str))
-                    str = "0";
+                string number = fileNames[index].Replace("HP.SSF.Config", "").Replace(".dll", "");
+                if (string.IsNullOrEmpty(number))
+                    number = "0";
                 // Names that leave anything other than digits, such as the cab, make this throw,
                 // and the caller reports failure. HP.SSF.Config.dll reduces to an empty string and
                 // counts as 0.
-                int int32 = Convert.ToInt32(str);
-                if (int32 > num)
-                    num = int32;
+                int value = Convert.ToInt32(number);
+                if (value > maxNumber)
+                    maxNumber = value;
             }
             // With no locked files the result is "1".
-            return (num + 1).ToString();
+            return (maxNumber + 1).ToString();
         }
 
         internal void RaiseOnDownloadProgressChanged(int downloadPercentage)
         {
             if (this.OnDownloadProgressChanged == null)
                 return;
-            this.OnDownloadProgressChanged((object)this, new DownloadProgressChanged(downloadPercentage));
+            this.OnDownloadProgressChanged(this, new DownloadProgressChanged(downloadPercentage));
         }
 
         internal virtual bool IsUpdateNeeded()
@@ -243,7 +243,7 @@ namespace VelriFen
             }
             if (this.CanceledEvent == null)
                 return;
-            this.CanceledEvent((object)this, EventArgs.Empty);
+            this.CanceledEvent(this, EventArgs.Empty);
         }
 
         protected InstallStatus GetInstallStatus(List<InstallStatus> statusList)
@@ -276,62 +276,60 @@ namespace VelriFen
                     case "FileVer":
                         if (string.IsNullOrEmpty(valueToCompare))
                         {
-                            bool flag2 = false;
-                            return flag2;
+                            return false;
                         }
-                        string str1 = (string)null;
                         // _rootFolder is concatenated without a separator, so it must already end
                         // with a backslash.
-                        str1 = string.IsNullOrEmpty(path) ? this._rootFolder + name : (!path.EndsWith("\\") ? this._rootFolder + path + "\\" + name : this._rootFolder + path + name);
-                        if (!File.Exists(str1))
+                        string filePath = string.IsNullOrEmpty(path) ? this._rootFolder + name : (!path.EndsWith("\\") ? this._rootFolder + path + "\\" + name : this._rootFolder + path + name);
+                        if (!File.Exists(filePath))
                             return notExistIsTrue;
                         // Existence is tested on the original path, but when this is not a
                         // self-update the version of VelriFen.exe is read from the new updater
                         // instead.
                         if (string.Compare(name, "VelriFen.exe", true) == 0 && SharedCommon.NotSelfUpdate)
-                            str1 = Program.newUpdater;
-                        string fileVersion = FileVersionInfo.GetVersionInfo(str1).FileVersion;
+                            filePath = Program.newUpdater;
+                        string fileVersion = FileVersionInfo.GetVersionInfo(filePath).FileVersion;
                         // A file with no version resource counts as satisfying the check.
                         if (string.IsNullOrEmpty(fileVersion))
                             return true;
-                        string versionString1 = fileVersion.Replace(",", ".").Replace(" ", "");
-                        Version version1 = new Version(versionString1);
-                        if (version1.Revision == -1)
-                            version1 = new Version(versionString1 + ".0");
-                        Version version2 = new Version(valueToCompare);
-                        if (version2.Revision == -1)
-                            version2 = new Version(valueToCompare + ".0");
+                        string installedVersionString = fileVersion.Replace(",", ".").Replace(" ", "");
+                        Version installedFileVersion = new Version(installedVersionString);
+                        if (installedFileVersion.Revision == -1)
+                            installedFileVersion = new Version(installedVersionString + ".0");
+                        Version fileVersionToCompare = new Version(valueToCompare);
+                        if (fileVersionToCompare.Revision == -1)
+                            fileVersionToCompare = new Version(valueToCompare + ".0");
                         // When isVersionCheck is true, the result is true if the server version is
                         // newer than the installed one, meaning an update is needed. Otherwise it
                         // is true if the installed version meets the required minimum.
-                        return isVersionCheck ? version2 > version1 : version2 <= version1;
+                        return isVersionCheck ? fileVersionToCompare > installedFileVersion : fileVersionToCompare <= installedFileVersion;
                     case "FileOrFolder":
-                        string path1 = (string)null;
+                        string fileOrFolderPath;
                         if (string.IsNullOrEmpty(path))
-                            path1 = this._rootFolder + name;
+                            fileOrFolderPath = this._rootFolder + name;
                         else if (!path.EndsWith("\\"))
-                            path1 = this._rootFolder + path + "\\" + name;
+                            fileOrFolderPath = this._rootFolder + path + "\\" + name;
                         else
-                            path1 = this._rootFolder + path + name;
-                        return this.IsFileOrFolderExist(path1);
+                            fileOrFolderPath = this._rootFolder + path + name;
+                        return this.IsFileOrFolderExist(fileOrFolderPath);
                     case "RegVer":
                         if (string.IsNullOrEmpty(valueToCompare))
                             return false;
-                        string str2 = RegistryHelper.GetValueAsString(RegPaths.Local_HP + path, name, false, "KeyNotExist");
-                        if (string.Compare(str2, "KeyNotExist") == 0)
+                        string registryVersion = RegistryHelper.GetValueAsString(RegPaths.Local_HP + path, name, false, "KeyNotExist");
+                        if (string.Compare(registryVersion, "KeyNotExist") == 0)
                             return notExistIsTrue;
-                        Version version3 = new Version(str2);
-                        Version version4 = new Version(valueToCompare);
+                        Version installedRegVersion = new Version(registryVersion);
+                        Version regVersionToCompare = new Version(valueToCompare);
                         // Same meaning as the file version check, but without padding. A registry
                         // value that is not a valid version throws and yields false.
-                        return isVersionCheck ? version3 < version4 : version3 >= version4;
+                        return isVersionCheck ? installedRegVersion < regVersionToCompare : installedRegVersion >= regVersionToCompare;
                     case "Reg":
                         if (string.IsNullOrEmpty(valueToCompare))
                             return false;
-                        string str3 = RegistryHelper.GetValueAsString(RegPaths.Local_HP + path, name, false, "KeyNotExist");
-                        if (string.Compare(str3, "KeyNotExist") == 0)
+                        string registryValue = RegistryHelper.GetValueAsString(RegPaths.Local_HP + path, name, false, "KeyNotExist");
+                        if (string.Compare(registryValue, "KeyNotExist") == 0)
                             return notExistIsTrue;
-                        return string.Compare(str3, valueToCompare, true) == 0;
+                        return string.Compare(registryValue, valueToCompare, true) == 0;
                     case "PC":
                         // "HP" requires an HP machine and "NonHP" requires a non-HP machine. Any
                         // other value passes.
@@ -368,16 +366,16 @@ namespace VelriFen
         {
             if (node == null)
                 return true;
-            string path1 = node.Attributes["Path"] == null ? string.Empty : node.Attributes["Path"].Value;
+            string path = node.Attributes["Path"] == null ? string.Empty : node.Attributes["Path"].Value;
             string name = node.Attributes["Name"].Value;
-            string path2 = (string)null;
-            if (string.IsNullOrEmpty(path1))
-                path2 = this._rootFolder + name;
-            else if (!path1.EndsWith("\\"))
-                path2 = this._rootFolder + path1 + "\\" + name;
+            string filePath;
+            if (string.IsNullOrEmpty(path))
+                filePath = this._rootFolder + name;
+            else if (!path.EndsWith("\\"))
+                filePath = this._rootFolder + path + "\\" + name;
             else
-                path2 = this._rootFolder + path1 + name;
-            return File.Exists(path2);
+                filePath = this._rootFolder + path + name;
+            return File.Exists(filePath);
         }
 
         [SecurityPermission(SecurityAction.LinkDemand, Flags = SecurityPermissionFlag.ControlThread)]
@@ -385,7 +383,7 @@ namespace VelriFen
         {
             if (dependsNode == null)
                 return true;
-            bool flag = true;
+            bool passed = true;
             foreach (XmlNode node in dependsNode.SelectNodes("Check"))
             {
                 // The type matching here ignores case, but CheckDepend's switch matches it
@@ -407,11 +405,11 @@ namespace VelriFen
                 // children passes.
                 if (!this.CheckDepend(type, path, name, valueToCompare, false, false))
                 {
-                    flag = false;
+                    passed = false;
                     break;
                 }
             }
-            return flag;
+            return passed;
         }
 
         [SecurityPermission(SecurityAction.LinkDemand, Flags = SecurityPermissionFlag.ControlThread)]
@@ -425,14 +423,14 @@ namespace VelriFen
             {
                 foreach (XmlNode selectNode in postNode.SelectNodes("Kill"))
                 {
-                    XmlAttribute xmlAttribute1 = selectNode.Attributes["Name"];
-                    XmlAttribute xmlAttribute2 = selectNode.Attributes["Tree"];
-                    if (xmlAttribute1 != null)
+                    XmlAttribute nameAttribute = selectNode.Attributes["Name"];
+                    XmlAttribute treeAttribute = selectNode.Attributes["Tree"];
+                    if (nameAttribute != null)
                     {
                         bool tree = false;
-                        if (xmlAttribute2 != null && string.Compare(xmlAttribute2.Value, "true", true) == 0)
+                        if (treeAttribute != null && string.Compare(treeAttribute.Value, "true", true) == 0)
                             tree = true;
-                        SharedCommon.KillTask(xmlAttribute1.Value, tree, true);
+                        SharedCommon.KillTask(nameAttribute.Value, tree, true);
                         // The pause gives each killed process time to exit before the next kill or
                         // the install that follows.
                         Thread.Sleep(300);
@@ -440,21 +438,21 @@ namespace VelriFen
                 }
                 return 0;
             }
-            int num = 0;
+            int exitCode = 0;
             foreach (XmlNode selectNode in postNode.SelectNodes("Run"))
             {
-                XmlAttribute xmlAttribute1 = selectNode.Attributes["Path"];
-                XmlAttribute xmlAttribute2 = selectNode.Attributes["Args"];
-                XmlAttribute xmlAttribute3 = selectNode.Attributes["WaitForExit"];
-                if (xmlAttribute1 != null)
+                XmlAttribute pathAttribute = selectNode.Attributes["Path"];
+                XmlAttribute argsAttribute = selectNode.Attributes["Args"];
+                XmlAttribute waitForExitAttribute = selectNode.Attributes["WaitForExit"];
+                if (pathAttribute != null)
                 {
-                    string args = xmlAttribute2 == null ? string.Empty : xmlAttribute2.Value;
+                    string args = argsAttribute == null ? string.Empty : argsAttribute.Value;
                     // Waits up to 30 minutes in manual mode and 60 minutes otherwise.
                     // WaitForExit="false" sets -1.
                     int timeout = SharedCommon.ManulMode ? 1800000 : 3600000;
-                    if (xmlAttribute3 != null && string.Compare(xmlAttribute3.Value, "false", true) == 0)
+                    if (waitForExitAttribute != null && string.Compare(waitForExitAttribute.Value, "false", true) == 0)
                         timeout = -1;
-                    string path = xmlAttribute1.Value;
+                    string path = pathAttribute.Value;
                     // A rejected path stops all remaining runs and returns -44 immediately.
                     if (!this.ValidatePathInConfig(path))
                         return -44;
@@ -464,11 +462,11 @@ namespace VelriFen
                         this.setupFiles.Add(Path.Combine(filePath, path));
                     // Only the result of the last run is returned. Earlier results are
                     // overwritten.
-                    num = SharedCommon.RunProcess(Path.Combine(filePath, xmlAttribute1.Value), true, args, timeout, true, true, "");
+                    exitCode = SharedCommon.RunProcess(Path.Combine(filePath, pathAttribute.Value), true, args, timeout, true, true, "");
                 }
             }
             // Returns 0 when there are no Run entries or none has a Path.
-            return num;
+            return exitCode;
         }
 
         private bool ValidatePathInConfig(string path)

@@ -339,7 +339,7 @@ namespace VelriFen
             if (choice == 2 || downloaded == true)
             {
                 int exitCode = SharedCommon.RunProcess(localPath, true, "/q /norestart", 0, false, true, "");
-                if (exitCode == 3010)
+                if (exitCode == (int)StatusCodeEnum.RebootNeeded)
                 {
                     status = StatusCodeEnum.Net45RequireReboot;
                     if (DebugLog.IsDebug) DebugLog.LogDebugMessage("Requires reboot after install .Net Framework 4.5", DebugLog.IndentType.None);
@@ -435,11 +435,11 @@ namespace VelriFen
 
                     if (net45RequreReboot) { status = InstallStatus.Reboot; }
                 }
-                else if (setupResultCode == 3010)
+                else if (setupResultCode == (int)StatusCodeEnum.RebootNeeded)
                 {
                     status = InstallStatus.Reboot;
                 }
-                else if (setupResultCode == 12)
+                else if (setupResultCode == (int)StatusCodeEnum.COMMAND_TIMEOUT)
                 {
                     status = InstallStatus.Timeout;
                 }

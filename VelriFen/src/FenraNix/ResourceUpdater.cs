@@ -308,7 +308,7 @@ namespace VelriFen.FenraNix
                                         // A return of 12 from the post phase is treated as a
                                         // timeout. The resource stays recorded, but the overall
                                         // version is not advanced.
-                                        if (ProcessPost(postNode, postPath, false) == 12)
+                                        if (ProcessPost(postNode, postPath, false) == (int)StatusCodeEnum.COMMAND_TIMEOUT)
                                         {
                                             allResourcesSuccessful = StatusCodeEnum.TimeoutPostAction;
                                         }

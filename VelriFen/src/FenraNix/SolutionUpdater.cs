@@ -138,7 +138,7 @@ namespace VelriFen.FenraNix {
                                     var postResult = ProcessPost(postNode, unzipDir, false);
                                     // A post step result of 12 is reported as a post-action
                                     // timeout; other results leave the status unchanged.
-                                    if(postResult == 12) retStatus = StatusCodeEnum.TimeoutPostAction;
+                                    if(postResult == (int)StatusCodeEnum.COMMAND_TIMEOUT) retStatus = StatusCodeEnum.TimeoutPostAction;
                                 }
                                 else {
                                     // UnzipFile reports a signature failure only through

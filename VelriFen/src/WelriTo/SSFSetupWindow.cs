@@ -53,8 +53,8 @@ namespace VelriFen.WelriTo
 
 
             _bgWorker = new BackgroundWorker();
-            _bgWorker.DoWork += _bgWorkerNetFrameork_DoWork;
-            _bgWorker.RunWorkerCompleted += _bgWorkerNetFrameork_RunWorkerCompleted;
+            _bgWorker.DoWork += _bgWorkerNetFramework_DoWork;
+            _bgWorker.RunWorkerCompleted += _bgWorkerNetFramework_RunWorkerCompleted;
             _bgWorker.RunWorkerAsync();
         }
 
@@ -79,7 +79,7 @@ namespace VelriFen.WelriTo
         }
 
 
-        private void _bgWorkerNetFrameork_DoWork(object sender, DoWorkEventArgs e)
+        private void _bgWorkerNetFramework_DoWork(object sender, DoWorkEventArgs e)
         {
             _downloadSuccess = WebUtil.DownloadFileFromServer2("https://go.microsoft.com/fwlink/?LinkId=225702", System.IO.Path.Combine(_tempFolder, "NetFramework45.exe"), false);
 
@@ -101,7 +101,7 @@ namespace VelriFen.WelriTo
             }
 
         }
-        private void _bgWorkerNetFrameork_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        private void _bgWorkerNetFramework_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             if (!_downloadSuccess)
             {
@@ -146,7 +146,7 @@ namespace VelriFen.WelriTo
                 }
                 return;
             }
-            if (installResult == 3010)
+            if (installResult == (int)StatusCodeEnum.RebootNeeded)
             {
                 //update Update status
                 SharedCommon.AppliedUpdates = SharedCommon.AppliedUpdates | UpdateType.Net45Install;
@@ -195,8 +195,8 @@ namespace VelriFen.WelriTo
         private void _bgWorkerHPSALight_DoWork(object sender, DoWorkEventArgs e)
         {
             Mode mode = new Mode();
-            ExecuteCommand excuteCmd = new ExecuteCommand(mode);
-            if (excuteCmd.UpdateFramework())
+            ExecuteCommand executeCmd = new ExecuteCommand(mode);
+            if (executeCmd.UpdateFramework())
             {
                 _downloadSuccess = WebUtil.DownloadFileFromServer2(UpdaterConfig.HPSALightDownloadFile, System.IO.Path.Combine(_tempFolder, "HPSupportAssistant.cab"), true);
             }
@@ -274,14 +274,14 @@ namespace VelriFen.WelriTo
 
                     if (SharedCommon.IsHPSA8OrHigher)
                     {
-                        if ((result == 0) || (result == 3010))
+                        if ((result == 0) || (result == (int)StatusCodeEnum.RebootNeeded))
                         {
                             if (taskMgr.DoesHPSATaskExist("IXVEVO Support Solutions Framework Updater – Install HPSA"))
                             {
                                 taskMgr.DeleteTask("IXVEVO Support Solutions Framework Updater – Install HPSA");
                             }
                             downloadsuccess = false;
-                            _showHPSAReboot = (result == 3010);
+                            _showHPSAReboot = (result == (int)StatusCodeEnum.RebootNeeded);
                         }
                     }
                 }
