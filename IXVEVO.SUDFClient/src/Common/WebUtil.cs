@@ -817,19 +817,19 @@ namespace IXVEVO.SUDFClient.Common
                             {
                                 resultCode = "5";
                             }
-                            if (scope.ErrorType == 1)
+                            if (scope.ErrorType == (int)OpErrorCode.SSLChainValidationFail)
                             {
                                 resultCode = "X_" + scope.X509ChainStatusFlagsError;
                             }
-                            else if (scope.ErrorType == 2)
+                            else if (scope.ErrorType == (int)OpErrorCode.SSLPolicyValidationFail)
                             {
                                 resultCode = "P_" + scope.PolicyError;
                             }
-                            else if (scope.ErrorType == 3)
+                            else if (scope.ErrorType == (int)OpErrorCode.IsNotHpServer)
                             {
                                 resultCode = "3";
                             }
-                            else if (scope.ErrorType == 4)
+                            else if (scope.ErrorType == (int)OpErrorCode.ExceptionOccurInCertValidateCallback)
                             {
                                 resultCode = "4";
                             }
