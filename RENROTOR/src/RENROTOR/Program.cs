@@ -183,7 +183,7 @@ namespace RENROTOR
         /// Removes the entry for the quoted scheme name from the browser's handlers.json. The
         /// search text is lowercased, so entries must be stored in lowercase to be found.
         /// </summary>
-        private static void ClearFirefox(string customerProtocol)
+        private static void ClearFirefox(string customProtocol)
         {
             try
             {
@@ -199,7 +199,7 @@ namespace RENROTOR
                     return;
                 }
 
-                int indexOfProtocol = text.IndexOf(customerProtocol.ToLowerInvariant());
+                int indexOfProtocol = text.IndexOf(customProtocol.ToLowerInvariant());
                 // A match at index 0 is also skipped; the removal needs a preceding character to
                 // check for a comma.
                 if (indexOfProtocol <= 0)
